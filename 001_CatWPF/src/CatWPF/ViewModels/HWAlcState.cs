@@ -1,0 +1,9 @@
+namespace CatWPF.ViewModels
+{
+    public enum HWAlcState
+    {
+        IDLE,
+        ACTIVE,
+        HOLD
+    }
+}

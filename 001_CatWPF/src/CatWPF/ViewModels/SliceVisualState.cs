@@ -1,0 +1,11 @@
+namespace CatWPF.ViewModels
+{
+    public enum SliceVisualState
+    {
+        None,
+        OffScreenLeft,
+        OnScreenInfoLeft,
+        OnScreenInfoRight,
+        OffScreenRight
+    }
+}

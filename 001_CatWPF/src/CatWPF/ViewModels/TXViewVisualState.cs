@@ -1,0 +1,14 @@
+namespace CatWPF.ViewModels
+{
+    public enum TXViewVisualState
+    {
+        Voice,
+        CW
+    }
+
+    public enum TXViewVisualStateMeter
+    {
+        SWR,
+        ALC
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SmartSDR
+{
+    public class InvalidStateException : Exception
+    {
+        public InvalidStateException(string message)
+            : base(message)
+        { }
+    }
+}

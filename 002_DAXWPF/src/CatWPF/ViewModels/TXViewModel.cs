@@ -1,0 +1,26 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Flex.Zenrolin.FlexLib;
+using Flex.UiWpfFramework.Mvvm;
+using SmartSDR.ViewModels;
+using System.Windows.Ink;
+
+namespace CatWPF.ViewModels
+{
+    public enum TXViewVisualState
+    {
+        Voice,
+        CW
+    }
+
+    public enum TXViewVisualStateMeter
+    {
+        SWR,
+        ALC
+    }
+    public enum HWAlcState
+    {
+        IDLE,
+        ACTIVE,
+        HOLD
+    }
+}

@@ -1,0 +1,8 @@
+using DAXWPF.Audio;
+
+using SmartSDR.ViewModels;
+
+namespace DAXWPF.Audio
+{
+	public delegate void StreamDataAvailableHandler(TagCaptureWaveProvider sender, float[] data, int sampleCount);
+}

@@ -1,0 +1,4 @@
+using SmartSDR.Applications;
+
+using SmartSDR.ViewModels;
+using DAXWPF.Audio;

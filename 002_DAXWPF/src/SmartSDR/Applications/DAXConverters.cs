@@ -1,0 +1,7 @@
+using DAXWPF;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SmartSDR.Applications
+{
+}

@@ -1,0 +1,9 @@
+namespace SmartSDR.UserControls
+{
+    public enum DetailLevel
+    {
+        Wide,
+        Medium,
+        Narrow
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SmartSDR.UserControls
+{
+    public partial class LQAView : UserControl
+    {
+        public LQAView()
+        {
+            InitializeComponent();
+        }
+    }
+}

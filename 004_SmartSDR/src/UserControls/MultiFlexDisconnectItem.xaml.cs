@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace SmartSDR.UserControls;
+
+public partial class MultiFlexDisconnectItem : UserControl
+{
+    public MultiFlexDisconnectItem()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SmartSDR
+{
+    public partial class VerticalGridLine : UserControl
+    {
+        public VerticalGridLine()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace SmartSDR.ViewModels
+{
+    public delegate void DeleteProfile(string profile);
+}

@@ -1,0 +1,9 @@
+namespace SmartSDR.ViewModels
+{
+    public enum HWAlcState
+    {
+        IDLE,
+        ACTIVE,
+        HOLD
+    }
+}

@@ -1,0 +1,4 @@
+namespace SmartSDR.ViewModels
+{
+    public delegate void LoadProfile(string profile);
+}

@@ -1,0 +1,11 @@
+namespace SmartSDR.ViewModels
+{
+    public enum MessengerSelection
+    {
+        None,
+        PSK,
+        MS110,
+        ALEOneTime,
+        ALEPersistent
+    }
+}

@@ -1,0 +1,11 @@
+namespace SmartSDR.ViewModels
+{
+    public enum SliceVisualState
+    {
+        None,
+        OffScreenLeft,
+        OnScreenInfoLeft,
+        OnScreenInfoRight,
+        OffScreenRight
+    }
+}

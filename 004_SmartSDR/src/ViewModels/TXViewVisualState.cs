@@ -1,0 +1,8 @@
+namespace SmartSDR.ViewModels
+{
+    public enum TXViewVisualState
+    {
+        Voice,
+        CW
+    }
+}

@@ -1,0 +1,8 @@
+namespace SmartSDR.ViewModels
+{
+    public enum TXViewVisualStateMeter
+    {
+        SWR,
+        ALC
+    }
+}
