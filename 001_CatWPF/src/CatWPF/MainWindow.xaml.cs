@@ -19,10 +19,8 @@ using log4net.Repository.Hierarchy;
 using log4net.Layout;
 
 using Flex.UiWpfFramework.Utils;
-using Flex.Smoothlake.ProfileManager;
 using Util;
 using CatWPF.ViewModels;
-using CatWPF.AresFlex;
 using CatWPF.VSP;
 using CatWPF.Ports;
 
@@ -30,7 +28,6 @@ using Auth0.AuthenticationApi;
 using Flex.Smoothlake.FlexLib;
 using SmartSDR.Views;
 using SmartSDR.ViewModels;
-using SmartSDR.Util;
 using System.Windows.Input;
 using System.Runtime.InteropServices;
 using System.Windows.Controls.Primitives;
@@ -213,7 +210,7 @@ namespace CatWPF
                                 if(!_closing)
                                 {
                                     if(_radioChooser == null)
-                                        _radioChooser = new RadioChooser(_radioChooserViewModel, this._wanServer);
+                                        InitRadioChooser();
                                     _radioChooser.Show();
                                 }
                             }

@@ -11,7 +11,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 using System.Xml.Serialization;
-using Resources = Cat.Properties.Resources;
 
 namespace CatWPF.Ports
 {

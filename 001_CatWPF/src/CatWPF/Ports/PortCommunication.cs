@@ -370,7 +370,7 @@ namespace CatWPF.Ports
             if (open)
                 port.Open();
         }
-        private void SetupPassthroughSerial(Flex.Zenrolin.FlexLib.UsbPassthroughCable cable)
+        private void SetupPassthroughSerial(Flex.Smoothlake.FlexLib.UsbPassthroughCable cable)
         {
             SerialPort port = _serverSerialPort;
             if (port is null) return;
@@ -379,7 +379,7 @@ namespace CatWPF.Ports
                 port.Close();
 
             port.BaudRate = cable.SerialSpeedToInt(cable.Speed);
-            port.StopBits = cable.StopBits == Flex.Zenrolin.FlexLib.SerialStopBits.One ? StopBits.One : StopBits.Two;
+            port.StopBits = cable.StopBits == Flex.Smoothlake.FlexLib.SerialStopBits.One ? StopBits.One : StopBits.Two;
         }
 
         private void SerialClose()

@@ -1,4 +1,3 @@
-using CatWPF.MiroLixService;
 using FabulaTech.VSPK;
 using System;
 using System.Diagnostics;

@@ -237,7 +237,7 @@ namespace SmartSDR.ViewModels
 
         private void _auth0ClientPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (sender is not Auth0Client)
+            if (sender is not SmartSDR.Auth0Client)
             {
                 return;
             }
@@ -273,7 +273,7 @@ namespace SmartSDR.ViewModels
         {
             try
             {
-                return Encoding.ASCII.GetString(ProtectedData.Unprotect(Convert.FromBase64String(DAXWPF.Properties.Settings.Default.RefreshToken), null, DataProtectionScope.CurrentUser));
+                return Encoding.ASCII.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Settings.Default.RefreshToken), null, DataProtectionScope.CurrentUser));
             }
             catch (Exception)
             {
@@ -285,14 +285,14 @@ namespace SmartSDR.ViewModels
         {
             try
             {
-                DAXWPF.Properties.Settings.Default.RefreshToken = Convert.ToBase64String(ProtectedData.Protect(Encoding.ASCII.GetBytes(Auth0Client.RefreshToken), null, DataProtectionScope.CurrentUser));
+                Settings.Default.RefreshToken = Convert.ToBase64String(ProtectedData.Protect(Encoding.ASCII.GetBytes(Auth0Client.RefreshToken), null, DataProtectionScope.CurrentUser));
             }
             catch (Exception)
             {
-                DAXWPF.Properties.Settings.Default.RefreshToken = string.Empty;
+                Settings.Default.RefreshToken = string.Empty;
             }
 
-            DAXWPF.Properties.Settings.Default.Save();
+            Settings.Default.Save();
         }
 
         private bool _isUserLoggedIn;
@@ -346,6 +346,22 @@ namespace SmartSDR.ViewModels
             SaveRefreshToken();
 
             UpdateLoggedInState();
+        }
+
+        /// <summary>
+        /// Sign up a new user with the password typed twice
+        /// </summary>
+        public async Task Signup(string email, string password, string passwordRepeat)
+        {
+            if (password != passwordRepeat)
+            {
+                SignupErrorMessage = "Passwords do not match";
+                return;
+            }
+
+            await Auth0Client.Signup(email, password);
+
+            SignupErrorMessage = string.Empty;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using DAXWPF.Properties;
 
 using Flex.Smoothlake.FlexLib;
 

@@ -1,6 +1,6 @@
 using Flex.UiWpfFramework.Mvvm;
 using Flex.Util;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +76,7 @@ namespace SmartSDR.ViewModels
             {
                 defaultIsGUI = true;
             }
-            Flex.Zenrolin.FlexLib.API.IsGUI = defaultIsGUI;
+            API.IsGUI = defaultIsGUI;
             //Initial check when this view model is created of reachable radios (e.g., list already discovered before this object is running)
             API.Init();
             foreach (var radio in API.RadioList.ToList())
@@ -253,7 +253,7 @@ namespace SmartSDR.ViewModels
 
         private static IRadioViewModelMinimum GetNewRadioViewModel(Radio r)
         {
-            return new CatWPF.ViewModels.RadioViewModel(r);
+            return new RadioViewModel(r);
         }
 
         private void UpdateDiscoveredRadiosListWithNewWanRadios()
@@ -407,7 +407,7 @@ namespace SmartSDR.ViewModels
             }
         }
 
-        public bool ZenrolinDevFileExists
+        public bool SmoothlakeDevFileExists
         {
             get { return _zenrolinDevFileExists; }
             set

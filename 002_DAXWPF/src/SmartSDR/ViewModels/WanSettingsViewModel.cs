@@ -11,7 +11,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using AsyncAwaitBestPractices.MVVM;
 using System.Windows;
 using System.Windows.Threading;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using SmartSDR.Applications;
 using Flex.UiWpfFramework.Mvvm;
 

@@ -1,7 +1,4 @@
-using CatWPF.ViewModels;
-using CatWPF.Views;
-using DAXWPF.Properties;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 using Flex.UiWpfFramework.Utils;
 using Flex.Util;
@@ -17,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
-using static ThinAudioGateway.TapUtils;
 
 using Auth0.AuthenticationApi;
 using Auth0.AuthenticationApi.Models;
@@ -207,6 +203,7 @@ namespace SmartSDR.Views
             }
 
             OnRadioChosen(rvm);
+            _radioChooserViewModel.ConnectedRadioViewModel = rvm;
 
             Hide();
         }

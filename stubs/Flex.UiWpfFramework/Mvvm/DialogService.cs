@@ -1,0 +1,16 @@
+// Stands in for Flex.UiWpfFramework's dialog service: shows message boxes for view models.
+using System.Windows;
+
+namespace Flex.UiWpfFramework.Mvvm
+{
+    public interface IDialogService
+    {
+        MessageBoxResult ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult);
+    }
+
+    public class DialogService : IDialogService
+    {
+        public MessageBoxResult ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) =>
+            MessageBox.Show(messageBoxText, caption, button, icon, defaultResult);
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for FlexLib's ModelInfo: no product table; every model is described alike:
+// eight slices A-H (as DAX's eight RX channels), no diversity (features stay unlicensed), no image.
+using System.Collections.Generic;
+
+namespace Flex.Smoothlake.FlexLib
+{
+    public class ModelInfo
+    {
+        public List<string> SliceList { get; } = new List<string> { "A", "B", "C", "D", "E", "F", "G", "H" };
+        public bool IsDiversityAllowed { get; }
+        public string ImageSource { get; }
+
+        public static ModelInfo GetModelInfoForModel(string model) => new ModelInfo();
+    }
+}

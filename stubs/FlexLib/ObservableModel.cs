@@ -1,0 +1,29 @@
+// Stand-in for FlexLib's property-change plumbing: values kept in memory, PropertyChanged raised on change.
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace Flex.Smoothlake.FlexLib
+{
+    public abstract class ObservableModel : INotifyPropertyChanged
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected T Get<T>([CallerMemberName] string name = null)
+        {
+            lock (_values) return _values.TryGetValue(name, out object v) ? (T)v : default;
+        }
+
+        protected void Set<T>(T value, [CallerMemberName] string name = null)
+        {
+            lock (_values)
+            {
+                if (Equals(_values.TryGetValue(name, out object old) ? (T)old : default, value)) return;
+                _values[name] = value;
+            }
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+    }
+}
