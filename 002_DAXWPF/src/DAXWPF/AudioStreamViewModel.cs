@@ -103,7 +103,7 @@ namespace DAXWPF
               audioStream?.DAXChannel != DAXChannel)
                 return;
 
-            if (OutputStream == null || OutputStream.State != KsState.Start)
+            if (OutputStream == null || OutputStream.State != KsState.Run)
             {
                 // we don't want it since we cannot play it to sound card
                 audioStream.Close();
@@ -257,13 +257,13 @@ namespace DAXWPF
             switch (oldState)
             {
                 case KsState.Pause:
-                    if(outputPipe.State == KsState.Start && AudioStream == null)
+                    if(outputPipe.State == KsState.Run && AudioStream == null)
                     {
                         AddStream();
                     }
                     break;
 
-                case KsState.Start:
+                case KsState.Run:
                     RemoveStream();
                     break;
 
@@ -357,7 +357,7 @@ namespace DAXWPF
                 ApplyStreamRate(ResolveStreamRate(AudioStream));
 
                 // if the output stream is open then add the stream
-                if (OutputStream?.State == KsState.Start && AudioStream == null)
+                if (OutputStream?.State == KsState.Run && AudioStream == null)
                     AddStream();
 
                 // set the gain if stream exists to stage - this will be set when slice recreated

@@ -120,6 +120,26 @@ namespace DAXWPF
 		public string RadioName => Radio?.Nickname ?? "";
 		public string Callsign => Radio?.Callsign ?? "";
 
+		// the radio's transmit state, which the DAX TX stream follows
+		public bool Mox => Radio?.Mox ?? false;
+		public bool DAXOn => Radio?.DAXOn ?? false;
+
+		partial void OnRadioChanged(Flex.Smoothlake.FlexLib.Radio oldValue, Flex.Smoothlake.FlexLib.Radio newValue)
+		{
+			if (oldValue != null)
+				oldValue.PropertyChanged -= Radio_PropertyChanged;
+			if (newValue != null)
+				newValue.PropertyChanged += Radio_PropertyChanged;
+		}
+
+		private void Radio_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			if (e.PropertyName is nameof(Mox) or nameof(DAXOn))
+				OnPropertyChanged(e.PropertyName);
+			else if (e.PropertyName == nameof(Connected))
+				Connected = Radio?.Connected ?? false;
+		}
+
 		private void API_RadioRemoved(Flex.Smoothlake.FlexLib.Radio radio)
 		{
 			DisconnectDaxStreamsForRadio(radio);

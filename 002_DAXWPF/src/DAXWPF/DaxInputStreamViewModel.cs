@@ -9,18 +9,23 @@ namespace DAXWPF
 {
     public abstract class DaxInputStreamViewModel : DaxStreamViewModel
     {
-        private WasapiCaptureWaveProvider _inputStream = null;
+        private TagCaptureWaveProvider _inputStream = null;
+        private const int LineBufferMs = 50;
+        private const int TX_STREAM_RATE = 24000;
         private const int SAMPLES_TO_SEND = 256;
-        private const int BYTES_TO_SEND = SAMPLES_TO_SEND * sizeof(float);
-        private byte[] txSamples = new byte[BYTES_TO_SEND];
         private float[] txData = new float[SAMPLES_TO_SEND];
         private bool _transmit = false;
 
-        public DaxInputStreamViewModel(DAXViewModel model) : base(model)
+        public DaxInputStreamViewModel(DaxViewModel model) : base(model)
         { }
         ~DaxInputStreamViewModel()
         {
             _inputStream?.Dispose();
+        }
+
+        public override void CancelPipe()
+        {
+            _inputStream?.Cancel();
         }
 
         public override void Close()
@@ -44,17 +49,17 @@ namespace DAXWPF
 
         protected override void DAXViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (!(sender is DAXViewModel))
+            if (!(sender is DaxViewModel))
                 return;
 
             base.DAXViewModel_PropertyChanged(sender, e);
 
             switch (e.PropertyName)
             {
-                case nameof(DAXViewModel.Mox):
+                case nameof(DaxViewModel.Mox):
                     AdvanceState();
                     break;
-                case nameof(DAXViewModel.DAXOn):
+                case nameof(DaxViewModel.DAXOn):
                     AdvanceState();
                     break;
                 default:
@@ -62,21 +67,17 @@ namespace DAXWPF
             }
         }
 
-        private void OnInputDataAvailable(object sender, WaveInEventArgs e)
+        // one packet of the driver line: SAMPLES_TO_SEND stereo float samples at the TX stream rate
+        private void OnInputDataAvailable(TagCaptureWaveProvider sender, float[] data, int sampleCount)
         {
             if (Active && _transmit)
             {
-                while (_inputStream.Length >= txSamples.Length)
+                for (int i = 0; i < txData.Length; i++)
                 {
-                    _inputStream.Read(txSamples, 0, txSamples.Length);
-                    Buffer.BlockCopy(txSamples, 0, txData, 0, txSamples.Length);
-                    for (int i = 0; i < txData.Length; i++)
-                    {
-                        txData[i] *= GainScaler;
-                    }
-                    DaxTxAudioStream?.AddTXData(txData, SendReducedBW);
-                    UpdateMeter(txData);
+                    txData[i] = data[i] * GainScaler;
                 }
+                DaxTxAudioStream?.AddTXData(txData, SendReducedBW);
+                UpdateMeter(txData);
             }
         }
 
@@ -97,9 +98,12 @@ namespace DAXWPF
                 Transmit = DaxTxAudioStream.Transmit;
                 try
                 {
-                    _inputStream = new WasapiCaptureWaveProvider(AudioDevice, 10);
+                    _inputStream = new TagCaptureWaveProvider(LineId, TimeSpan.FromMilliseconds(LineBufferMs))
+                    {
+                        PipeSampleRate = 48000,
+                        StreamSampleRate = TX_STREAM_RATE
+                    };
                     _inputStream.DataAvailable += OnInputDataAvailable;
-                    _inputStream.Start();
                 }
                 catch (Exception)
                 {

@@ -28,7 +28,8 @@ namespace DAXWPF
             else
             {
                 // Supported values on FLEX-6000 series are 24000, 48000 and 96000
-                Array.IndexOf<int>(s_supportedStreamRates, rate);
+                if (Array.IndexOf<int>(s_supportedStreamRates, rate) < 0)
+                    rate = LEGACY_STREAM_RATE;
             }
 
             if (OutputStream.StreamSampleRate != rate)

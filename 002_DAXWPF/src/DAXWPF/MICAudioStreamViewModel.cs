@@ -68,7 +68,7 @@ namespace DAXWPF
 
             // Since the Pipe could have been deleted by the time this is called
             // Double check it here
-            if (OutputStream == null || OutputStream.State != KsState.Started)
+            if (OutputStream == null || OutputStream.State != KsState.Run)
             {
                 micAudioStream.Close();
                 return;
@@ -127,7 +127,7 @@ namespace DAXWPF
 
                 // Since the Pipe could have been deleted by the time this is called
                 // Double check it here
-                if (OutputStream == null || OutputStream.State != KsState.Started)
+                if (OutputStream == null || OutputStream.State != KsState.Run)
                 {
                     micAudioStream.Close();
                     return;
@@ -148,19 +148,19 @@ namespace DAXWPF
 
             switch (oldState)
             {
-                case KsState.Opened:
-                    if (pipe.State == KsState.Started && MICAudioStream == null)
+                case KsState.Pause:
+                    if (pipe.State == KsState.Run && MICAudioStream == null)
                     {
                         AddStream();
                     }
                     break;
 
-                case KsState.Started:
+                case KsState.Run:
                     RemoveStream();
                     break;
 
-                case KsState.Stopped:
-                    if (pipe.State == KsState.Closed)
+                case KsState.Acquire:
+                    if (pipe.State == KsState.Stop)
                     {
                         RemoveStream();
                     }
@@ -246,30 +246,30 @@ namespace DAXWPF
         {
             if (_daxViewModel.DriverFailure)
             {
-                StreamState = DaxStreamViewModel.StreamStateEnum.DriverError;
+                StreamState = StreamStateEnum.DriverError;
                 return;
             }
 
             if (!_daxViewModel.Connected)
             {
-                StreamState = DaxStreamViewModel.StreamStateEnum.NotConnected;
+                StreamState = StreamStateEnum.NotConnected;
                 return;
             }
 
             if (MICAudioStream == null)
             {
-                StreamState = DaxStreamViewModel.StreamStateEnum.Ready;
+                StreamState = StreamStateEnum.Ready;
                 return;
             }
 
             // The only thing left is data!
             if (BytesPerSecFromRadio < 1000)
             {
-                StreamState = DaxStreamViewModel.StreamStateEnum.NoData;
+                StreamState = StreamStateEnum.NoData;
                 return;
             }
 
-            StreamState = DaxStreamViewModel.StreamStateEnum.Streaming;
+            StreamState = StreamStateEnum.Streaming;
         }
     }
 }

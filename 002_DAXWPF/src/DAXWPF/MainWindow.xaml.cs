@@ -173,8 +173,7 @@ namespace DAXWPF
                             {
                                 if(!_closing)
                                 {
-                                    _radioChooser ??= new RadioChooser(_radioChooserViewModel, _wanServer);
-                                    _radioChooser.Show();
+                                    ShowRadioChooser();
                                 }
                             }
                             catch (Exception) { }
@@ -393,7 +392,7 @@ namespace DAXWPF
 
 		private void InitSettings()
 		{
-            ClientPersistence.CheckSettings(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\FlexRadio Systems\DAX.settings");
+            ClientPersistence.CheckSettings(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MiroLix Systems\DAX.settings");
 
             // Forcing a reload of settings because the CheckSettings call above might have replaced the settings file
             

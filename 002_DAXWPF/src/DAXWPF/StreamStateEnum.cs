@@ -14,6 +14,7 @@ namespace DAXWPF
         NoData,
         NoSlice,
         Ready,
+        Idle,
         [Description("Off")]
         Disabled,
         [Description("No Panadapter")]

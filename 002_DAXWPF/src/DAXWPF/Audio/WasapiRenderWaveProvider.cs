@@ -16,7 +16,7 @@ public class WasapiRenderWaveProvider
     private readonly BufferedWaveProvider _outputBuffer;
 
     /// <summary>Initializes a new instance of the <see cref="WasapiRenderWaveProvider"/> class.</summary>
-    public WasapiRenderWaveProvider() : this(MMDeviceHelper.GetDefaultDevice(DataFlow.Capture))
+    public WasapiRenderWaveProvider() : this(MMDeviceHelper.GetDefaultDevice(DataFlow.Render))
     {
     }
 

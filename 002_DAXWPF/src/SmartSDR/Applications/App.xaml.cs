@@ -88,7 +88,7 @@ namespace SmartSDR.Applications
 
 		private static void FocusOtherProcess()
 		{
-			IntPtr ptr = WindowHelper.SearchForWindow("", "DAX Control Panel");
+			IntPtr ptr = WindowHelper.SearchForWindow("", $"SmartSDR DAX v{System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}");
 			if (ptr != IntPtr.Zero)
 				_ = Win32.SetForegroundWindow(ptr);
 		}

@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using DAXWPF;
+using DAXWPF.Audio;
+using Flex.Smoothlake.FlexLib;
+using Flex.Util;
+using Xunit;
+
+namespace SmartSDR.Tests;
+
+// DAX's streams without the audio driver: every line's pipe fails to open, as where the driver is not installed
+public class DaxTests
+{
+    // DaxViewModel without the window's MainViewModel (its brushes need WPF): the streams read only its radio state
+    private static DaxViewModel NewDax() => (DaxViewModel)RuntimeHelpers.GetUninitializedObject(typeof(DaxViewModel));
+
+    private static Radio ConnectedRadio(DaxViewModel dax)
+    {
+        var radio = new Radio { Version = FlexVersion.Parse("3.0.0.0") };
+        radio.Connect();
+        dax.ConnectDaxStreamsForRadio(radio);
+        return radio;
+    }
+
+    [Fact]
+    public void ChoosingARadioStartsTheStreamsAndItsDisconnectStopsThem()
+    {
+        var dax = NewDax();
+        var mic = new MICAudioStreamViewModel(dax);
+        var rx = new AudioStreamViewModel(dax, 1);
+        dax.ConnectDaxStreamsForRadio(new Radio { Version = FlexVersion.Parse("1.4.0.0") });   // no DAX before 2.0
+        Assert.Equal(StreamStateEnum.NotConnected, mic.StreamState);
+
+        var radio = ConnectedRadio(dax);
+        Assert.Equal(StreamStateEnum.Ready, mic.StreamState);
+        Assert.Equal(StreamStateEnum.NoSlice, rx.StreamState);
+
+        radio.Disconnect();
+        Assert.Equal(StreamStateEnum.NotConnected, rx.StreamState);
+    }
+
+    [Fact]
+    public void DriverFailureShowsOnEveryStream()
+    {
+        var dax = NewDax();
+        var streams = new DaxStreamViewModel[] { new TXAudioStreamViewModel(dax), new MICAudioStreamViewModel(dax), new AudioStreamViewModel(dax, 1), new IQStreamViewModel(dax, 1) };
+        dax.DriverFailure = true;
+        Assert.All(streams, s => Assert.Equal(StreamStateEnum.DriverError, s.StreamState));
+    }
+
+    [Fact]
+    public void RxChannelRefusesAStreamWhileNoProgramRecordsItsLine()
+    {
+        var dax = NewDax();
+        var rx = new AudioStreamViewModel(dax, 3);
+        var radio = ConnectedRadio(dax);
+        Assert.True(rx.IsVisible);
+
+        radio.RequestDAXRXAudioStream(3);
+        Assert.Empty(radio.DAXRXAudioStreamList);
+        Assert.Null(rx.AudioStream);
+    }
+
+    [Fact]
+    public void MicRefusesAStreamWhileNoProgramRecordsItsLine()
+    {
+        var dax = NewDax();
+        var mic = new MICAudioStreamViewModel(dax);
+        var radio = ConnectedRadio(dax);
+        DAXMICAudioStream offered = null;
+        radio.DAXMICAudioStreamRemoved += s => offered = s;
+
+        radio.RequestDAXMICAudioStream();
+        Assert.NotNull(offered);
+        Assert.Null(mic.MICAudioStream);
+        Assert.Equal(StreamStateEnum.Ready, mic.StreamState);
+    }
+
+    [Fact]
+    public void TxStateFollowsTheRadiosStreamDaxAndMox()
+    {
+        var dax = NewDax();
+        var tx = new TXAudioStreamViewModel(dax);
+        var radio = ConnectedRadio(dax);
+        Assert.Equal(StreamStateEnum.NoData, tx.StreamState);
+
+        tx.RequestTX();
+        Assert.True(tx.Transmit);
+        Assert.Equal(StreamStateEnum.Idle, tx.StreamState);
+        radio.DAXOn = true;
+        Assert.Equal(StreamStateEnum.Streaming, tx.StreamState);
+        radio.Mox = true;
+        Assert.Equal(StreamStateEnum.Transmitting, tx.StreamState);
+
+        tx.RequestTX();
+        Assert.Equal(StreamStateEnum.Busy, tx.StreamState);
+        ((DAXTXAudioStream)tx.DaxTxAudioStream).Close();
+        Assert.Equal(StreamStateEnum.NoData, tx.StreamState);
+    }
+
+    [Fact]
+    public void TxPacketsAreScaledByGainAndMetered()
+    {
+        var dax = NewDax();
+        var tx = new TXAudioStreamViewModel(dax) { Gain = 50 };
+        ConnectedRadio(dax);
+        tx.RequestTX();
+
+        // what the driver line delivers: 128-frame stereo packets, 7 of them make one meter update at 24 kHz
+        var line = (TagCaptureWaveProvider)typeof(DaxInputStreamViewModel).GetField("_inputStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tx);
+        var packet = new float[256];
+        Array.Fill(packet, 0.5f);
+        var dataAvailable = (StreamDataAvailableHandler)typeof(TagCaptureWaveProvider).GetField("DataAvailable", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(line);
+        for (int i = 0; i < 6; i++)
+            dataAvailable(line, packet, packet.Length);
+        Assert.Equal(0, tx.MeterWidth);
+
+        dataAvailable(line, packet, packet.Length);
+        // peak 0.5 at half gain is -12 dB, on a 60 dB meter
+        Assert.Equal(DaxStreamViewModel.MeterMaxWidth * (60 + 20 * Math.Log10(0.25)) / 60, tx.MeterWidth, 4);
+    }
+
+    [Fact]
+    public void IqChannelNeedsTheBoundStationsPanAndNoSmartLink()
+    {
+        var dax = NewDax();
+        var iq = new IQStreamViewModel(dax, 2);
+        var radio = new Radio { Version = FlexVersion.Parse("3.0.0.0"), BoundClientID = "gui" };
+        radio.UpdateGuiClientsList(new List<GUIClient> { new GUIClient(0, "gui", "SmartSDR", "Station", false, true) });
+        var pan = new Panadapter { DAXIQChannel = 2 };
+        radio.PanadapterList.Add(pan);
+        radio.Connect();
+        dax.ConnectDaxStreamsForRadio(radio);
+        Assert.Equal(StreamStateEnum.Ready, iq.StreamState);
+
+        pan.DAXIQChannel = 1;
+        Assert.Equal(StreamStateEnum.NoPan, iq.StreamState);
+
+        dax.Radio = new Radio { IsWan = true };
+        Assert.Equal(StreamStateEnum.SmartLink, iq.StreamState);
+    }
+
+    private class IqProbe(DaxViewModel dax) : IQStreamViewModel(dax, 1)
+    {
+        public TagRenderWaveProvider Output => OutputStream;
+    }
+
+    [Fact]
+    public void IqSampleRateGoesToTheLineUnresampled()
+    {
+        var iq = new IqProbe(NewDax()) { SampleRate = 96000 };
+        Assert.True(iq.CanChangeSampleRate);
+        Assert.True(iq.Output.UseNativeSampleRate);
+        Assert.Equal(96000, iq.Output.PipeSampleRate);
+        Assert.Equal(96000, iq.Output.StreamSampleRate);
+    }
+
+    private class MicProbe(DaxViewModel dax) : MICAudioStreamViewModel(dax)
+    {
+        public int StreamRateFor(int radioRate)
+        {
+            ApplyStreamRate(radioRate);
+            return OutputStream.StreamSampleRate;
+        }
+    }
+
+    [Fact]
+    public void AudioStreamRateFallsBackToTheLegacyRate()
+    {
+        var mic = new MicProbe(NewDax());
+        Assert.Equal(48000, mic.StreamRateFor(48000));
+        Assert.Equal(24000, mic.StreamRateFor(44100));
+        Assert.Equal(24000, mic.StreamRateFor(0));
+    }
+
+    [Fact]
+    public void RenderProviderConvertsFloatToClampedInt32()
+    {
+        var source = new float[19];   // a vector run and a tail
+        source[0] = 0.5f;
+        source[1] = -1f;
+        source[2] = 2f;
+        source[18] = -0.25f;
+        var pcm = new int[19];
+
+        TagRenderWaveProvider.ConvertFloatToPcm32(source, pcm, source.Length);
+
+        Assert.Equal(1 << 30, pcm[0]);
+        Assert.Equal(int.MinValue, pcm[1]);
+        Assert.Equal(int.MaxValue - 127, pcm[2]);
+        Assert.Equal(-(1 << 29), pcm[18]);
+    }
+
+    [Fact]
+    public void CaptureProviderConvertsPcm16ToFloat()
+    {
+        var pcm = new short[19];
+        pcm[0] = 16384;
+        pcm[1] = short.MinValue;
+        pcm[18] = -8192;
+        var samples = new float[20];
+
+        TagCaptureWaveProvider.ConvertPcm16ToFloat(MemoryMarshal.AsBytes(pcm.AsSpan()), samples, 1, pcm.Length);
+
+        Assert.Equal(0f, samples[0]);
+        Assert.Equal(0.5f, samples[1]);
+        Assert.Equal(-1f, samples[2]);
+        Assert.Equal(-0.25f, samples[19]);
+    }
+}
