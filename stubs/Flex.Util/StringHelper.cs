@@ -1,4 +1,6 @@
-// Stands in for Flex.Util's StringHelper: makes port traffic printable for the log.
+// Stands in for Flex.Util's StringHelper: makes port traffic printable for the log, and writes and reads numbers
+// culture-independently (a '.' decimal point; a ',' is read as one too).
+using System.Globalization;
 using System.Text;
 
 namespace Flex.Util
@@ -20,5 +22,10 @@ namespace Flex.Util
 
         public static string HandleNonPrintableChars(byte[] buffer) =>
             buffer == null ? null : HandleNonPrintableChars(Encoding.Latin1.GetString(buffer));
+
+        public static string DoubleToString(this double value) => value.ToString(CultureInfo.InvariantCulture);
+
+        public static bool TryParseDouble(string s, out double value) =>
+            double.TryParse(s?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
     }
 }

@@ -1,18 +1,34 @@
-// Stand-in for FlexLib's CWX: the radio's CW text buffer kept in memory. Characters are keyed out by the
-// device only, so CharSent is raised only by a radio that transmits.
+// Stand-in for FlexLib's CWX: the radio's CW text buffer kept in memory and keyed out one character at a time
+// at the radio's CW speed, raising CharSent for each; {...} commands in the text are not keyed.
 using System;
 using System.Text;
+using System.Threading;
 
 namespace Flex.Smoothlake.FlexLib
 {
     public class CWX
     {
         private readonly StringBuilder _buffer = new StringBuilder();
+        private readonly Radio _radio;
+        private readonly Timer _timer;
+        private int _next;          // buffer index of the next character to key
+        private bool _keying;
 
         public event Action<int, int> MessageQueued;    // (block, buffer index of its first character)
         public event Action<int, int> InsertQueued;     // (block, buffer index it was inserted at)
         public event Action<int, int> EraseSent;        // (first, last buffer index erased)
         public event Action<int> CharSent;              // (buffer index sent)
+
+        public CWX() : this(null) { }
+
+        internal CWX(Radio radio)
+        {
+            _radio = radio;
+            _timer = new Timer(_ => KeyNext());
+        }
+
+        // One character of PARIS timing (10 dot lengths of 1200/WPM ms), at no less than 5 WPM
+        private int CharMilliseconds => 12000 / Math.Max(_radio?.CWSpeed ?? 0, 5);
 
         public void Send(string message, int block)
         {
@@ -23,16 +39,18 @@ namespace Flex.Smoothlake.FlexLib
                 _buffer.Append(message);
             }
             MessageQueued?.Invoke(block, index);
+            StartKeying();
         }
 
         public void Insert(int index, string message, int block)
         {
             lock (_buffer)
             {
-                index = Math.Clamp(index, 0, _buffer.Length);
+                index = Math.Clamp(index, _next, _buffer.Length);
                 _buffer.Insert(index, message);
             }
             InsertQueued?.Invoke(block, index);
+            StartKeying();
         }
 
         // Erases count characters from index, or from the end of the buffer when no index is given
@@ -41,7 +59,7 @@ namespace Flex.Smoothlake.FlexLib
             lock (_buffer)
             {
                 if (index < 0) index = _buffer.Length - count;
-                index = Math.Max(index, 0);
+                index = Math.Max(index, _next);
                 count = Math.Min(count, _buffer.Length - index);
                 if (count <= 0) return;
                 _buffer.Remove(index, count);
@@ -51,7 +69,42 @@ namespace Flex.Smoothlake.FlexLib
 
         public void ClearBuffer()
         {
-            lock (_buffer) _buffer.Clear();
+            lock (_buffer)
+            {
+                _buffer.Clear();
+                _next = 0;
+            }
+        }
+
+        private void StartKeying()
+        {
+            lock (_buffer)
+            {
+                if (_keying) return;
+                _keying = true;
+            }
+            _timer.Change(CharMilliseconds, Timeout.Infinite);
+        }
+
+        private void KeyNext()
+        {
+            int index;
+            lock (_buffer)
+            {
+                while (_next < _buffer.Length && _buffer[_next] == '{')
+                {
+                    int end = _buffer.ToString().IndexOf('}', _next);
+                    _next = end < 0 ? _buffer.Length : end + 1;
+                }
+                if (_next >= _buffer.Length)
+                {
+                    _keying = false;
+                    return;
+                }
+                index = _next++;
+            }
+            CharSent?.Invoke(index);
+            _timer.Change(CharMilliseconds, Timeout.Infinite);
         }
     }
 }

@@ -7,5 +7,5 @@ namespace Flex.Smoothlake.FlexLib
     public enum ATUTuneStatus { INVALID, ATR_STATE_STANDBY, ATR_STATE_BYPASS, ATU_TUNE_DEFER_TO_MEM, ATR_TUNE_BYPASS_SUCCESSFUL, ATU_TUNE_SUCCESSFUL, ATU_TUNE_IN_PROGRESS, ATU_TUNE_FAILED, ATU_FAULT, ATU_TUNE_ABORTED }
     public enum NetworkQuality { Off, Excellent, VeryGood, Good, Fair, Poor }
     public enum ScreensaverMode { }
-    public enum MessageSeverity { }
+    public enum MessageSeverity { Information, Warning, Error, Success }
 }

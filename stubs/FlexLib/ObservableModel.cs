@@ -1,6 +1,7 @@
 // Stand-in for FlexLib's property-change plumbing: values kept in memory, PropertyChanged raised on change.
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 
 namespace Flex.Smoothlake.FlexLib
@@ -23,7 +24,17 @@ namespace Flex.Smoothlake.FlexLib
                 if (Equals(_values.TryGetValue(name, out object old) ? (T)old : default, value)) return;
                 _values[name] = value;
             }
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+            Raise(name);
+        }
+
+        protected void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
+        // Reports every value held again, as a device answering a status request does
+        protected void RaiseAll()
+        {
+            string[] names;
+            lock (_values) names = _values.Keys.ToArray();
+            foreach (string name in names) Raise(name);
         }
     }
 }

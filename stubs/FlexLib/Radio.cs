@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace Flex.Smoothlake.FlexLib
 {
-    public class Radio : ObservableModel
+    public partial class Radio : ObservableModel
     {
         public enum WanRadioRegistrationState
         {
@@ -23,6 +23,7 @@ namespace Flex.Smoothlake.FlexLib
         private readonly List<Spot> _spots = new List<Spot>();
         private GUIClient _ownClient;
         private CWX _cwx;
+        private int _lastSpotIndex;
 
         #region Identity, connection, discovery
         public string Model { get => Get<string>(); set => Set(value); }
@@ -166,7 +167,7 @@ namespace Flex.Smoothlake.FlexLib
         public double APFQFactor { get => Get<double>(); set => Set(value); }
         public double APFGain { get => Get<double>(); set => Set(value); }
 
-        public CWX GetCWX() => LazyInitializer.EnsureInitialized(ref _cwx);
+        public CWX GetCWX() => LazyInitializer.EnsureInitialized(ref _cwx, () => new CWX(this));
 
         // Keys or releases the CW key line: kept, and raised as PropertyChanged "CWKeyImmediate"
         public void CWKeyImmediate(bool state) => Set(state);
@@ -199,16 +200,22 @@ namespace Flex.Smoothlake.FlexLib
         public bool DatabaseImportComplete { get => Get<bool>(); set => Set(value); }
         public string DatabaseExportException { get => Get<string>(); set => Set(value); }
 
-        // The saved profile becomes the current one; a deleted one stops being current
-        public void SaveGlobalProfile(string name) => ProfileGlobalSelection = name;
+        // The saved profile joins the list and becomes the current one; a deleted one leaves the list and stops being current
+        public void SaveGlobalProfile(string name)
+        {
+            if (!ProfileGlobalList.Contains(name)) ProfileGlobalList = ProfileGlobalList.Append(name).ToList();
+            ProfileGlobalSelection = name;
+        }
 
         public void DeleteGlobalProfile(string name)
         {
+            ProfileGlobalList = ProfileGlobalList.Where(p => p != name).ToList();
             if (ProfileGlobalSelection == name) ProfileGlobalSelection = null;
         }
 
         public void DeleteTXProfile(string name)
         {
+            ProfileTXList = ProfileTXList.Where(p => p != name).ToList();
             if (ProfileTXSelection == name) ProfileTXSelection = null;
         }
         #endregion
@@ -356,7 +363,8 @@ namespace Flex.Smoothlake.FlexLib
                 string letter = ModelInfo.GetModelInfoForModel(Model).SliceList
                     .FirstOrDefault(l => !SliceList.Any(s => s.ClientHandle == slc.ClientHandle && s.Letter == l));
                 if (letter == null) return null;
-                clone = new Slice(this) { ClientHandle = slc.ClientHandle, Letter = letter, Mute = slc.Mute, AudioPan = slc.AudioPan, SampleRate = slc.SampleRate };
+                clone = new Slice(this) { ClientHandle = slc.ClientHandle, Letter = letter, Mute = slc.Mute, AudioPan = slc.AudioPan, SampleRate = slc.SampleRate,
+                    Freq = slc.Freq, DemodMode = slc.DemodMode, Panadapter = slc.Panadapter, FilterLow = slc.FilterLow, FilterHigh = slc.FilterHigh };
                 SliceList.Add(clone);
             }
             SliceAdded?.Invoke(clone);
@@ -402,10 +410,26 @@ namespace Flex.Smoothlake.FlexLib
         public event Action<Spot> SpotAdded, SpotRemoved;
         public event Action<UsbCable> UsbCableAdded, UsbCableRemoved;
 
+        public List<Spot> SpotsList
+        {
+            get { lock (_spots) return _spots.ToList(); }
+        }
+
         public void RequestSpot(Spot spot)
         {
-            lock (_spots) _spots.Add(spot);
+            lock (_spots)
+            {
+                spot.Index = ++_lastSpotIndex;
+                spot.Radio = this;
+                _spots.Add(spot);
+            }
             SpotAdded?.Invoke(spot);
+        }
+
+        internal void RemoveSpot(Spot spot)
+        {
+            lock (_spots) if (!_spots.Remove(spot)) return;
+            SpotRemoved?.Invoke(spot);
         }
 
         public void RemoveSpot(string callsign, double freqMHz)

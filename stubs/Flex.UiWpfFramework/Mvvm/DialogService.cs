@@ -6,11 +6,15 @@ namespace Flex.UiWpfFramework.Mvvm
     public interface IDialogService
     {
         MessageBoxResult ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult);
+        MessageBoxResult ShowWarningYesNoBox(string messageBoxText, string caption);
     }
 
     public class DialogService : IDialogService
     {
         public MessageBoxResult ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) =>
             MessageBox.Show(messageBoxText, caption, button, icon, defaultResult);
+
+        public MessageBoxResult ShowWarningYesNoBox(string messageBoxText, string caption) =>
+            ShowMessageBox(messageBoxText, caption, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
     }
 }

@@ -1,5 +1,6 @@
 // Stands in for Flex.UiWpfFramework's ObservableObject: the base that raises PropertyChanged for view models.
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace Flex.UiWpfFramework.Mvvm
 {
@@ -7,7 +8,7 @@ namespace Flex.UiWpfFramework.Mvvm
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        protected void RaisePropertyChanged(string propertyName)
+        protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

@@ -8,6 +8,10 @@ namespace Flex.UiWpfFramework.Mvvm
     {
         private readonly object _lock = new object();
 
+        public SafeObservableCollection() { }
+
+        public SafeObservableCollection(IEnumerable<T> items) : base(items) { }
+
         public int SafeCount
         {
             get { lock (_lock) return Count; }
@@ -24,6 +28,11 @@ namespace Flex.UiWpfFramework.Mvvm
         }
 
         public List<T> SafeGetCopy() => SafeGetList();
+
+        public bool SafeContains(T item)
+        {
+            lock (_lock) return Contains(item);
+        }
 
         protected override void InsertItem(int index, T item)
         {

@@ -214,7 +214,7 @@ namespace CatWPF.Ports
             if (is_preferred_spotter)
             {
                 spot.Priority = 1;
-                spot.Color = "FFFF0000";
+                spot.Color = "#FFFF0000";
             }
             else
             {

@@ -223,6 +223,9 @@ namespace CatWPF.Ports
                     InitTCP();
                     break;
 
+                case PortCommunicationType.UDP:
+                    InitUDP(false);
+                    break;
             }
 
             return !this._disabled;
@@ -561,7 +564,7 @@ namespace CatWPF.Ports
             this.OnPortDataReceived("TX" + Convert.ToByte(ptt_state).ToString() + ";");
         }
 
-        private bool CalculatePTTState(bool rts, bool dtr)
+        internal bool CalculatePTTState(bool rts, bool dtr)
         {
             bool _ptt_state = false; // default to PTT down (receive mode)
 
@@ -750,8 +753,15 @@ namespace CatWPF.Ports
 
                     if (read_ok && this._tcpClosing == false && recv > 0)
                     {
-                        string port_data = Encoding.ASCII.GetString(data_buffer, 0, recv);
-                        this.OnPortDataReceived(port_data);
+                        if (this.DataMode == DataMode.ByteBuffer)
+                        {
+                            this.OnPortDataBufferReceived(data_buffer[..recv]);
+                        }
+                        else
+                        {
+                            string port_data = Encoding.ASCII.GetString(data_buffer, 0, recv);
+                            this.OnPortDataReceived(port_data);
+                        }
 
                         try
                         {
@@ -834,7 +844,7 @@ namespace CatWPF.Ports
             get { return this._udpPortNumber; }
         }
 
-        private void InitUDP()
+        private void InitUDP(bool report_in_use = true)
         {
             // bind to the specified port on any interface
             try
@@ -845,14 +855,8 @@ namespace CatWPF.Ports
             }
             catch (SocketException)
             {
-                string message = "The N1MMSpot UDP Port selected (" + _udpPortNumber.ToString() + ") is already in use.  " +
-                    "Please close the application using this port or change the port number by editing the Port.";
-                SmartSDR.Applications.App.Me.DialogService.ShowMessageBox(
-                    message,
-                    "N1MMSpot Port: Port In Use Error",
-                    System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Error,
-                    System.Windows.MessageBoxResult.OK);
+                if (report_in_use)
+                    this.ReportUDPPortInUse();
 
                 this._udpClient = null;
                 this.Disabled = true;
@@ -860,6 +864,18 @@ namespace CatWPF.Ports
 
 
             this.StartUdpReceive();
+        }
+
+        private void ReportUDPPortInUse()
+        {
+            string message = "The N1MMSpot UDP Port selected (" + _udpPortNumber.ToString() + ") is already in use.  " +
+                "Please close the application using this port or change the port number by editing the Port.";
+            SmartSDR.Applications.App.Me.DialogService.ShowMessageBox(
+                message,
+                "N1MMSpot Port: Port In Use Error",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Error,
+                System.Windows.MessageBoxResult.OK);
         }
 
         private void StartUdpReceive()

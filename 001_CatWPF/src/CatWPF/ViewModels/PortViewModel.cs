@@ -764,9 +764,9 @@ namespace CatWPF.ViewModels
         {
             lock (this)
             {
-                if (_recoveryThread == null)
+                _recovering = true;
+                if (_recoveryThread == null || !_recoveryThread.IsAlive)
                 {
-                    _recovering = true;
                     _recoveryThread = new Thread(RecoverThread);
                     _recoveryThread.Name = "Recovery Thread";
                     _recoveryThread.IsBackground = true;

@@ -31,6 +31,8 @@ namespace CatWPF.ViewModels
                 case "Mute":
                 case "AudioPan":
                 case "IsTransmitSlice":
+                case "Freq":
+                case "DemodMode":
                     RaisePropertyChanged(e.PropertyName);
                     break;
             }
@@ -91,6 +93,37 @@ namespace CatWPF.ViewModels
             }
         }
 
+        /// <summary>
+        /// Frequency in MHz
+        /// </summary>
+        public double Freq
+        {
+            get { return _slice.Freq; }
+            set
+            {
+                if (_slice.Freq == value) return;
+                _slice.Freq = value;
+            }
+        }
+
+        public string DemodMode
+        {
+            get { return _slice.DemodMode; }
+            set
+            {
+                if (_slice.DemodMode == value) return;
+                _slice.DemodMode = value;
+            }
+        }
+
         #endregion
+
+        /// <summary>
+        /// Remove the Slice from the radio
+        /// </summary>
+        public void Close()
+        {
+            _slice.Close();
+        }
     }
 }

@@ -1,0 +1,24 @@
+// Stands in for Flex.UiWpfFramework's EnumDescriptionTypeConverter: shows an enum value as the text of its [Description].
+using System;
+using System.ComponentModel;
+using System.Globalization;
+using System.Reflection;
+
+namespace Flex.UiWpfFramework.Utils
+{
+    public class EnumDescriptionTypeConverter : EnumConverter
+    {
+        public EnumDescriptionTypeConverter(Type type) : base(type) { }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+        {
+            if (destinationType == typeof(string) && value != null)
+            {
+                FieldInfo field = value.GetType().GetField(value.ToString());
+                if (field?.GetCustomAttribute<DescriptionAttribute>() is DescriptionAttribute description && !string.IsNullOrEmpty(description.Description))
+                    return description.Description;
+            }
+            return base.ConvertTo(context, culture, value, destinationType);
+        }
+    }
+}

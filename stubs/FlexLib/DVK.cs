@@ -1,0 +1,142 @@
+// Stand-in for FlexLib's DVK (digital voice keyer): recordings kept in memory and changed by the commands the
+// programs send; no audio reaches the stand-in radio, so a recording stays empty (0 ms) until a program says otherwise.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Flex.Smoothlake.FlexLib
+{
+    public enum DVKStatusType { Idle, Recording, Previewing, PlayingBack }
+    public enum DVKCommandType { Create, Remove, Naming, Start, Stop, StartPreview, StopPreview, StartPlay, StopPlay, Clear, Upload }
+
+    public class DVKStatus
+    {
+        public DVKStatus(DVKStatusType type, uint id)
+        {
+            Type = type;
+            Id = id;
+        }
+
+        public DVKStatusType Type { get; set; }
+        public uint Id { get; set; }
+    }
+
+    public class DVKCommand
+    {
+        public DVKCommand(DVKCommandType type, uint id = 0, string name = null)
+        {
+            Type = type;
+            Id = id;
+            Name = name;
+        }
+
+        public DVKCommandType Type { get; }
+        public uint Id { get; }
+        public string Name { get; }
+    }
+
+    public class DVKRecording : ObservableModel
+    {
+        internal DVKRecording(uint id) => Id = id;
+
+        // Characters a recording's name may not hold: those a file name cannot (the name becomes the WAV file's)
+        public const string FORBIDDEN_NAME_CHARS = "\"\\/:*?<>|";
+
+        public static bool IsCharForbidden(char c) => FORBIDDEN_NAME_CHARS.Contains(c) || char.IsControl(c);
+
+        public uint Id { get; }
+        public string Name { get => Get<string>(); set => Set(value); }
+        public long DurationMilliseconds { get => Get<long>(); set => Set(value); }
+    }
+
+    public class DVK : ObservableModel
+    {
+        private readonly Radio _radio;
+        private readonly List<DVKRecording> _recordings = new List<DVKRecording>();
+
+        internal DVK(Radio radio)
+        {
+            _radio = radio;
+            Status = new DVKStatus(DVKStatusType.Idle, 0);
+        }
+
+        public IEnumerable<DVKRecording> Recordings
+        {
+            get { lock (_recordings) return _recordings.ToArray(); }
+        }
+
+        public DVKStatus Status { get => Get<DVKStatus>(); private set => Set(value); }
+
+        // The last message the DVK put up for the user
+        public (MessageSeverity Severity, string Text) Warning { get => Get<(MessageSeverity, string)>(); private set => Set(value); }
+
+        public void ShowWarning(MessageSeverity severity, string text) => Warning = (severity, text);
+
+        public void SendCommand(DVKCommand command) => SendCommandAsync(command).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
+
+        // The radio's answer: done, or refused (SmartSdrCommandErrorException) for a recording it does not have
+        public Task SendCommandAsync(DVKCommand command)
+        {
+            DVKRecording rec;
+            lock (_recordings)
+            {
+                rec = _recordings.FirstOrDefault(r => r.Id == command.Id);
+                if (command.Type == DVKCommandType.Create)
+                {
+                    rec = new DVKRecording(_recordings.Select(r => r.Id).DefaultIfEmpty(0u).Max() + 1);
+                    _recordings.Add(rec);
+                }
+                else if (rec == null)
+                {
+                    return Task.FromException(new SmartSdrCommandErrorException(SmartSdrCommandErrorException.Refused, $"DVK recording {command.Id} does not exist"));
+                }
+                else if (command.Type == DVKCommandType.Remove)
+                {
+                    _recordings.Remove(rec);
+                }
+            }
+            _radio.SendCommandAsync($"dvk {command.Type.ToString().ToLowerInvariant()} id={command.Id}");
+            switch (command.Type)
+            {
+                case DVKCommandType.Create:
+                case DVKCommandType.Remove:
+                    Raise(nameof(Recordings));
+                    break;
+                case DVKCommandType.Naming: rec.Name = command.Name; break;
+                case DVKCommandType.Clear: rec.DurationMilliseconds = 0; break;
+                case DVKCommandType.Start: Status = new DVKStatus(DVKStatusType.Recording, rec.Id); break;
+                case DVKCommandType.StartPreview: Status = new DVKStatus(DVKStatusType.Previewing, rec.Id); break;
+                case DVKCommandType.StartPlay: Status = new DVKStatus(DVKStatusType.PlayingBack, rec.Id); break;
+                case DVKCommandType.Stop:
+                case DVKCommandType.StopPreview:
+                case DVKCommandType.StopPlay:
+                    Status = new DVKStatus(DVKStatusType.Idle, rec.Id);
+                    break;
+            }
+            return Task.CompletedTask;
+        }
+
+        // Writes the recording as "<name>.wav" in the folder: 16-bit mono PCM at 24 kHz, silent for its duration
+        public async Task<string> DownloadWAVFile(string path, uint id, string name)
+        {
+            DVKRecording rec;
+            lock (_recordings) rec = _recordings.FirstOrDefault(r => r.Id == id);
+            if (rec == null) throw new SmartSdrCommandErrorException(SmartSdrCommandErrorException.Refused, $"DVK recording {id} does not exist");
+            const int rate = 24000;
+            int dataBytes = (int)(rec.DurationMilliseconds * rate / 1000) * 2;
+            using MemoryStream ms = new MemoryStream();
+            using (BinaryWriter w = new BinaryWriter(ms, Encoding.ASCII, true))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + dataBytes); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(dataBytes); w.Write(new byte[dataBytes]);
+            }
+            string file = Path.Combine(path, (string.IsNullOrEmpty(name) ? "DVK" + id : name) + ".wav");
+            await File.WriteAllBytesAsync(file, ms.ToArray());
+            return file;
+        }
+    }
+}
