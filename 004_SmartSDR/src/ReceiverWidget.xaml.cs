@@ -737,21 +737,21 @@ namespace SmartSDR
 		{
 			switch (dir)
 			{
-				case FlexLib.FMTXOffsetDirection.Down:
+				case FlexLib.FMTXOffsetDirection.DOWN:
 
 					chkFMTXOffsetDirDown.IsChecked = true;
 					chkFMTXOffsetDirSimplex.IsChecked = false;
 					chkFMTXOffsetDirUp.IsChecked = false;
 					break;
 
-				case FlexLib.FMTXOffsetDirection.Simplex:
+				case FlexLib.FMTXOffsetDirection.SIMPLEX:
 
 					chkFMTXOffsetDirDown.IsChecked = false;
 					chkFMTXOffsetDirSimplex.IsChecked = true;
 					chkFMTXOffsetDirUp.IsChecked = false;
 					break;
 
-				case FlexLib.FMTXOffsetDirection.Up:
+				case FlexLib.FMTXOffsetDirection.UP:
 
 					chkFMTXOffsetDirDown.IsChecked = false;
 					chkFMTXOffsetDirSimplex.IsChecked = false;
@@ -777,7 +777,7 @@ namespace SmartSDR
 					chkFMTXOffsetDirDown.IsChecked = true;
 					chkFMTXOffsetDirSimplex.IsChecked = false;
 					chkFMTXOffsetDirUp.IsChecked = false;
-					slice.RepeaterOffsetDirection = FlexLib.FMTXOffsetDirection.Down;
+					slice.RepeaterOffsetDirection = FlexLib.FMTXOffsetDirection.DOWN;
 					break;
 
 				case "chkFMTXOffsetDirSimplex":
@@ -785,7 +785,7 @@ namespace SmartSDR
 					chkFMTXOffsetDirDown.IsChecked = false;
 					chkFMTXOffsetDirSimplex.IsChecked = true;
 					chkFMTXOffsetDirUp.IsChecked = false;
-					slice.RepeaterOffsetDirection = FlexLib.FMTXOffsetDirection.Simplex;
+					slice.RepeaterOffsetDirection = FlexLib.FMTXOffsetDirection.SIMPLEX;
 					break;
 
 				case "chkFMTXOffsetDirUp":
@@ -793,7 +793,7 @@ namespace SmartSDR
 					chkFMTXOffsetDirDown.IsChecked = false;
 					chkFMTXOffsetDirSimplex.IsChecked = false;
 					chkFMTXOffsetDirUp.IsChecked = true;
-					slice.RepeaterOffsetDirection = FlexLib.FMTXOffsetDirection.Up;
+					slice.RepeaterOffsetDirection = FlexLib.FMTXOffsetDirection.UP;
 					break;
 			}
 		}

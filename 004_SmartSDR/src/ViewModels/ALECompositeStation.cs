@@ -1,7 +1,6 @@
 using AsyncAwaitBestPractices.MVVM;
 using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
-using Microsoft.Xaml.Behaviors.Core;
 using System.Collections.Immutable;
 using System.Windows;
 using System.Windows.Controls.Primitives;

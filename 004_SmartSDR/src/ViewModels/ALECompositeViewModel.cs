@@ -1,7 +1,6 @@
 using AsyncAwaitBestPractices.MVVM;
 using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
-using Microsoft.Xaml.Behaviors.Core;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -577,7 +576,7 @@ namespace SmartSDR.ViewModels
     {
       get
       {
-        return new ActionCommand(() =>
+        return new RelayCommand<object>(_ =>
         {
           if (CalleesInGroupCall == CalleesInGroupCallDefaultText) CalleesInGroupCall = string.Empty;
         });
@@ -588,7 +587,7 @@ namespace SmartSDR.ViewModels
     {
       get
       {
-        return new ActionCommand(() =>
+        return new RelayCommand<object>(_ =>
         {
           if (string.IsNullOrEmpty(CalleesInGroupCall)) CalleesInGroupCall = CalleesInGroupCallDefaultText;
         });

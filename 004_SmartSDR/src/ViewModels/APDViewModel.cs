@@ -1,4 +1,4 @@
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 using System.ComponentModel;
 using System.Threading;
@@ -15,7 +15,7 @@ namespace SmartSDR.ViewModels
 
         private Timer _pulseResetTimer;
 
-        private Flex.Zenrolin.FlexLib.APD _apd;
+        private Flex.Smoothlake.FlexLib.APD _apd;
         private bool _controlsVisible;
         private bool _configurable;
         private bool _enabled;

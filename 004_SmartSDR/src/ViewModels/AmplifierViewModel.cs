@@ -5,7 +5,7 @@
 */
 using System.ComponentModel;
 using Flex.UiWpfFramework.Mvvm;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 
 
 namespace SmartSDR.ViewModels

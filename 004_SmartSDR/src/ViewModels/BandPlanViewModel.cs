@@ -357,7 +357,7 @@ namespace SmartSDR.ViewModels
             {
                 if (sorted[i].StartFreq - currentStop > 0.1)
                 {
-                    bands.Add(new Band(currentStart, currentStop, isHamBand: true));
+                    bands.Add(new Band(currentStart, currentStop, txEnable: true));
                     currentStart = sorted[i].StartFreq;
                     currentStop  = sorted[i].StopFreq;
                 }
@@ -367,7 +367,7 @@ namespace SmartSDR.ViewModels
                 }
             }
 
-            bands.Add(new Band(currentStart, currentStop, isHamBand: true));
+            bands.Add(new Band(currentStart, currentStop, txEnable: true));
             return bands;
         }
 

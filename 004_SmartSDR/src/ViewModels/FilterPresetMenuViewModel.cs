@@ -32,7 +32,7 @@ namespace SmartSDR.ViewModels
             }
 
             _radio.PropertyChanged += Radio_PropertyChanged;
-            SelectedModeGroup = FilterPresetModeGroup.USB;
+            SelectedModeGroup = FilterPresetModeGroup.USBLSB;
         }
 
         private void Radio_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -162,7 +162,7 @@ namespace SmartSDR.ViewModels
             }
             catch (ArgumentException)
             {
-                modeGroup = FilterPresetModeGroup.USB;
+                modeGroup = FilterPresetModeGroup.USBLSB;
             }
 
             if (_selectedModeGroup == modeGroup)

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 
 namespace SmartSDR.ViewModels
 {

@@ -155,8 +155,7 @@ namespace SmartSDR.ViewModels
                             break;
                         switch (_modeGroup.Value)
                         {
-                            case FilterPresetModeGroup.USB:
-                            case FilterPresetModeGroup.LSB:
+                            case FilterPresetModeGroup.USBLSB:
                                 if (lowCut < 0)
                                     return $"Low Cut cannot be below zero {_modeGroup.Value}";
                                 break;

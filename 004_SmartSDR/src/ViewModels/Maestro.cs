@@ -1,4 +1,4 @@
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using System.Runtime;
 
 namespace SmartSDR.ViewModels

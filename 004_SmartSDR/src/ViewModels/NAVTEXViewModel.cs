@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Input;
 using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
-using Microsoft.IdentityModel.Tokens;
 using SmartSDR.Applications;
 
 namespace SmartSDR.ViewModels
@@ -166,7 +165,7 @@ namespace SmartSDR.ViewModels
                 if (_toggleNAVTEXCommand == null)
                     _toggleNAVTEXCommand = new RelayCommand<object>((param) =>
                     {
-                        if (TransmitFreqHzStr.IsNullOrEmpty() || !uint.TryParse(TransmitFreqHzStr, out uint freq))
+                        if (string.IsNullOrEmpty(TransmitFreqHzStr) || !uint.TryParse(TransmitFreqHzStr, out uint freq))
                         {
                             TransmitFreqHzStr = "518000";
                             _navtex?.TryToggleNAVTEX(518000);//518kHz is just as good as anyother transmit freq for distress warnings but this really should not happen, bad UI.
@@ -217,7 +216,7 @@ namespace SmartSDR.ViewModels
                             return;
                         }
 
-                        if (MsgText.IsNullOrEmpty())
+                        if (string.IsNullOrEmpty(MsgText))
                         {
                             string error = $"Message text is empty.";
                             Trace.WriteLine(error);
@@ -229,7 +228,7 @@ namespace SmartSDR.ViewModels
                         uint? serial = uint.TryParse(SerialString, out uint val) ? val : null;
                         if (UseSuppliedSerial)
                         {
-                            if (SerialString.IsNullOrEmpty() || serial is not uint)
+                            if (string.IsNullOrEmpty(SerialString) || serial is not uint)
                             {
                                 string error_msg = $"Must provide serial if this option is selected.";
                                 Trace.WriteLine(error_msg);

@@ -6,8 +6,6 @@ using System.Net.Sockets;
 using System.Windows.Threading;
 using System.Windows;
 using System.ComponentModel;
-using SmartSDR.Util;
-using SmartSDR.Controls;
 using Flex.UiWpfFramework.Mvvm;
 using Flex.UiWpfFramework.Serializer;
 using Flex.UiWpfFramework.Helpers;
@@ -16,9 +14,7 @@ using Flex.Util;
 using Flex.Util.Serializer.Attributes;
 using Flex.UiWpfFramework.Xmp;
 using Flex.Smoothlake.FlexLib;
-using SmartSDR.ThetisIntegration;
 using System.IO.Compression;
-using ControlLibraryWPF.Helpers;
 
 
 namespace SmartSDR.ViewModels

@@ -216,7 +216,7 @@ namespace SmartSDR.ViewModels
                         if (_wanSettingsViewModel.Auth0LoginViewModel.IsUserLoggedIn)
                         {
                             _wanSettingsViewModel.UpdateRadioPairingStatusFromSelectedRadio(
-                                _radioListViewModel.SelectedDiscoveredRadio, waitForTokenData: true);
+                                _radioListViewModel.SelectedDiscoveredRadio, changeRadioPairingStatus: true);
                             ShowScreen(WanSettingsScreen);
                         }
                         else

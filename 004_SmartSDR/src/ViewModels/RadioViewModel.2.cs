@@ -15,12 +15,6 @@ using Flex.Smoothlake.FlexLib;
 using Flex.Util;
 using FlexCW;
 using Util.SimpleXml;
-using InWaterfallUI;
-using Antenna;
-using Aristotle.Tnf;
-using CloudApiAccess;
-using SecureTokenStorage;
-using MultiFlexAssignment;
 
 namespace SmartSDR.ViewModels
 {

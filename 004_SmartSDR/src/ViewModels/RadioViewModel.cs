@@ -13,9 +13,7 @@ using Flex.UiWpfFramework.Mvvm;
 using Flex.UiWpfFramework.Mvvm.Views;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using SmartSDR.Utilities;
 using SmartSDR.ViewModels;
-using SmartSDR.Views.Radio;
 
 namespace SmartSDR.ViewModels {
     public partial class RadioViewModel : ObservableObject, IRadioViewModelMinimum {

@@ -258,7 +258,7 @@ namespace SmartSDR.ViewModels
             {
                 item.FavoriteMode0 = _mainViewModel.FavoriteMode0;
                 item.FavoriteMode1 = _mainViewModel.FavoriteMode1;
-                item.FavoriteMode1 = _mainViewModel.FavoriteMode1;
+                item.FavoriteMode2 = _mainViewModel.FavoriteMode2;
             }
         }
 

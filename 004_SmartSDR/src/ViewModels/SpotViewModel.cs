@@ -1,4 +1,4 @@
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 using System;
 using System.Collections.Generic;

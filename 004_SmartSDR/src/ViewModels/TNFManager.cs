@@ -1,4 +1,4 @@
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using SmartSDR.ViewModels;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Threading;
 
 using Flex.Util;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 
 namespace SmartSDR.ViewModels

@@ -77,7 +77,7 @@ namespace SmartSDR.ViewModels
                     _parity = catCable.Parity;
                     RaisePropertyChanged("Parity");
                     break;
-                case "Stopbits":
+                case "StopBits":
                     _stopBits = catCable.StopBits;
                     RaisePropertyChanged("StopBits");
                     break;

@@ -49,7 +49,7 @@ namespace SmartSDR.ViewModels
                     _parity = usbPassthroughCable.Parity;
                     RaisePropertyChanged("Parity");
                     break;
-                case "Stopbits":
+                case "StopBits":
                     _stopBits = usbPassthroughCable.StopBits;
                     RaisePropertyChanged("StopBits");
                     break;

@@ -71,7 +71,7 @@ namespace SmartSDR.Views
                 return;
             }
 
-            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.LEFT, comboBox.Text);
+            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.Left, comboBox.Text);
         }
 
         private void comboBox1_DropDownClosed(object sender, EventArgs e)
@@ -81,7 +81,7 @@ namespace SmartSDR.Views
                 return;
             }
 
-            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.MIDDLE, comboBox1.Text);
+            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.Middle, comboBox1.Text);
         }
 
         private void comboBox2_DropDownClosed(object sender, EventArgs e)
@@ -91,7 +91,7 @@ namespace SmartSDR.Views
                 return;
             }
 
-            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.RIGHT, comboBox2.Text);
+            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.Right, comboBox2.Text);
         }
 
         private void comboBox3_DropDownClosed(object sender, EventArgs e)
@@ -101,7 +101,7 @@ namespace SmartSDR.Views
                 return;
             }
 
-            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.DIAL, comboBox3.Text);
+            FlexControlInterface.Singleton.SetButtonFunction(Flex.Control.FlexControl.Button.Knob, comboBox3.Text);
         }
 
         private void FlexControlWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
