@@ -67,11 +67,13 @@ namespace Flex.Smoothlake.FlexLib
         public ALE3G ALE3G => LazyInitializer.EnsureInitialized(ref _ale3G, () => new ALE3G(this));
         public ALE4G ALE4G => LazyInitializer.EnsureInitialized(ref _ale4G, () => new ALE4G(this));
         public ALEComposite ALEComposite => LazyInitializer.EnsureInitialized(ref _aleComposite, () => new ALEComposite(this));
+        public DVK DVK => LazyInitializer.EnsureInitialized(ref _dvk, () => new DVK(this));
         private FeatureLicense _featureLicense;
         private ALE2G _ale2G;
         private ALE3G _ale3G;
         private ALE4G _ale4G;
         private ALEComposite _aleComposite;
+        private DVK _dvk;
 
         public Amplifier ActiveAmplifier { get => Get<Amplifier>(); private set => Set(value); }
         public Tuner ActiveTuner { get => Get<Tuner>(); private set => Set(value); }

@@ -10,6 +10,16 @@ namespace Flex.Smoothlake.FlexLib
 
         public WanServer() => UserSettings = new WanUserSettings();
 
+        // The SmartLink server to connect to
+        public WanServer(string host, int port) : this()
+        {
+            Host = host;
+            Port = port;
+        }
+
+        public string Host { get; }
+        public int Port { get; }
+
         public bool IsConnected { get => Get<bool>(); private set => Set(value); }
         public string SslClientPublicIp { get => Get<string>(); private set => Set(value); }
         public WanUserSettings UserSettings { get => Get<WanUserSettings>(); private set => Set(value); }

@@ -137,6 +137,7 @@ namespace SmartSDR.ViewModels
                         _value = value;
                     }
 
+                    RaisePropertyChanged(nameof(Value));
                     CalculateFillPercentage();
                 }
             }
