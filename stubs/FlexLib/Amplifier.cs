@@ -19,6 +19,8 @@ namespace Flex.Smoothlake.FlexLib
 
     public class Tuner : MeterOwner<Tuner>
     {
+        public Tuner() => State = "STANDBY";   // at rest: neither operating nor bypassed
+
         public string Handle { get => Get<string>(); set => Set(value); }
         public string SerialNumber { get => Get<string>(); set => Set(value); }
         public string Version { get => Get<string>(); set => Set(value); }

@@ -68,12 +68,18 @@ namespace Flex.Smoothlake.FlexLib
         public ALE4G ALE4G => LazyInitializer.EnsureInitialized(ref _ale4G, () => new ALE4G(this));
         public ALEComposite ALEComposite => LazyInitializer.EnsureInitialized(ref _aleComposite, () => new ALEComposite(this));
         public DVK DVK => LazyInitializer.EnsureInitialized(ref _dvk, () => new DVK(this));
+        public NAVTEX NAVTEX => LazyInitializer.EnsureInitialized(ref _navtex);
+        public APD APD => LazyInitializer.EnsureInitialized(ref _apd);
+        public HAAPI HAAPI => LazyInitializer.EnsureInitialized(ref _haapi, () => new HAAPI(this));
         private FeatureLicense _featureLicense;
         private ALE2G _ale2G;
         private ALE3G _ale3G;
         private ALE4G _ale4G;
         private ALEComposite _aleComposite;
         private DVK _dvk;
+        private NAVTEX _navtex;
+        private APD _apd;
+        private HAAPI _haapi;
 
         public Amplifier ActiveAmplifier { get => Get<Amplifier>(); private set => Set(value); }
         public Tuner ActiveTuner { get => Get<Tuner>(); private set => Set(value); }
@@ -142,6 +148,11 @@ namespace Flex.Smoothlake.FlexLib
         public string WfpIPAddress { get => Get<string>(); set => Set(value); }
         public bool MultiFlexEnabled { get => Get<bool>(); set => Set(value); }
         public List<LogModule> LogModules { get; } = new List<LogModule>();
+
+        // The antenna ports and band names the device reports (none until set)
+        public string[] RXAntList { get => Get<string[]>() ?? Array.Empty<string>(); set => Set(value); }
+        public string[] TXAntList { get => Get<string[]>() ?? Array.Empty<string>(); set => Set(value); }
+        public string[] BandList { get => Get<string[]>() ?? Array.Empty<string>(); set => Set(value); }
         #endregion
 
         #region Network rates the radio measures (set only by programs)
@@ -215,6 +226,7 @@ namespace Flex.Smoothlake.FlexLib
             Waterfall fall = new Waterfall { StreamID = Interlocked.Increment(ref _lastStreamID), ParentPanadapterStreamID = pan.StreamID };
             lock (PanadapterList) PanadapterList.Add(pan);
             lock (_waterfalls) _waterfalls.Add(fall);
+            Raise(nameof(PanadaptersRemaining));
             PanadapterAdded?.Invoke(pan, fall);
         }
 
@@ -227,6 +239,7 @@ namespace Flex.Smoothlake.FlexLib
         internal void RemovePanafall(Panadapter pan)
         {
             lock (PanadapterList) if (!PanadapterList.Remove(pan)) return;
+            Raise(nameof(PanadaptersRemaining));
             foreach (Slice slc in Slices().Where(s => s.Panadapter == pan)) RemoveSlice(slc);
             Waterfall fall = FindWaterfallByParentStreamID(pan.StreamID);
             PanadapterRemoved?.Invoke(pan);

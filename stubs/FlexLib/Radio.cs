@@ -56,7 +56,10 @@ namespace Flex.Smoothlake.FlexLib
         public string UpdateStatus { get => Get<string>(); set => Set(value); }
         public bool UpdateFailed { get => Get<bool>(); set => Set(value); }
         public int SlicesRemaining { get => Get<int>(); set => Set(value); }
-        public int PanadaptersRemaining { get => Get<int>(); set => Set(value); }
+        public int PanadaptersRemaining
+        {
+            get { lock (PanadapterList) return ModelInfo.GetModelInfoForModel(Model).MaxPanadapters - PanadapterList.Count; }
+        }
         public int NetworkPing { get => Get<int>(); set => Set(value); }
         public NetworkQuality RemoteNetworkQuality { get => Get<NetworkQuality>(); set => Set(value); }
         public int MeterPacketTotalCount { get => Get<int>(); set => Set(value); }
@@ -304,6 +307,7 @@ namespace Flex.Smoothlake.FlexLib
             foreach (Panadapter pan in pans)
             {
                 lock (PanadapterList) PanadapterList.Remove(pan);
+                Raise(nameof(PanadaptersRemaining));
                 PanadapterRemoved?.Invoke(pan);
             }
             GUIClientRemoved?.Invoke(client);

@@ -95,7 +95,6 @@ public class CatTests
     {
         var client = new TcpClient { ReceiveTimeout = 5000 };
         client.Connect(IPAddress.Loopback, port.PortComm.TCPPortNumber);
-        Thread.Sleep(100);   // the port takes its client
         return client.GetStream();
     }
 

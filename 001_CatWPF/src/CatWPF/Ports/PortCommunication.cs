@@ -697,12 +697,11 @@ namespace CatWPF.Ports
             {
                 // queue up the first client read operation
                 TCPPortCommClient client = new TCPPortCommClient(tcp_client);
+                this._tcpClientList.Add(client);
 
                 // using the individual clients read buffer as the state for our read opertaion
                 client.Stream.BeginRead(client.Buffer, 0, client.Buffer.Length,
                     new AsyncCallback(this.TCPReadCallback), client);
-
-                this._tcpClientList.Add(client);
             }
             catch (Exception)	// not done handling the client yet?
             {
