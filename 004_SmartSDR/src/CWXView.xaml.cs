@@ -4,11 +4,8 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Flex.UiWpfFramework.Mvvm;
-using SmartSDR.Panadapters;
-using SmartSDR.Classes.AutoTune;
 using SmartSDR.UserControls;
 using SmartSDR.ViewModels;
-using SmartSDR.Util;
 
 namespace SmartSDR
 {

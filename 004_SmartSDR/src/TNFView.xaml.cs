@@ -1,5 +1,3 @@
-using FlexLib;
-using SmartSDR.Model;
 using SmartSDR.ViewModels;
 using System;
 using System.ComponentModel;
@@ -7,6 +5,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace SmartSDR;
 
@@ -106,7 +105,7 @@ public partial class TNFView : UserControl
 		}
 	}
 
-	public void Close(bool close_viewmodel, bool close_model)
+	public void Close(bool close_viewmodel, bool close_model = false)
 	{
         if (_closing)
             return;
@@ -359,6 +358,23 @@ public partial class TNFView : UserControl
 
         if(Margin.Left != pixelFreq)
 			Margin = new(pixelFreq, 0, 0, 0);
+	}
+
+	// Sizes the notch to its bandwidth on the pan, shades it by depth and colours it
+	// white (TNFs off), green (permanent) or yellow.
+	public void UpdateTNFView()
+	{
+		TNFViewModel t = _tnfViewModel;
+		PanafallViewModel p = _panViewModel;
+
+		if (t == null || p == null || p.Bandwidth <= 0)
+			return;
+
+		Width = Math.Max(1, p.PanWidth * t.Bandwidth / p.Bandwidth);
+		rectTNF.Opacity = 0.2 * t.Depth;
+
+		string brush = _rvm != null && !_rvm.TNFEnabled ? "TNFWhite" : t.Permanent ? "TNFGreen" : "TNFYellow";
+		rectTNF.Fill = (Brush)Resources[brush];
 	}
 
 	public void TNFView_permanentClick(object sender, RoutedEventArgs e)

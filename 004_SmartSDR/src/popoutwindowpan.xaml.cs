@@ -1,5 +1,3 @@
-using Common;
-using Flex.Controls.Spectrum;
 using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 using SmartSDR.UserControls;

@@ -42,16 +42,19 @@ namespace SmartSDR.Applications
 
         public App()
         {
+            OpenAppMutex();
             Init();
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             DispatcherUnhandledException += App_DispatcherUnhandledException;
             TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             Exit += App_Exit;
         }
 
         private void App_Exit(object sender, ExitEventArgs e)
         {
+            CloseAppMutex();
         }
 
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
@@ -123,6 +126,7 @@ namespace SmartSDR.Applications
                         {
                             Console.WriteLine("Invalid smartlink port");
                             Shutdown();
+                            return;
                         }
                         SmartlinkPort = o.SmartlinkPort ?? 443;
                     }

@@ -564,7 +564,7 @@ namespace SmartSDR.UserControls
 
         private bool _closing;
 
-        public void Close(bool close_viewmodel, bool close_model)
+        public void Close(bool close_viewmodel, bool close_model = false)
         {
             if (_closing)
                 return;

@@ -132,7 +132,7 @@ public partial class SliceOffScreenView : UserControl {
   public void UpdateOffScreenYIndex(int index) {
   }
 
-  public void Close(bool close_viewmodel, bool close_model) {
+  public void Close(bool close_viewmodel, bool close_model = false) {
     if (_closing) return;
     _closing = true;
 

@@ -138,7 +138,7 @@ namespace SmartSDR.ViewModels
             get => Convert.ToUInt32(MathHelper.RadiansToDegrees(ESCPhaseShiftRadians));
             set
             {
-                if (value == MathHelper.DegreesToRadians(ESCPhaseShiftRadians))
+                if (value == MathHelper.RadiansToDegrees(ESCPhaseShiftRadians))
                     return;
                 ESCPhaseShiftRadians = MathHelper.DegreesToRadians(value);
             }

@@ -8,7 +8,7 @@ namespace SmartSDR.ViewModels
 {
     public class LoggingViewModel : ObservableObject
     {
-        private static Radio _radio;
+        private Radio _radio;
 
         public Radio Radio
         {

@@ -510,7 +510,7 @@ namespace SmartSDR.ViewModels
                 s.LowerBoundX = lowerBoundX;
                 s.UpperBoundX = upperBoundX;
 
-                if (upperBoundX >= 0 || lowerBoundX <= _panWidth)
+                if (upperBoundX >= 0 && lowerBoundX <= _panWidth)
                 {
                     // Add the spot to the list of rendered spots for the level its assigned to for proper spot collapsing detection logic
                     if (!RenderedSpotsForLevel.ContainsKey(firstOpenLevelForSpot))
@@ -626,7 +626,7 @@ namespace SmartSDR.ViewModels
                         s.LowerBoundX = lowerBoundX;
                         s.UpperBoundX = expandedUpperBoundX;
 
-                        if (upperBoundX >= 0 || lowerBoundX <= _panWidth)
+                        if (upperBoundX >= 0 && lowerBoundX <= _panWidth)
                         {
                             // Add the spot to the list of rendered spots for the level its assigned to for proper spot collapsing detection logic
                             if (!RenderedSpotsForLevel.ContainsKey(firstOpenLevelForSpot))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
@@ -144,6 +145,17 @@ namespace SmartSDR.ViewModels
             ALE4GViewModel = new ALE4GViewModel { ALE4G = r.ALE4G };
             ALECompositeViewModel = new ALECompositeViewModel { ALEComposite = r.ALEComposite };
             RapidMViewModel = new RapidMViewModel(r);
+            DVKViewModel = new DVKViewModel(r, r.DVK);
+            NAVTEXViewModel = new NAVTEXViewModel(r, r.NAVTEX);
+            APDViewModel = new APDViewModel(r, r.APD);
+            HAAPIViewModel = new HAAPIViewModel(r, r.HAAPI);
+            LQAViewModel = new LQAViewModel(r.ALE2G, r.ALE3G, r.ALE4G);
+            LoggingViewModel = new LoggingViewModel(r);
+            FilterPresetMenuViewModel = new FilterPresetMenuViewModel(r);
+            BandPlanViewModel = new BandPlanViewModel(r);
+            BandPlanViewModel.SetBandPlanFromClientPersistence();
+            TracerViewModel = new TracerViewModel(r);
+            TracerViewModel.Init();
         }
         #endregion
 
@@ -161,6 +173,12 @@ namespace SmartSDR.ViewModels
                     _radio.GUIClientRemoved -= Radio_GUIClientRemoved;
                     _radio.MemoryAdded -= Radio_MemoryAdded;
                     _radio.MemoryRemoved -= Radio_MemoryRemoved;
+                    _radio.ForwardPowerDataReady -= ForwardPower_DataReady;
+                    _radio.SWRDataReady -= SWR_DataReady;
+                    _radio.MicPeakDataReady -= MicPeak_DataReady;
+                    _radio.CompPeakDataReady -= CompPeak_DataReady;
+                    _radio.UsbCableAdded -= Radio_UsbCableAdded;
+                    _radio.UsbCableRemoved -= Radio_UsbCableRemoved;
                 }
 
                 _radio = value;
@@ -171,6 +189,12 @@ namespace SmartSDR.ViewModels
                 _radio.GUIClientRemoved += Radio_GUIClientRemoved;
                 _radio.MemoryAdded += Radio_MemoryAdded;
                 _radio.MemoryRemoved += Radio_MemoryRemoved;
+                _radio.ForwardPowerDataReady += ForwardPower_DataReady;
+                _radio.SWRDataReady += SWR_DataReady;
+                _radio.MicPeakDataReady += MicPeak_DataReady;
+                _radio.CompPeakDataReady += CompPeak_DataReady;
+                _radio.UsbCableAdded += Radio_UsbCableAdded;
+                _radio.UsbCableRemoved += Radio_UsbCableRemoved;
 
                 lock (_radio.GuiClientsLockObj)
                     foreach (GUIClient client in _radio.GuiClients) GuiClients.Add(client);
@@ -190,6 +214,15 @@ namespace SmartSDR.ViewModels
         public ALE4GViewModel ALE4GViewModel { get; }
         public ALECompositeViewModel ALECompositeViewModel { get; }
         public RapidMViewModel RapidMViewModel { get; }
+        public DVKViewModel DVKViewModel { get; }
+        public NAVTEXViewModel NAVTEXViewModel { get; }
+        public APDViewModel APDViewModel { get; }
+        public HAAPIViewModel HAAPIViewModel { get; }
+        public LQAViewModel LQAViewModel { get; }
+        public LoggingViewModel LoggingViewModel { get; }
+        public FilterPresetMenuViewModel FilterPresetMenuViewModel { get; }
+        public BandPlanViewModel BandPlanViewModel { get; }
+        public TracerViewModel TracerViewModel { get; }
         public AmplifierViewModel ActiveAmplifierViewModel { get; private set; }
         public TunerViewModel ActiveTunerViewModel { get; private set; }
         public WanSettingsViewModel WanSettingsViewModel { get; set; }
@@ -441,6 +474,21 @@ namespace SmartSDR.ViewModels
             if (SetField(ref _otherTxStation, client?.Station, nameof(OtherTxStation)))
                 RaisePropertyChanged(nameof(IsTxOnOtherStation));
         }
+        #endregion
+
+        #region Transmit meters
+        private float _forwardPower, _swr, _micPeak, _compPeak;
+
+        // Forward power in watts (the radio reports dBm)
+        public float ForwardPower { get => _forwardPower; private set => SetField(ref _forwardPower, (float)Math.Round(Math.Pow(10, (value - 30.0) / 10.0), 1), nameof(ForwardPower)); }
+        public float SWR { get => _swr; private set => SetField(ref _swr, value, nameof(SWR)); }
+        public float MicPeak { get => _micPeak; private set => SetField(ref _micPeak, value, nameof(MicPeak)); }
+        public float CompPeak { get => _compPeak; private set => SetField(ref _compPeak, value, nameof(CompPeak)); }
+
+        private void ForwardPower_DataReady(float data) { if (!float.IsNaN(data)) ForwardPower = data; }
+        private void SWR_DataReady(float data) { if (!float.IsNaN(data)) SWR = data; }
+        private void MicPeak_DataReady(float data) { if (!float.IsNaN(data)) MicPeak = data; }
+        private void CompPeak_DataReady(float data) { if (!float.IsNaN(data)) CompPeak = data; }
         #endregion
 
         #region Transmit
@@ -724,6 +772,25 @@ namespace SmartSDR.ViewModels
         public double APFQFactor { get => _apfQFactor; set => SetField(ref _apfQFactor, value, nameof(APFQFactor), r => r.APFQFactor = value); }
         public double APFGain { get => _apfGain; set => SetField(ref _apfGain, value, nameof(APFGain), r => r.APFGain = value); }
         public int RTTYMarkDefault { get => _rttyMarkDefault; set => SetField(ref _rttyMarkDefault, value, nameof(RTTYMarkDefault), r => r.RTTYMarkDefault = value); }
+
+        private NAudio.Wave.WasapiOut _cwSidetonePlayer;
+
+        // While the radio's audio plays on this PC (remote audio), the CW keyed from here is heard through a local sidetone
+        private void UpdateCwSidetonePlayer()
+        {
+            if (_opusStreamViewModel.RemoteRxOn == (_cwSidetonePlayer != null)) return;
+            if (_opusStreamViewModel.RemoteRxOn)
+            {
+                _cwSidetonePlayer = new NAudio.Wave.WasapiOut(NAudio.CoreAudioApi.AudioClientShareMode.Shared, 20);
+                _cwSidetonePlayer.Init(new CwSidetoneWaveProvider(this));
+                _cwSidetonePlayer.Play();
+            }
+            else
+            {
+                _cwSidetonePlayer.Dispose();
+                _cwSidetonePlayer = null;
+            }
+        }
 
         public bool AutoDXAvailableReported => _radio?.CWDecodeAvailable == true;
         /// <summary>AutoDX needs the radio's CW decoder and the AutoDX license feature.</summary>
@@ -1013,6 +1080,34 @@ namespace SmartSDR.ViewModels
         public string DatabaseExportException => _databaseExportException;
         public bool DatabaseExportComplete { get => _databaseExportComplete; private set => SetField(ref _databaseExportComplete, value, nameof(DatabaseExportComplete)); }
         public bool DatabaseImportComplete { get => _databaseImportComplete; private set => SetField(ref _databaseImportComplete, value, nameof(DatabaseImportComplete)); }
+        #endregion
+
+        #region USB cables
+        public SafeObservableCollection<UsbCableViewModel> UsbCables { get; } = new SafeObservableCollection<UsbCableViewModel>();
+
+        // Each cable the radio reports gets the view model of its kind
+        private void Radio_UsbCableAdded(UsbCable cable)
+        {
+            List<string> rxAnts = _radio.RXAntList.ToList(), txAnts = _radio.TXAntList.ToList();
+            ImmutableList<string> slices = ModelInfo.GetModelInfoForModel(_radio.Model).SliceList.ToImmutableList();
+            UsbCableViewModel vm = cable switch
+            {
+                IUsbCatCable cat => new UsbCatCableViewModel(cat, rxAnts, txAnts, slices),
+                IUsbBitCable bit => new UsbBitCableViewModel(bit, rxAnts, txAnts, _radio.BandList.ToList(), slices),
+                IUsbBcdCable bcd => new UsbBcdCableViewModel(bcd, rxAnts, txAnts, slices),
+                IUsbLdpaCable ldpa => new UsbLdpaCableViewModel(ldpa),
+                IUsbPassthroughCable passthrough => new UsbPassthroughCableViewModel(passthrough),
+                IUsbCable other => new UsbOtherCableViewModel(other),
+                _ => null
+            };
+            if (vm != null) UsbCables.Add(vm);
+        }
+
+        private void Radio_UsbCableRemoved(UsbCable cable)
+        {
+            UsbCableViewModel vm = UsbCables.SafeGetList().FirstOrDefault(c => c.Serial == cable.SerialNumber);
+            if (vm != null) UsbCables.Remove(vm);
+        }
         #endregion
 
         #region Memories

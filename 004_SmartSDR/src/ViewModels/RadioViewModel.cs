@@ -28,6 +28,9 @@ namespace SmartSDR.ViewModels {
                 case nameof(OpusStreamViewModel.RemoteAudioControlsVisibility):
                     UpdateLineoutControlVisibility();
                     break;
+                case nameof(OpusStreamViewModel.RemoteRxOn):
+                    UpdateCwSidetonePlayer();
+                    break;
                 case nameof(OpusStreamViewModel.RemoteTxOn):
                     UpdateDownwardExpanderEnabled();
                     break;

@@ -43,6 +43,10 @@ namespace SmartSDR.Views
             SourceInitialized += ALEMessenger_SourceInitialized;
             UpdateReceivedMessageCount();
             UpdateSentMessageCount();
+
+            DispatcherTimer dispatcherTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            dispatcherTimer.Tick += dispatcherTimer_Tick;
+            dispatcherTimer.Start();
         }
 
         private void _mainViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace SmartSDR
+{
+    public partial class HorizontalGridLine : UserControl
+    {
+        public HorizontalGridLine()
+        {
+            InitializeComponent();
+        }
+    }
+}
