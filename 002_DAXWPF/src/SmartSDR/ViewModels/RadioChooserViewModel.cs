@@ -255,6 +255,11 @@ namespace SmartSDR.ViewModels
         
         private void DisconnectSingleStation()
         {
+            Radio radio = _radioViewModel?.Radio;
+            if (radio?.Connected == true)
+            {
+                radio.Disconnect();
+            }
         }
 
         /// <summary>
