@@ -692,6 +692,18 @@ namespace SmartSDR.UserControls
             _panViewModel.HighDbm -= 10;
         }
 
+        private void btnZoomIn_Click(object sender, RoutedEventArgs e)
+        {
+            if (_panViewModel != null)
+                _panViewModel.Bandwidth *= 0.5;
+        }
+
+        private void btnZoomOut_Click(object sender, RoutedEventArgs e)
+        {
+            if (_panViewModel != null)
+                _panViewModel.Bandwidth *= 2;
+        }
+
         #endregion
 
         private void PanadapterView_Loaded(object sender, RoutedEventArgs e)

@@ -91,6 +91,7 @@ namespace SmartSDR.ViewModels
         public void ResetNetworkStatistics()
         {
             PanafallManager.ResetNetworkStatistics();
+            RadioViewModel?.ResetMeterNetworkStatistics();
         }
         #endregion
 
