@@ -157,6 +157,17 @@ namespace Flex.Smoothlake.FlexLib
         public int[] RFGainMarkers { get => Get<int[]>(); set => Set(value); }
         public string Preamp { get => Get<string>(); set => Set(value); }
         public bool WNBOn { get => Get<bool>(); set => Set(value); }
+        public int WNBLevel { get => Get<int>(); set => Set(value); }
+        public int RFGain { get => Get<int>(); set => Set(value); }
+        public string RXAnt { get => Get<string>(); set => Set(value); }
+        public bool LoopA { get => Get<bool>(); set => Set(value); }
+        public bool LoopB { get => Get<bool>(); set => Set(value); }
+        public int Average { get => Get<int>(); set => Set(value); }
+        public int FPS { get => Get<int>(); set => Set(value); }
+        public bool WeightedAverage { get => Get<bool>(); set => Set(value); }
+        public bool NoiseFloorPositionEnable { get => Get<bool>(); set => Set(value); }
+        public int NoiseFloorPosition { get => Get<int>(); set => Set(value); }
+        public int NoiseFloorRange { get => Get<int>(); set => Set(value); }
         public bool Wide { get => Get<bool>(); set => Set(value); }
         public string XVTR { get => Get<string>(); set => Set(value); }
         public int FFTPacketTotalCount { get => Get<int>(); set => Set(value); }
@@ -171,6 +182,10 @@ namespace Flex.Smoothlake.FlexLib
 
         public uint StreamID { get; internal set; }
         public uint ParentPanadapterStreamID { get; internal set; }
+        public int ColorGain { get => Get<int>(); set => Set(value); }
+        public int BlackLevel { get => Get<int>(); set => Set(value); }
+        public bool AutoBlackLevelEnable { get => Get<bool>(); set => Set(value); }
+        public int FallLineDurationMs { get => Get<int>(); set => Set(value); }
         public int FallPacketTotalCount { get => Get<int>(); set => Set(value); }
         public int FallPacketErrorCount { get => Get<int>(); set => Set(value); }
 
