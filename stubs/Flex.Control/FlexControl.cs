@@ -1,5 +1,5 @@
-// Stand-in for Flex.Control: the FlexControl USB tuning knob and its manager. No USB device is read: the manager
-// knows only the knobs added to it, and a knob raises its events only when told that it was turned or clicked.
+// Stand-in for Flex.Control: the FlexControl USB tuning knob and its manager. No USB device is read, so a scan
+// finds no knob.
 using System.Collections.Generic;
 
 namespace Flex.Control
@@ -19,56 +19,44 @@ namespace Flex.Control
         public event DisconnectHandler Disconnected;
 
         // The three LEDs over the Left, Middle and Right buttons
-        public bool[] LEDs { get; } = new bool[3];
+        private readonly bool[] _leds = new bool[3];
 
         public void SetLEDStatus(bool left, bool middle, bool right)
         {
-            LEDs[0] = left;
-            LEDs[1] = middle;
-            LEDs[2] = right;
+            _leds[0] = left;
+            _leds[1] = middle;
+            _leds[2] = right;
         }
 
-        public void Click(Button button, ClickType type) => ButtonClicked?.Invoke(button, type);
-        public void Rotate(RotateDirection direction, int num_steps) => KnobRotated?.Invoke(direction, num_steps);
         public void Disconnect() => Disconnected?.Invoke(this);
     }
 
     public static class FlexControlManager
     {
-        private static readonly List<FlexControl> _devices = new List<FlexControl>();
+        // No knob is plugged into this machine, so a scan finds none
         private static readonly List<FlexControl> _found = new List<FlexControl>();
-
-        // A knob plugged in: found by the next Rescan
-        public static void Add(FlexControl fc)
-        {
-            lock (_devices) _devices.Add(fc);
-        }
 
         public static bool Rescan(string reason)
         {
-            lock (_devices)
-            {
-                _found.Clear();
-                _found.AddRange(_devices);
-            }
+            lock (_found) _found.Clear();
             return true;
         }
 
         public static int DeviceCount
         {
-            get { lock (_devices) return _found.Count; }
+            get { lock (_found) return _found.Count; }
         }
 
         public static FlexControl GetFlexControl(int index)
         {
-            lock (_devices) return _found[index];
+            lock (_found) return _found[index];
         }
 
         // Lets go of every knob found: each raises Disconnected
         public static void Close()
         {
             FlexControl[] found;
-            lock (_devices)
+            lock (_found)
             {
                 found = _found.ToArray();
                 _found.Clear();
