@@ -99,7 +99,7 @@ namespace FabulaTech.VSPK
 
         private static int Find(uint portNo1, uint portNo2)
         {
-            int i = _pairs.FindIndex(p => p.PortNo1 == portNo1 && p.PortNo2 == portNo2);
+            int i = _pairs.FindIndex(p => (p.PortNo1 == portNo1 && p.PortNo2 == portNo2) || (p.PortNo1 == portNo2 && p.PortNo2 == portNo1));
             if (i < 0) throw new InvalidOperationException("No pair COM" + portNo1 + "/COM" + portNo2);
             return i;
         }
