@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Threading.Tasks;
 
 namespace Flex.Smoothlake.FlexLib
 {
@@ -26,21 +27,31 @@ namespace Flex.Smoothlake.FlexLib
             }
         }
 
+        private static bool _initialized;
+
+        // Starts discovery. The radio answers after Init has returned, as a radio on the network does: programs hear it
+        // through RadioAdded (and find it in RadioList from then on).
         public static void Init()
         {
-            Radio radio;
             lock (RadioList)
             {
-                if (RadioList.Count > 0) return;
-                radio = new Radio
+                if (_initialized) return;
+                _initialized = true;
+            }
+            Task.Run(async () =>
+            {
+                await Task.Delay(DiscoveryAnswerMs);
+                Radio radio = new Radio
                 {
                     Model = "Stand-in", Serial = "0000-0000-0000-0000", IP = IPAddress.Loopback,
                     Version = LibVersion, ReqVersion = LibVersion, Status = "Available", ConnectedState = "Available"
                 };
-                RadioList.Add(radio);
-            }
-            RadioAdded?.Invoke(radio);
+                lock (RadioList) RadioList.Add(radio);
+                RadioAdded?.Invoke(radio);
+            });
         }
+
+        private const int DiscoveryAnswerMs = 200;
 
         // Ends the session: connected radios are disconnected and discovery forgets them
         public static void CloseSession()
@@ -50,6 +61,7 @@ namespace Flex.Smoothlake.FlexLib
             {
                 radios = RadioList.ToArray();
                 RadioList.Clear();
+                _initialized = false;
             }
             foreach (Radio radio in radios)
             {

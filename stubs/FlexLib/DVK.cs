@@ -1,5 +1,6 @@
 // Stand-in for FlexLib's DVK (digital voice keyer): recordings kept in memory and changed by the commands the
-// programs send; no audio reaches the stand-in radio, so a recording stays empty (0 ms) until a program says otherwise.
+// programs send. No audio reaches the stand-in radio: a recording lasts as long as it was recorded (silence), or as
+// long as the WAV file uploaded into it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -56,6 +57,8 @@ namespace Flex.Smoothlake.FlexLib
     {
         private readonly Radio _radio;
         private readonly List<DVKRecording> _recordings = new List<DVKRecording>();
+        private DateTime _recordingStarted;
+        private DVKRecording _uploadTarget;
 
         internal DVK(Radio radio)
         {
@@ -107,16 +110,46 @@ namespace Flex.Smoothlake.FlexLib
                     break;
                 case DVKCommandType.Naming: rec.Name = command.Name; break;
                 case DVKCommandType.Clear: rec.DurationMilliseconds = 0; break;
-                case DVKCommandType.Start: Status = new DVKStatus(DVKStatusType.Recording, rec.Id); break;
+                case DVKCommandType.Upload: _uploadTarget = rec; break;
+                case DVKCommandType.Start:
+                    _recordingStarted = DateTime.UtcNow;
+                    Status = new DVKStatus(DVKStatusType.Recording, rec.Id);
+                    break;
                 case DVKCommandType.StartPreview: Status = new DVKStatus(DVKStatusType.Previewing, rec.Id); break;
                 case DVKCommandType.StartPlay: Status = new DVKStatus(DVKStatusType.PlayingBack, rec.Id); break;
                 case DVKCommandType.Stop:
+                    if (Status.Type == DVKStatusType.Recording && Status.Id == rec.Id)
+                        rec.DurationMilliseconds = (long)(DateTime.UtcNow - _recordingStarted).TotalMilliseconds;
+                    Status = new DVKStatus(DVKStatusType.Idle, rec.Id);
+                    break;
                 case DVKCommandType.StopPreview:
                 case DVKCommandType.StopPlay:
                     Status = new DVKStatus(DVKStatusType.Idle, rec.Id);
                     break;
             }
             return Task.CompletedTask;
+        }
+
+        // A WAV file uploaded for the recording last named by an Upload command: it lasts as long as the file's data
+        internal void TakeUpload(byte[] wav)
+        {
+            DVKRecording rec = _uploadTarget;
+            if (rec == null) return;
+            using BinaryReader r = new BinaryReader(new MemoryStream(wav));
+            r.ReadBytes(12);
+            int bytesPerSecond = 0;
+            while (r.BaseStream.Position + 8 <= wav.Length)
+            {
+                string id = Encoding.ASCII.GetString(r.ReadBytes(4));
+                int size = r.ReadInt32();
+                if (id == "data" && bytesPerSecond > 0)
+                {
+                    rec.DurationMilliseconds = Math.Min(size, wav.Length - r.BaseStream.Position) * 1000L / bytesPerSecond;
+                    return;
+                }
+                if (id == "fmt ") bytesPerSecond = BitConverter.ToInt32(wav, (int)r.BaseStream.Position + 8);
+                r.BaseStream.Position += size + (size & 1);
+            }
         }
 
         // Writes the recording as "<name>.wav" in the folder: 16-bit mono PCM at 24 kHz, silent for its duration

@@ -1,12 +1,15 @@
 // Stand-in for the rest of FlexLib's Radio that SmartSDR uses: the radio's parts (slices, panadapters, TNFs, memories,
 // transverters, markers, ALE, DVK...), its settings and its command channel, all in memory. Commands sent as text are
-// kept in order and acknowledged; the stand-in interprets none of them, and takes no file uploads.
+// kept in order and acknowledged; the stand-in interprets none of them but "file upload", whose file it takes in.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Formats.Tar;
 using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -32,22 +35,59 @@ namespace Flex.Smoothlake.FlexLib
         private readonly Dictionary<(FilterPresetModeGroup, uint), Filter> _filterPresets = new Dictionary<(FilterPresetModeGroup, uint), Filter>();
         private readonly Dictionary<EqualizerSelect, Equalizer> _equalizers = new Dictionary<EqualizerSelect, Equalizer>();
         private int _lastCommandSeq;
-        private uint _lastStreamID = 0x40000000, _lastTNFID;
+        private const uint PanadapterStreamIDBase = 0x40000000;
+        private uint _lastTNFID;
 
         #region Commands
-        private uint Command(string command)
+        private void Command(string command)
         {
             lock (_commands) _commands.Add(command);
-            return command.StartsWith("file upload", StringComparison.Ordinal) ? SmartSdrCommandErrorException.Refused : 0;
         }
 
-        public Task SendCommandAsync(string command) => Command(command) == 0 ? Task.CompletedTask
-            : Task.FromException(new SmartSdrCommandErrorException(SmartSdrCommandErrorException.Refused, "Refused: " + command));
+        public Task SendCommandAsync(string command)
+        {
+            Command(command);
+            return Task.CompletedTask;
+        }
 
+        // "file upload <bytes> <type>" is answered with the TCP port that takes the file, on the radio's address
         public void SendReplyCommand(ReplyHandler handler, string command)
         {
-            uint resp = Command(command);
-            handler?.Invoke(Interlocked.Increment(ref _lastCommandSeq), resp, "");
+            Command(command);
+            string[] f = command.Split(' ');
+            string reply = f.Length == 4 && f[0] == "file" && f[1] == "upload" && int.TryParse(f[2], out int length) ? TakeUpload(length, f[3]).ToString() : "";
+            handler?.Invoke(Interlocked.Increment(ref _lastCommandSeq), 0, reply);
+        }
+
+        // Listens for one connection, reads the file's bytes and stores it as its type asks: a DVK recording, or a
+        // container waveform (a Docker image archive, installed under the name and tag its manifest gives)
+        private int TakeUpload(int length, string type)
+        {
+            TcpListener listener = new TcpListener(IP, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                byte[] file = new byte[length];
+                using (TcpClient client = await listener.AcceptTcpClientAsync())
+                    await client.GetStream().ReadExactlyAsync(file);
+                listener.Stop();
+                if (type == "dvk_recording") DVK.TakeUpload(file);
+                else if (type == "waveform_docker_image") InstallContainerWaveform(file);
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        private void InstallContainerWaveform(byte[] image)
+        {
+            using TarReader tar = new TarReader(new MemoryStream(image));
+            for (TarEntry entry; (entry = tar.GetNextEntry()) != null;)
+            {
+                if (entry.Name != "manifest.json" || entry.DataStream == null) continue;
+                string tag = JsonDocument.Parse(entry.DataStream).RootElement[0].GetProperty("RepoTags")[0].GetString();
+                string[] nameVersion = tag.Split(':', 2);
+                WaveformsInstalledList = WaveformsInstalledList.Append(new Waveform { Name = nameVersion[0], Version = nameVersion.ElementAtOrDefault(1), IsContainer = true }).ToList();
+                return;
+            }
         }
 
         public void StageWaveformEnv(string key, string value)
@@ -197,6 +237,7 @@ namespace Flex.Smoothlake.FlexLib
                 SliceList.Add(slc);
             }
             SliceAdded?.Invoke(slc);
+            Raise(nameof(SlicesRemaining));
             return slc;
         }
 
@@ -206,6 +247,7 @@ namespace Flex.Smoothlake.FlexLib
             if (ActiveSlice == slc) ActiveSlice = null;
             if (TransmitSlice == slc) TransmitSlice = null;
             SliceRemoved?.Invoke(slc);
+            Raise(nameof(SlicesRemaining));
         }
 
         internal Slice SliceOnPanadapter(Panadapter pan)
@@ -220,14 +262,23 @@ namespace Flex.Smoothlake.FlexLib
         public event Action<Waterfall> WaterfallRemoved;
 
         // A panadapter and its waterfall for this client; a new one opens on 14.1 MHz, 200 kHz wide
-        public void RequestPanafall()
+        public void RequestPanafall() => AddPanafall(new Panadapter { ClientHandle = ClientHandle, CenterFreq = 14.1, Bandwidth = 0.2 });
+
+        // The panadapter takes the lowest stream ID free from 0x40000000; its waterfall is reported with it
+        private Panadapter AddPanafall(Panadapter pan)
         {
-            Panadapter pan = new Panadapter { Radio = this, StreamID = Interlocked.Increment(ref _lastStreamID), ClientHandle = ClientHandle, CenterFreq = 14.1, Bandwidth = 0.2 };
-            Waterfall fall = new Waterfall { StreamID = Interlocked.Increment(ref _lastStreamID), ParentPanadapterStreamID = pan.StreamID };
-            lock (PanadapterList) PanadapterList.Add(pan);
-            lock (_waterfalls) _waterfalls.Add(fall);
+            pan.Radio = this;
+            Waterfall fall;
+            lock (PanadapterList)
+            {
+                pan.StreamID = PanadapterStreamIDBase;
+                while (PanadapterList.Any(p => p.StreamID == pan.StreamID)) pan.StreamID++;
+                PanadapterList.Add(pan);
+            }
+            lock (_waterfalls) _waterfalls.Add(fall = new Waterfall { ParentPanadapterStreamID = pan.StreamID });
             Raise(nameof(PanadaptersRemaining));
             PanadapterAdded?.Invoke(pan, fall);
+            return pan;
         }
 
         public Waterfall FindWaterfallByParentStreamID(uint streamID)

@@ -3,7 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -55,7 +58,11 @@ namespace Flex.Smoothlake.FlexLib
         public bool LowBandwidthConnect { get => Get<bool>(); set => Set(value); }
         public string UpdateStatus { get => Get<string>(); set => Set(value); }
         public bool UpdateFailed { get => Get<bool>(); set => Set(value); }
-        public int SlicesRemaining { get => Get<int>(); set => Set(value); }
+        // What the radio has left of its model's slices and panadapters, all stations together
+        public int SlicesRemaining
+        {
+            get { lock (SliceList) return ModelInfo.GetModelInfoForModel(Model).SliceList.Count - SliceList.Count; }
+        }
         public int PanadaptersRemaining
         {
             get { lock (PanadapterList) return ModelInfo.GetModelInfoForModel(Model).MaxPanadapters - PanadapterList.Count; }
@@ -244,12 +251,42 @@ namespace Flex.Smoothlake.FlexLib
                 Connected = true;
                 ConnectedState = "Connected";
             }
+            AddOtherStation();
             if (API.IsGUI)
             {
                 _ownClient = new GUIClient(ClientHandle, Guid.NewGuid().ToString(), API.ProgramName, Environment.MachineName, false, true);
                 AddGuiClient(_ownClient);
             }
+            Raise(nameof(SlicesRemaining));
+            Raise(nameof(PanadaptersRemaining));
             return true;
+        }
+
+        // Another station already on the radio, described by the setting STANDIN_RADIO_STATION:
+        // "<station>;<slice letter> <MHz> <mode> <DAX channel>;...;IQ <DAX IQ channel>". Its slices sit on one panadapter
+        // centred on the first of them; the first is its active and the radio's transmit slice.
+        private void AddOtherStation()
+        {
+            string[] parts = Environment.GetEnvironmentVariable("STANDIN_RADIO_STATION")?
+                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (parts == null || parts.Length == 0) return;
+            string[][] slices = parts.Skip(1).Select(p => p.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(f => f.Length == 4).ToArray();
+            string iq = parts.Skip(1).Select(p => p.Split(' ', StringSplitOptions.RemoveEmptyEntries)).FirstOrDefault(f => f.Length == 2 && f[0] == "IQ")?[1];
+            GUIClient station = new GUIClient((uint)Interlocked.Increment(ref _lastClientHandle),
+                new Guid(MD5.HashData(Encoding.UTF8.GetBytes(parts[0]))).ToString(), "SmartSDR-Win", parts[0], false, true);
+            AddGuiClient(station);
+            Panadapter pan = AddPanafall(new Panadapter { ClientHandle = station.ClientHandle, Bandwidth = 0.2,
+                CenterFreq = slices.Length > 0 ? double.Parse(slices[0][1], CultureInfo.InvariantCulture) : 14.1, DAXIQChannel = iq == null ? 0 : int.Parse(iq) });
+            foreach (string[] f in slices)
+            {
+                Slice slc = new Slice(this) { ClientHandle = station.ClientHandle, Letter = f[0], Panadapter = pan, TuneStep = 100,
+                    Freq = double.Parse(f[1], CultureInfo.InvariantCulture), DemodMode = f[2], DAXChannel = int.Parse(f[3]) };
+                lock (SliceList) SliceList.Add(slc);
+                SliceAdded?.Invoke(slc);
+                if (f != slices[0]) continue;
+                slc.Active = true;
+                slc.IsTransmitSlice = true;
+            }
         }
 
         public void Disconnect()
@@ -262,7 +299,8 @@ namespace Flex.Smoothlake.FlexLib
             object[] streams;
             lock (_streams) streams = _streams.ToArray();
             foreach (object stream in streams) CloseStream(stream);
-            if (_ownClient != null) RemoveGuiClient(_ownClient);
+            // A disconnected client knows no station of the radio any more, its own or another
+            DisconnectAllGuiClients();
             _ownClient = null;
             ConnectedState = "Available";
         }
@@ -299,17 +337,8 @@ namespace Flex.Smoothlake.FlexLib
             Panadapter[] pans;
             lock (SliceList) slices = SliceList.Where(s => s.ClientHandle == client.ClientHandle).ToArray();
             lock (PanadapterList) pans = PanadapterList.Where(p => p.ClientHandle == client.ClientHandle).ToArray();
-            foreach (Slice slc in slices)
-            {
-                lock (SliceList) SliceList.Remove(slc);
-                SliceRemoved?.Invoke(slc);
-            }
-            foreach (Panadapter pan in pans)
-            {
-                lock (PanadapterList) PanadapterList.Remove(pan);
-                Raise(nameof(PanadaptersRemaining));
-                PanadapterRemoved?.Invoke(pan);
-            }
+            foreach (Slice slc in slices) RemoveSlice(slc);
+            foreach (Panadapter pan in pans) RemovePanafall(pan);
             GUIClientRemoved?.Invoke(client);
         }
 
@@ -372,6 +401,7 @@ namespace Flex.Smoothlake.FlexLib
                 SliceList.Add(clone);
             }
             SliceAdded?.Invoke(clone);
+            Raise(nameof(SlicesRemaining));
             return clone;
         }
         #endregion

@@ -61,14 +61,18 @@ namespace Flex.Smoothlake.FlexLib
         public double CwDecodeSnrDb { get => Get<double>(); set => Set(value); }
         public AutoDX AutoDX { get; } = new AutoDX();
 
-        // The active slice is the one the radio reports as its ActiveSlice
+        // A client has one active slice: choosing this one clears it on the client's others; the radio reports this
+        // client's as its ActiveSlice
         public bool Active
         {
             get => Get<bool>();
             set
             {
+                if (value && Radio != null)
+                    foreach (Slice other in Radio.Slices())
+                        if (other != this && other.ClientHandle == ClientHandle) other.Active = false;
                 Set(value);
-                if (value && Radio != null) Radio.ActiveSlice = this;
+                if (value && Radio != null && ClientHandle == Radio.ClientHandle) Radio.ActiveSlice = this;
             }
         }
 
