@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 
 namespace ThinAudioGateway;
 
@@ -9,6 +10,9 @@ public sealed class Driver
 {
     private static readonly Lazy<Driver> s_instance = new(() => new Driver(@"\\.\ThinAudioGateway"));
 
+    // ids of the lines handed to the driver
+    private readonly HashSet<uint> _lines = new();
+
     /// <summary>
     /// The driver, opened once. Throws where the driver is not installed.
     /// </summary>
@@ -18,7 +22,14 @@ public sealed class Driver
 
     private Driver(string driverPath)
     {
-        using var handle = NativeMethods.CreateFile(driverPath,
+        using var handle = Open(driverPath);
+
+        DriverPath = driverPath;
+    }
+
+    private static SafeFileHandle Open(string path)
+    {
+        var handle = NativeMethods.CreateFile(path,
             NativeMethods.AccessMask.GenericRead | NativeMethods.AccessMask.GenericWrite,
             0,
             IntPtr.Zero,
@@ -29,7 +40,32 @@ public sealed class Driver
         if (handle.IsInvalid)
             Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 
-        DriverPath = driverPath;
+        return handle;
+    }
+
+    /// <summary>
+    /// Hands <paramref name="line"/> to the driver, which makes its endpoint; once per line id.
+    /// </summary>
+    public void CreateLine(VirtualLineDesc line)
+    {
+        lock (_lines)
+        {
+            if (_lines.Contains(line.id))
+                return;
+
+            using var handle = Open(DriverPath);
+            var req = new NativeMethods.LineReqCreateLine
+            {
+                ApiVer = Pipe.ApiVersion,
+                Line = line
+            };
+
+            if (!NativeMethods.DeviceIoControl(handle, WavePciIoControl.CreateLine, ref req, (uint) Marshal.SizeOf(req),
+                    nint.Zero, 0, out _, nint.Zero))
+                Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+
+            _lines.Add(line.id);
+        }
     }
 
     /// <summary>

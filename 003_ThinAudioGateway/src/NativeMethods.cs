@@ -18,6 +18,7 @@ internal static class WavePciIoControl
     internal static readonly uint SetLineMinimumBufferSize = Code(0x803);
     internal static readonly uint NotifyIo = Code(0x804);
     internal static readonly uint SetLineNotification = Code(0x805);
+    internal static readonly uint CreateLine = Code(0x806);
 }
 
 internal static unsafe class NativeMethods
@@ -88,6 +89,13 @@ internal static unsafe class NativeMethods
         internal IntPtr Event;
     }
 
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
+    internal struct LineReqCreateLine
+    {
+        internal uint ApiVer;
+        internal VirtualLineDesc Line;
+    }
+
     /// <summary> An MMCSS registration, reverted when released </summary>
     internal sealed class AvrtHandle() : SafeHandleZeroOrMinusOneIsInvalid(true)
     {
@@ -111,13 +119,20 @@ internal static unsafe class NativeMethods
             return DeviceIoControl(device, ioControlCode, inPtr, inBufferSize, outPtr, outBufferSize, returnedPtr, overlapped);
     }
 
+    // Without OVERLAPPED, Windows needs somewhere to write the byte count: a local when the caller passes none
     internal static bool DeviceIoControl<T>(SafeFileHandle device, uint ioControlCode, ref T inBuffer, uint inBufferSize,
         nint outBuffer, uint outBufferSize, nint bytesReturned, nint overlapped) where T : unmanaged
     {
+        uint returned;
         fixed (T* inPtr = &inBuffer)
             return DeviceIoControl(device, ioControlCode, inPtr, inBufferSize, (void*) outBuffer, outBufferSize,
-                (uint*) bytesReturned, overlapped);
+                bytesReturned == 0 ? &returned : (uint*) bytesReturned, overlapped);
     }
+
+    // The line description holds strings, so it is marshalled rather than pinned
+    [DllImport("kernel32.dll", SetLastError = true)]
+    internal static extern bool DeviceIoControl(SafeFileHandle device, uint ioControlCode, ref LineReqCreateLine inBuffer,
+        uint inBufferSize, nint outBuffer, uint outBufferSize, out uint bytesReturned, nint overlapped);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     internal static extern SafeWaitHandle CreateWaitableTimerExW(IntPtr timerAttributes, string? timerName,

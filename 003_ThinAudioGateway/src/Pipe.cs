@@ -35,7 +35,7 @@ public sealed class Pipe: IDisposable
     private const long TimerFailureTraceInterval = 1000;
 
     // Version of the line request structures sent to the driver
-    private const uint ApiVersion = 5;
+    internal const uint ApiVersion = 5;
 
     // GC latency mode is process-wide state: when multiple pipes are running
     // concurrently, the last one to stop must not undo what the others are still

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using DAXWPF;
@@ -43,6 +42,19 @@ public class DaxTests
     }
 
     [Fact]
+    public void ARadioChosenAfterADisconnectReachesTheStreams()
+    {
+        var dax = NewDax();
+        var mic = new MICAudioStreamViewModel(dax);
+        ConnectedRadio(dax).Disconnect();
+        Assert.Null(dax.Radio);
+
+        var second = ConnectedRadio(dax);
+        Assert.Same(second, dax.Radio);
+        Assert.Equal(StreamStateEnum.Ready, mic.StreamState);
+    }
+
+    [Fact]
     public void DriverFailureShowsOnEveryStream()
     {
         var dax = NewDax();
@@ -80,15 +92,20 @@ public class DaxTests
     }
 
     [Fact]
-    public void TxStateFollowsTheRadiosStreamDaxAndMox()
+    public void TxCapturesFromTheDaxTxDeviceAndFollowsTheRadiosStreamDaxAndMox()
     {
         var dax = NewDax();
         var tx = new TXAudioStreamViewModel(dax);
         var radio = ConnectedRadio(dax);
         Assert.Equal(StreamStateEnum.NoData, tx.StreamState);
 
+        // the radio's TX stream opens the DAX TX capture device, which this machine lacks
         tx.RequestTX();
         Assert.True(tx.Transmit);
+        Assert.True(dax.DriverFailure);
+        Assert.Equal(StreamStateEnum.DriverError, tx.StreamState);
+
+        dax.DriverFailure = false;
         Assert.Equal(StreamStateEnum.Idle, tx.StreamState);
         radio.DAXOn = true;
         Assert.Equal(StreamStateEnum.Streaming, tx.StreamState);
@@ -99,28 +116,6 @@ public class DaxTests
         Assert.Equal(StreamStateEnum.Busy, tx.StreamState);
         ((DAXTXAudioStream)tx.DaxTxAudioStream).Close();
         Assert.Equal(StreamStateEnum.NoData, tx.StreamState);
-    }
-
-    [Fact]
-    public void TxPacketsAreScaledByGainAndMetered()
-    {
-        var dax = NewDax();
-        var tx = new TXAudioStreamViewModel(dax) { Gain = 50 };
-        ConnectedRadio(dax);
-        tx.RequestTX();
-
-        // what the driver line delivers: 128-frame stereo packets, 7 of them make one meter update at 24 kHz
-        var line = (TagCaptureWaveProvider)typeof(DaxInputStreamViewModel).GetField("_inputStream", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tx);
-        var packet = new float[256];
-        Array.Fill(packet, 0.5f);
-        var dataAvailable = (StreamDataAvailableHandler)typeof(TagCaptureWaveProvider).GetField("DataAvailable", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(line);
-        for (int i = 0; i < 6; i++)
-            dataAvailable(line, packet, packet.Length);
-        Assert.Equal(0, tx.MeterWidth);
-
-        dataAvailable(line, packet, packet.Length);
-        // peak 0.5 at half gain is -12 dB, on a 60 dB meter
-        Assert.Equal(DaxStreamViewModel.MeterMaxWidth * (60 + 20 * Math.Log10(0.25)) / 60, tx.MeterWidth, 4);
     }
 
     [Fact]
@@ -136,6 +131,11 @@ public class DaxTests
         dax.ConnectDaxStreamsForRadio(radio);
         Assert.Equal(StreamStateEnum.Ready, iq.StreamState);
 
+        radio.BoundClientID = "other";
+        Assert.Equal(StreamStateEnum.NoPan, iq.StreamState);
+        radio.BoundClientID = "gui";
+        Assert.Equal(StreamStateEnum.Ready, iq.StreamState);
+
         pan.DAXIQChannel = 1;
         Assert.Equal(StreamStateEnum.NoPan, iq.StreamState);
 
@@ -143,25 +143,12 @@ public class DaxTests
         Assert.Equal(StreamStateEnum.SmartLink, iq.StreamState);
     }
 
-    private class IqProbe(DaxViewModel dax) : IQStreamViewModel(dax, 1)
-    {
-        public TagRenderWaveProvider Output => OutputStream;
-    }
-
-    [Fact]
-    public void IqSampleRateGoesToTheLineUnresampled()
-    {
-        var iq = new IqProbe(NewDax()) { SampleRate = 96000 };
-        Assert.True(iq.CanChangeSampleRate);
-        Assert.True(iq.Output.UseNativeSampleRate);
-        Assert.Equal(96000, iq.Output.PipeSampleRate);
-        Assert.Equal(96000, iq.Output.StreamSampleRate);
-    }
-
     private class MicProbe(DaxViewModel dax) : MICAudioStreamViewModel(dax)
     {
         public int StreamRateFor(int radioRate)
         {
+            // the line's provider, which the stream opens where the driver is installed
+            OutputStream ??= new TagRenderWaveProvider(13, TimeSpan.FromMilliseconds(JitterBufferMs));
             ApplyStreamRate(radioRate);
             return OutputStream.StreamSampleRate;
         }

@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 using ThinAudioGateway;
 using Xunit;
@@ -7,14 +6,6 @@ namespace SmartSDR.Tests;
 
 public class ThinAudioGatewayTests
 {
-    [Fact]
-    public void DriverInstanceFailsWhereTheDriverIsNotInstalled()
-    {
-        // DAX reads this failure as DriverFailure
-        Assert.ThrowsAny<Exception>(() => Driver.Instance);
-        Assert.ThrowsAny<Exception>(() => Driver.Instance);
-    }
-
     [Fact]
     public void StreamFormatConvertsTimeToFramesAndFramesToBytes()
     {

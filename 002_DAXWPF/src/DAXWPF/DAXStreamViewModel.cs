@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Flex.Smoothlake.FlexLib;
+using NAudio.CoreAudioApi;
 using ThinAudioGateway;
 
 namespace DAXWPF
@@ -78,6 +79,10 @@ namespace DAXWPF
 
                 _daxStream = value;
 
+                // a new stream starts at the channel's gain
+                if (_daxStream is RXAudioStream rxStream)
+                    rxStream.RXGain = Gain;
+
                 if (_daxStream is INotifyPropertyChanged newStream)
                     newStream.PropertyChanged += AudioStream_PropertyChanged;
             }
@@ -98,22 +103,23 @@ namespace DAXWPF
 
         protected abstract string DeviceName { get; }
 
-        // The driver's line this stream uses: its number, direction and endpoint name
-        public VirtualLineDesc Line { get; private set; }
+        // the DAX TX capture device: what Windows programs play into DAX TX arrives there
+        protected MMDevice AudioDevice
+        {
+            get { return MMDeviceHelper.GetDaxTxAudioDevice(); }
+        }
 
+        // Hands the driver this stream's line (its number, direction and endpoint name) before its pipe opens
         protected void CreateLineIfNeeded(bool capture)
         {
-            if (Line.KsName != null)
-                return;
-
-            Line = new VirtualLineDesc
+            Driver.Instance.CreateLine(new VirtualLineDesc
             {
                 id = LineId,
                 capture = capture,
                 type = VirtualLineType.LineConnector,
                 KsName = DeviceName,
                 EpName = DeviceName
-            };
+            });
         }
 
         StreamStateEnum _streamState;

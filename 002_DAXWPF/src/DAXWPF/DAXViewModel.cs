@@ -136,8 +136,9 @@ namespace DAXWPF
 		{
 			if (e.PropertyName is nameof(Mox) or nameof(DAXOn))
 				OnPropertyChanged(e.PropertyName);
-			else if (e.PropertyName == nameof(Connected))
-				Connected = Radio?.Connected ?? false;
+			// a radio that disconnects is let go, so that the next one chosen reaches the streams
+			else if (e.PropertyName == nameof(Connected) && !(Radio?.Connected ?? false))
+				DisconnectDaxStreamsForRadio(Radio);
 		}
 
 		private void API_RadioRemoved(Flex.Smoothlake.FlexLib.Radio radio)

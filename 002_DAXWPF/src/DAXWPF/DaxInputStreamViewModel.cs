@@ -9,10 +9,10 @@ namespace DAXWPF
 {
     public abstract class DaxInputStreamViewModel : DaxStreamViewModel
     {
-        private TagCaptureWaveProvider _inputStream = null;
-        private const int LineBufferMs = 50;
-        private const int TX_STREAM_RATE = 24000;
+        private WasapiCaptureWaveProvider _inputStream = null;
         private const int SAMPLES_TO_SEND = 256;
+        private const int BYTES_TO_SEND = SAMPLES_TO_SEND * sizeof(float);
+        private byte[] txSamples = new byte[BYTES_TO_SEND];
         private float[] txData = new float[SAMPLES_TO_SEND];
         private bool _transmit = false;
 
@@ -23,9 +23,10 @@ namespace DAXWPF
             _inputStream?.Dispose();
         }
 
+        // TX has no driver pipe: stop capturing from the DAX TX device
         public override void CancelPipe()
         {
-            _inputStream?.Cancel();
+            _inputStream?.Stop();
         }
 
         public override void Close()
@@ -67,17 +68,21 @@ namespace DAXWPF
             }
         }
 
-        // one packet of the driver line: SAMPLES_TO_SEND stereo float samples at the TX stream rate
-        private void OnInputDataAvailable(TagCaptureWaveProvider sender, float[] data, int sampleCount)
+        private void OnInputDataAvailable(object sender, WaveInEventArgs e)
         {
             if (Active && _transmit)
             {
-                for (int i = 0; i < txData.Length; i++)
+                while (_inputStream.Length >= txSamples.Length)
                 {
-                    txData[i] = data[i] * GainScaler;
+                    _inputStream.Read(txSamples, 0, txSamples.Length);
+                    Buffer.BlockCopy(txSamples, 0, txData, 0, txSamples.Length);
+                    for (int i = 0; i < txData.Length; i++)
+                    {
+                        txData[i] *= GainScaler;
+                    }
+                    DaxTxAudioStream?.AddTXData(txData, SendReducedBW);
+                    UpdateMeter(txData);
                 }
-                DaxTxAudioStream?.AddTXData(txData, SendReducedBW);
-                UpdateMeter(txData);
             }
         }
 
@@ -98,12 +103,9 @@ namespace DAXWPF
                 Transmit = DaxTxAudioStream.Transmit;
                 try
                 {
-                    _inputStream = new TagCaptureWaveProvider(LineId, TimeSpan.FromMilliseconds(LineBufferMs))
-                    {
-                        PipeSampleRate = 48000,
-                        StreamSampleRate = TX_STREAM_RATE
-                    };
+                    _inputStream = new WasapiCaptureWaveProvider(AudioDevice, 10);
                     _inputStream.DataAvailable += OnInputDataAvailable;
+                    _inputStream.Start();
                 }
                 catch (Exception)
                 {

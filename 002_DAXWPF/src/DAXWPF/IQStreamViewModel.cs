@@ -38,6 +38,7 @@ namespace DAXWPF
                 _radio.DAXIQStreamRemoved -= Radio_IQStreamRemoved;
                 _radio.PanadapterAdded -= Radio_PanadapterAdded;
                 _radio.PanadapterRemoved -= Radio_PanadapterRemoved;
+                _radio.PropertyChanged -= Radio_PropertyChanged;
                 foreach (var pan in _radio.PanadapterList)
                     pan.PropertyChanged -= Pan_PropertyChanged;
             }
@@ -51,6 +52,7 @@ namespace DAXWPF
                 _radio.DAXIQStreamRemoved += Radio_IQStreamRemoved;
                 _radio.PanadapterAdded += Radio_PanadapterAdded;
                 _radio.PanadapterRemoved += Radio_PanadapterRemoved;
+                _radio.PropertyChanged += Radio_PropertyChanged;
                 foreach (var pan in _radio.PanadapterList)
                     pan.PropertyChanged += Pan_PropertyChanged;
             }
@@ -70,6 +72,13 @@ namespace DAXWPF
         {
             pan.PropertyChanged -= Pan_PropertyChanged;
             Pan = FindPan();
+        }
+
+        // the pan belongs to the bound station, so it follows a change of station
+        private void Radio_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "BoundClientID")
+                Pan = FindPan();
         }
 
         private void Pan_PropertyChanged(object sender, PropertyChangedEventArgs e)

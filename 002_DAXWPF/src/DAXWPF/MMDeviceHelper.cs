@@ -15,6 +15,11 @@ namespace DAXWPF
             return GetAudioDeviceWithNameMatching($"DAX RESERVED AUDIO RX {daxChannel} (MiroLix Systems DAX Audio)", DataFlow.Render);
         }
 
+        public static MMDevice GetDaxTxAudioDevice()
+        {
+            return GetAudioDeviceWithNameMatching("DAX RESERVED AUDIO TX (MiroLix Systems DAX Audio)", DataFlow.Capture);
+        }
+
         public static MMDevice GetAudioDeviceWithNameMatching(string name, DataFlow dataFlow)
         {
             foreach (MMDevice endPoint in DeviceEnumerator.EnumerateAudioEndPoints(dataFlow, DeviceState.Active))

@@ -62,6 +62,9 @@ namespace DAXWPF
 
             _daxViewModel = new DaxViewModel(_mainViewModel);
             _daxViewModel.PropertyChanged += DAXViewModel_PropertyChanged;
+            // a driver found missing while the view model was built
+            if (_daxViewModel.DriverFailure)
+                DAXViewModelPropertyChanged(nameof(DaxViewModel.DriverFailure));
 
             DataContext = _daxViewModel;
 
@@ -513,7 +516,7 @@ namespace DAXWPF
         private void chkboxTXAudio_Click(object sender, RoutedEventArgs e)
         {
             if (sender is CheckBox checkBox)
-                checkBox.IsChecked = false;
+                checkBox.SetCurrentValue(CheckBox.IsCheckedProperty, false);
             _daxViewModel?.DAXTXAudio.RequestTX();
         }
 

@@ -4,7 +4,7 @@ using Flex.Smoothlake.FlexLib;
 
 namespace DAXWPF
 {
-    // DAX TX: what Windows programs play into the DAX TX line goes to the radio's DAX TX stream
+    // DAX TX: what Windows programs play into the DAX TX device goes to the radio's DAX TX stream
     public class TXAudioStreamViewModel : DaxInputStreamViewModel
     {
         private Radio _radio;
