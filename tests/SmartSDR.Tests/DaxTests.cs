@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using DAXWPF;
@@ -7,6 +8,9 @@ using DAXWPF.Audio;
 using Flex.Smoothlake.FlexLib;
 using Flex.Util;
 using Xunit;
+
+// The stand-in radio's station setting is read from the process's environment when a radio connects
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SmartSDR.Tests;
 
@@ -52,6 +56,24 @@ public class DaxTests
         var second = ConnectedRadio(dax);
         Assert.Same(second, dax.Radio);
         Assert.Equal(StreamStateEnum.Ready, mic.StreamState);
+    }
+
+    [Fact]
+    public void ChannelsFollowTheSlicesAndPanOfTheStationChosenOnTheRadio()
+    {
+        var dax = NewDax();
+        var rx = new AudioStreamViewModel(dax, 2);
+        var iq = new IQStreamViewModel(dax, 1);
+        Environment.SetEnvironmentVariable("STANDIN_RADIO_STATION", "Shack;A 14.074 DIGU 1;B 7.030 CW 2;IQ 1");
+        var radio = ConnectedRadio(dax);
+        Environment.SetEnvironmentVariable("STANDIN_RADIO_STATION", null);
+        Assert.Equal(StreamStateEnum.NoSlice, rx.StreamState);
+
+        // as choosing the station in DAX's station list does
+        radio.BoundClientID = radio.GuiClients.Single(c => c.Station == "Shack").ClientID;
+        Assert.Equal(7.030, rx.Slice.Freq);
+        Assert.Equal(StreamStateEnum.Ready, rx.StreamState);
+        Assert.Equal(StreamStateEnum.Ready, iq.StreamState);
     }
 
     [Fact]
