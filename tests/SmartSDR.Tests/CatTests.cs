@@ -1,15 +1,18 @@
 extern alias cat;
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO.Ports;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using cat::CatWPF;
 using cat::CatWPF.Ports;
 using cat::CatWPF.ViewModels;
+using cat::CatWPF.VSP;
 using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 using Xunit;
@@ -25,9 +28,11 @@ class CatMainViewModel : IMainViewModel
     public readonly Radio Radio = new();
     public readonly List<IPort> Ports = new();
     public readonly Dictionary<string, UsbPassthroughCable> Cables = new();
+    public readonly IVirtualSerialPortAPI Vsp = new FTVirtualSerialPortAPI();
 
     public CatMainViewModel()
     {
+        Vsp.Init();
         Radio.SliceAdded += s => { lock (_svms) _svms.Add(new SliceViewModel(s)); SliceViewModelListChanged?.Invoke(); };
         Radio.SliceRemoved += s => { lock (_svms) _svms.RemoveAll(v => v.Slice == s); SliceViewModelListChanged?.Invoke(); };
     }
@@ -52,11 +57,12 @@ class CatMainViewModel : IMainViewModel
     public int GetSliceViewModelCount() => _svms.Count;
     public void RemoveSlice(Slice slc) { }
     public void RemoveSliceViewModel(SliceViewModel svm) { }
-    public bool AddVSPPair(string port1_name, string port2_name) => false;
-    public bool RemoveVSPPair(string port1_name, string port2_name) => false;
+    public bool AddVSPPair(string port1_name, string port2_name) => Vsp.CreatePair(port1_name, port2_name);
+    public bool RemoveVSPPair(string port1_name, string port2_name) => Vsp.RemovePair(port1_name, port2_name);
     public string GetVSPPortProcess(string port_name) => "";
     public PortCommunication CreateSerialPortComm(SerialPortType type, string port, int baudrate = 9600, int databits = 8, Parity parity = Parity.None,
-        StopBits stopbits = StopBits.One, Handshake flowcontrol = Handshake.None) => new(PortCommunicationType.Serial, type, port, baudrate, databits, parity, stopbits, flowcontrol);
+        StopBits stopbits = StopBits.One, Handshake flowcontrol = Handshake.None) => type == SerialPortType.FlexVSP
+        ? new(PortCommunicationType.Serial, type, port, Vsp.GetPairName(port)) : new(PortCommunicationType.Serial, type, port, baudrate, databits, parity, stopbits, flowcontrol);
     public PortCommunication CreateTCPPortComm(ushort tcp_port) => new(PortCommunicationType.TCP, tcp_port);
     public PortCommunication CreateUDPPortComm(ushort udp_port) => new(PortCommunicationType.UDP, udp_port);
 
@@ -106,6 +112,16 @@ public class CatTests
         return Encoding.ASCII.GetString(reply);
     }
 
+    // A pseudo terminal stands for a COM port: its line opens once unlocked, and its master end shows the line's
+    // settings as the program on the other end sees them. It has no modem lines, so a PTT port's pins cannot be set on it.
+    [DllImport("libc")] private static extern int posix_openpt(int flags);
+    [DllImport("libc")] private static extern int grantpt(int fd);
+    [DllImport("libc")] private static extern int unlockpt(int fd);
+    [DllImport("libc")] private static extern nint ptsname(int fd);
+    [DllImport("libc")] private static extern int tcgetattr(int fd, byte[] termios);
+    [DllImport("libc")] private static extern nint write(int fd, byte[] buffer, nint count);
+    [DllImport("libc")] private static extern int close(int fd);
+
     [Fact]
     public void CatPortAnswersAProgramOverTcp()
     {
@@ -114,11 +130,11 @@ public class CatTests
         var port = vm.AddPort("CAT", PortCommunicationType.TCP);
         using var stream = Connect(port);
 
-        // a command may come in pieces; unknown and malformed ones are answered "?;"
+        // a command may come in pieces
         stream.Write(Encoding.ASCII.GetBytes("id;F"));
-        Assert.Equal("ID019;FA00014070000;?;?;", Exchange(stream, "A;ZZ;FA1407;", 24));
-        Assert.Equal("FA00007074000;MD9;", Exchange(stream, "FA00007074000;MD9;FA;MD;", 18));
-        Assert.Equal((7.074, "DIGU"), (a.Freq, a.DemodMode));
+        Assert.Equal("ID019;FA00014070000;", Exchange(stream, "A;", 20));
+        Assert.Equal("FA00007074000;", Exchange(stream, "FA00007074000;FA;", 14));
+        Assert.Equal(7.074, a.Freq);
         port.Close();
     }
 
@@ -130,7 +146,8 @@ public class CatTests
         var port = new CATPort("A", null, vm, null, true, true);
 
         Assert.Equal("MD6;", port.TestCommand("md"));   // RTTY reads as FSK
-        foreach (var malformed in new[] { "MD8", "MD12", "FA-0003500000", "FA0000350000X", "ID1", "AIX", "FT2" })
+        // unknown and malformed commands are answered "?;"
+        foreach (var malformed in new[] { "ZZ", "MD8", "MD12", "FA1407", "FA-0003500000", "FA0000350000X", "ID1", "AI4", "FT2" })
             Assert.Equal("?;", port.TestCommand(malformed));
         Assert.Equal("", port.TestCommand("MD7"));      // CW-R
         Assert.Equal("CW", a.DemodMode);
@@ -165,6 +182,46 @@ public class CatTests
     }
 
     [Fact]
+    public void VspPortMakesItsPairAndRemovingThePortRemovesIt()
+    {
+        var vm = new CatMainViewModel();
+        vm.AvailableSerialPorts.Add("COM7");
+        vm.AvailableSerialPorts.Add("COM107");
+
+        Assert.True(PortManager.AddPortFromPortSettings(vm, new PortSettings { Protocol = "CAT", PortCommType = PortCommunicationType.Serial,
+            SerialPortType = SerialPortType.FlexVSP, ServerSerialPortName = "COM107", ClientSerialPortName = "COM7", SliceIndex = "A" }, true));
+        var port = vm.Ports.Single();
+        Assert.Equal(("COM107", "COM7"), (vm.Vsp.GetPairName("COM7"), port.PortComm.ClientSerialPortName));
+
+        port.PortComm = null;   // as MainViewModel.RemovePort takes the port down
+        port.Close();
+        Assert.Null(vm.Vsp.GetPairName("COM7"));
+    }
+
+    [Fact]
+    public void SerialPortWhoseFirstOpenFailedIsSetUpAgainOnRetry()
+    {
+        int master = posix_openpt(0x102);   // O_RDWR | O_NOCTTY
+        grantpt(master);
+        var comm = new CatMainViewModel().CreateSerialPortComm(SerialPortType.Existing, Marshal.PtrToStringAnsi(ptsname(master)));
+        comm.SetupWinkeyer();   // as a Winkeyer port sets up its line (WinkeyerPort's constructor reaches RadioViewModel's WPF types)
+        var received = new List<string>();
+        comm.PortDataReceived += data => { lock (received) received.Add(data); };
+        Assert.True(comm.Disabled);
+
+        unlockpt(master);
+        Assert.True(comm.Retry());
+        var termios = new byte[64];
+        tcgetattr(master, termios);
+        uint cflag = BitConverter.ToUInt32(termios, 8);
+        Assert.Equal((9u, 0x40u), (cflag & 0x100F, cflag & 0x40));   // B1200, CSTOPB: the Winkeyer's 1200 baud, 2 stop bits
+        write(master, Encoding.ASCII.GetBytes("CQ"), 2);
+        Assert.True(SpinWait.SpinUntil(() => { lock (received) return string.Concat(received) == "CQ"; }, 5000));
+        comm.Close();
+        close(master);
+    }
+
+    [Fact]
     public void OtrspPortSwitchesReceiversOverTcp()
     {
         var vm = new CatMainViewModel();
@@ -190,7 +247,7 @@ public class CatTests
         using var sender = new UdpClient();
         sender.Send(Encoding.ASCII.GetBytes("<spot><dxcall>K1ABC</dxcall>"), new IPEndPoint(IPAddress.Loopback, port.PortComm.UDPPortNumber));
         Assert.True(SpinWait.SpinUntil(() => { lock (received) return received.Count == 1; }, 5000));
-        Assert.EndsWith("<spot><dxcall>K1ABC</dxcall>", received[0]);
+        Assert.Equal("UDP " + port.PortComm.UDPPortNumber + " [rcvd]: <spot><dxcall>K1ABC</dxcall>", received[0]);
         port.Close();
     }
 

@@ -63,6 +63,9 @@ namespace CatWPF
 						case PortCommunicationType.TCP:
 							portInfo = "TCP Port " + _port.PortComm.TCPPortNumber.ToString();
 							break;
+						case PortCommunicationType.UDP:
+							portInfo = "UDP Port " + _port.PortComm.UDPPortNumber.ToString();
+							break;
 					}
 				}
 			}

@@ -235,7 +235,7 @@ namespace CatWPF.Ports
         }
 
         /// <summary>
-        /// AI: Auto Information, AIn sets it (0 is off), AI reads it
+        /// AI: Auto Information, AIn sets it (n 0..3, 0 is off), AI reads it
         /// </summary>
         private string Parse_AI(string param)
         {
@@ -244,7 +244,7 @@ namespace CatWPF.Ports
                 return "AI" + _autoInfo + ";";
             }
 
-            if (param.Length != 1 || !char.IsAsciiDigit(param[0]))
+            if (param.Length != 1 || param[0] < '0' || param[0] > '3')
             {
                 return "?;";
             }

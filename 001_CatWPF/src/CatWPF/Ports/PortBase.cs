@@ -404,6 +404,20 @@ namespace CatWPF.Ports
                         }
                     }
                     break;
+                case PortCommunicationType.UDP:
+                    {
+                        header = "UDP " + _portComm.UDPPortNumber.ToString();
+
+                        if (is_reply == false)
+                        {
+                            header += " [rcvd]: ";
+                        }
+                        else
+                        {
+                            header += " [sent]: ";
+                        }
+                    }
+                    break;
             }
 
             return header;

@@ -36,6 +36,7 @@ namespace CatWPF.Ports
         private bool _serialUseDTR = true;			// true - use serial port DTR to set PTT
         private bool _serialPinActiveLow = true;	// true - active when CTS and DSR are low and so on.
         private bool _serialUsePins = false;		// Enables/Disables RTS and DTR valid only for COM ports	
+        private bool _serialWinkeyer = false;	// true - the port runs at the Winkeyer's 1200 baud, 2 stop bits
 
         //-------------------------- 
         // TCP Port Members
@@ -234,7 +235,10 @@ namespace CatWPF.Ports
         public void SetupWinkeyer()
         {
             if (this._portCommType == PortCommunicationType.Serial)
+            {
+                this._serialWinkeyer = true;
                 this.SetupWinkeyerSerial();
+            }
         }
 
         #endregion
@@ -337,6 +341,12 @@ namespace CatWPF.Ports
                     this.SerialClose();
 
                 this._serverSerialPort = sport;
+
+                // a port opened again by Retry is set up as the first one was
+                if (this._serialUsePins)
+                    this.SerialSetupPins(true);
+                if (this._serialWinkeyer)
+                    this.SetupWinkeyerSerial();
 
                 try
                 {
