@@ -2,6 +2,7 @@
 // AutoDX, log modules, waveforms, remote audio streams): in-memory state; Close/Remove takes a part off its radio.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Flex.Smoothlake.FlexLib
 {
@@ -194,11 +195,18 @@ namespace Flex.Smoothlake.FlexLib
     public class RXRemoteAudioStream : RXAudioStream
     {
         internal RXRemoteAudioStream(Radio radio) : base(radio) { }
+
+        public event Action<RXRemoteAudioStream, byte[]> OpusPacketReceived;
+
+        // The radio's packets for this client arrive here
+        internal void ReceivePacket(byte[] packet) => OpusPacketReceived?.Invoke(this, packet);
     }
 
     public class TXRemoteAudioStream : ObservableModel
     {
         private readonly Radio _radio;
+        private byte[] _lastPacket;
+        private long _packetsSent;
 
         internal TXRemoteAudioStream(Radio radio)
         {
@@ -207,6 +215,13 @@ namespace Flex.Smoothlake.FlexLib
         }
 
         public uint ClientHandle { get; }
+
+        // The radio takes the packets; it keeps the count and the last one
+        public void AddTXData(byte[] packet)
+        {
+            _lastPacket = packet;
+            Interlocked.Increment(ref _packetsSent);
+        }
 
         public void Close() => _radio.CloseStream(this);
     }
