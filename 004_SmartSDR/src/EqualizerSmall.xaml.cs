@@ -28,6 +28,8 @@ namespace SmartSDR
 
 			_equalizerViewModel = new EqualizerViewModel(radio);
 			DataContext = _equalizerViewModel;
+			chkboxRXEQ.IsChecked = _equalizerViewModel.EQ_select == EqualizerSelect.rx;
+			chkboxTXEQ.IsChecked = _equalizerViewModel.EQ_select == EqualizerSelect.tx;
 		}
 
 		internal void RefreshEqualizer()

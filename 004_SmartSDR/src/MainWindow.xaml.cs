@@ -133,9 +133,10 @@ namespace SmartSDR
         {
             if (_radioViewModel != null) _radioViewModel.PropertyChanged -= RadioViewModel_PropertyChanged;
             _radioViewModel = _mainViewModel.RadioViewModel;
-            cwxView.RadioViewModel = _radioViewModel;
+            cwxView.IsEnabled = _radioViewModel != null;
             if (_radioViewModel == null) return;
 
+            cwxView.RadioViewModel = _radioViewModel;
             _radioViewModel.WanSettingsViewModel = _mainViewModel.WanSettingsViewModel;
             _radioViewModel.PropertyChanged += RadioViewModel_PropertyChanged;
             equalizerSmall.Init(_radioViewModel.Radio, _mainViewModel);

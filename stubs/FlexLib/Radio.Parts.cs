@@ -196,6 +196,7 @@ namespace Flex.Smoothlake.FlexLib
                     DemodMode = string.IsNullOrEmpty(demodMode) ? "USB" : demodMode, Freq = freqMHz == 0 ? pan.CenterFreq : freqMHz };
                 SliceList.Add(slc);
             }
+            Raise(nameof(SlicesRemaining));
             SliceAdded?.Invoke(slc);
             return slc;
         }
@@ -203,6 +204,7 @@ namespace Flex.Smoothlake.FlexLib
         internal void RemoveSlice(Slice slc)
         {
             lock (SliceList) if (!SliceList.Remove(slc)) return;
+            Raise(nameof(SlicesRemaining));
             if (ActiveSlice == slc) ActiveSlice = null;
             if (TransmitSlice == slc) TransmitSlice = null;
             SliceRemoved?.Invoke(slc);

@@ -55,7 +55,11 @@ namespace Flex.Smoothlake.FlexLib
         public bool LowBandwidthConnect { get => Get<bool>(); set => Set(value); }
         public string UpdateStatus { get => Get<string>(); set => Set(value); }
         public bool UpdateFailed { get => Get<bool>(); set => Set(value); }
-        public int SlicesRemaining { get => Get<int>(); set => Set(value); }
+        // The slices this client can still open: one per slice letter of the model it does not use yet
+        public int SlicesRemaining
+        {
+            get { lock (SliceList) return ModelInfo.GetModelInfoForModel(Model).SliceList.Count - SliceList.Count(s => s.ClientHandle == ClientHandle); }
+        }
         public int PanadaptersRemaining
         {
             get { lock (PanadapterList) return ModelInfo.GetModelInfoForModel(Model).MaxPanadapters - PanadapterList.Count; }
@@ -371,6 +375,7 @@ namespace Flex.Smoothlake.FlexLib
                     Freq = slc.Freq, DemodMode = slc.DemodMode, Panadapter = slc.Panadapter, FilterLow = slc.FilterLow, FilterHigh = slc.FilterHigh };
                 SliceList.Add(clone);
             }
+            Raise(nameof(SlicesRemaining));
             SliceAdded?.Invoke(clone);
             return clone;
         }

@@ -36,6 +36,12 @@ namespace Flex.Smoothlake.FlexLib
         public int DIGLOffset { get => Get<int>(); set => Set(value); }
         public int DIGUOffset { get => Get<int>(); set => Set(value); }
         public int AGCLevel { get => Get<int>(); set => Set(value); }
+        public string AGCMode { get => Get<string>(); set => Set(value); }
+        public string RXAnt { get => Get<string>(); set => Set(value); }
+        public string TXAnt { get => Get<string>(); set => Set(value); }
+        public bool NROn { get => Get<bool>(); set => Set(value); }
+        public bool NBOn { get => Get<bool>(); set => Set(value); }
+        public bool ANFOn { get => Get<bool>(); set => Set(value); }
         public bool APFOn { get => Get<bool>(); set => Set(value); }
         public int APFLevel { get => Get<int>(); set => Set(value); }
         public bool SquelchOn { get => Get<bool>(); set => Set(value); }

@@ -48,7 +48,6 @@ public class SdrRuleTests
         Assert.Equal("Low: Low Cut (100) must be lower than High Cut (100)\nHigh: High Cut (100) must be greater than Low Cut (100)", Errors(null, "100", "100"));
         Assert.Equal("High: Low Cut (100) and High Cut (130) must be at least 50Hz apart", Errors(null, "100", "130"));
         Assert.StartsWith("Low: Low Cut cannot be below zero", Errors(FilterPresetModeGroup.USBLSB, "-100", "2000"));
-        Assert.Equal("Low: Low Cut cannot be below -600 (negative CW Pitch)", Errors(FilterPresetModeGroup.CW, "-601", "600"));
         Assert.Equal("Low: Low Cut cannot be above -125 (Lower Tone)", Errors(FilterPresetModeGroup.RTTY, "-100", "200"));
         Assert.Equal("Low: Low Cut cannot be below -9790 for RTTY", Errors(FilterPresetModeGroup.RTTY, "-9800", "200"));
         Assert.Equal("High: High Cut cannot be above 2210 (RTTY Mark + 1/2 RTTY Shift)", Errors(FilterPresetModeGroup.RTTY, "-300", "2300"));

@@ -54,6 +54,8 @@ namespace SmartSDR.Applications
 
         private void App_Exit(object sender, ExitEventArgs e)
         {
+            // keep what the windows wrote without saving (placements, layouts) as they closed
+            Settings.Default.Save();
             CloseAppMutex();
         }
 

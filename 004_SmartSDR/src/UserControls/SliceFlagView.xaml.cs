@@ -41,6 +41,7 @@ namespace SmartSDR.UserControls
             }
 
             _radioViewModel = radioViewModel;
+            chkboxQSK.DataContext = radioViewModel;
 
             // configure the visuals
             txtFreqMajor.PreviewMouseLeftButtonDown += txtFreqMajor_PreviewMouseLeftButtonDown;
@@ -788,6 +789,49 @@ namespace SmartSDR.UserControls
             }
 
             #endregion
+        }
+
+        // ----------------------------------------------------------------------
+        // On Checked/Unchecked for the menu boxes
+        // Open the box's panel in place of the others; unchecking it closes the panel
+
+        private void chkboxMenu_Checked(object sender, RoutedEventArgs e)
+        {
+            foreach (CheckBox menu in new[] { chkboxSRVolumeMenu, chkboxDSPMenu, chkboxModeMenu, chkboxR_XITMenu, chkboxDAXMenu })
+            {
+                if (menu != sender)
+                    menu.IsChecked = false;
+            }
+
+            if (sender == chkboxSRVolumeMenu)
+            {
+                if (_radioViewModel?.Radio?.DiversityIsAllowed == true && _sliceViewModel?.DiversityChild == false)
+                    VisualStateManager.GoToState(this, "AudioInDiversity", true);
+                else
+                    VisualStateManager.GoToState(this, "AudioIn", true);
+            }
+            else if (sender == chkboxDSPMenu)
+                VisualStateManager.GoToState(this, "DSPIn", true);
+            else if (sender == chkboxModeMenu)
+                VisualStateManager.GoToState(this, "ModeIn", true);
+            else if (sender == chkboxR_XITMenu)
+                VisualStateManager.GoToState(this, "RXITIn", true);
+            else if (sender == chkboxDAXMenu)
+                VisualStateManager.GoToState(this, "DAXIn", true);
+        }
+
+        private void chkboxMenu_Unchecked(object sender, RoutedEventArgs e)
+        {
+            if (sender == chkboxSRVolumeMenu)
+                VisualStateManager.GoToState(this, "AudioOut", true);
+            else if (sender == chkboxDSPMenu)
+                VisualStateManager.GoToState(this, "DSPOut", true);
+            else if (sender == chkboxModeMenu)
+                VisualStateManager.GoToState(this, "ModeOut", true);
+            else if (sender == chkboxR_XITMenu)
+                VisualStateManager.GoToState(this, "RXITOut", true);
+            else if (sender == chkboxDAXMenu)
+                VisualStateManager.GoToState(this, "DaxOut", true);
         }
 
         private void chkboxPinVolumeMenu_MouseRightButtonUp(object sender, MouseButtonEventArgs e)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Windows;
 using Flex.UiWpfFramework.Mvvm;
 
@@ -32,7 +33,7 @@ namespace SmartSDR.ViewModels
         #region Public properties
 
         /// <summary>The spots this label stands for</summary>
-        public List<SpotViewModel> SpotsToAdd { get; } = new List<SpotViewModel>();
+        public ObservableCollection<SpotViewModel> SpotsToAdd { get; } = new ObservableCollection<SpotViewModel>();
 
         /// <summary>The spot whose colors the label takes</summary>
         public SpotViewModel SpotWithMaxPriority { get; set; }

@@ -325,7 +325,8 @@ namespace SmartSDR.ViewModels
         }
 
         /// <summary>
-        /// F1 to F12 send the CWX macro of the same number, unless a control holds the keyboard
+        /// F1 to F12 send the CWX macro of the same number, unless a control holds the keyboard; outside CW, with
+        /// the DVK's F-keys on, they play the DVK recording of that number instead
         /// </summary>
         public void HandleFKey(KeyEventArgs e)
         {
@@ -336,7 +337,15 @@ namespace SmartSDR.ViewModels
             if (key < Key.F1 || key > Key.F12)
                 return;
 
-            CWXViewModel.SendMacro(key - Key.F1 + 1);
+            int number = key - Key.F1 + 1;
+            DVKViewModel dvk = _radioViewModel?.DVKViewModel;
+            if (dvk != null && dvk.FKeysEnabled && !string.IsNullOrEmpty(TXMode) && !TXMode.Contains("CW"))
+            {
+                if (dvk.SelectRecording((uint)number))
+                    dvk.PlaybackCommand.Execute(null);
+            }
+            else
+                CWXViewModel.SendMacro(number);
             e.Handled = true;
         }
 

@@ -228,6 +228,7 @@ namespace SmartSDR.ViewModels
 
         private void OnActivePanChanged(EventArgs e)
         {
+            RaisePropertyChanged("ActivePan");
             ActivePanChanged?.Invoke(this, e);
         }
 

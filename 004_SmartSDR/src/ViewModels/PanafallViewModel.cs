@@ -35,6 +35,7 @@ namespace SmartSDR.ViewModels
         private uint _fallPauseTimecode;
         private uint _newestFallTimecode;
         private int _checkFlags;
+        private bool _allowNewSlices;
         private Visibility _popoutButtonVisibility = Visibility.Visible;
         private readonly string[] _xvtrNames = new string[MainViewModel.MAX_XVTRS];
 
@@ -58,6 +59,9 @@ namespace SmartSDR.ViewModels
             _panadapter.PropertyChanged += Panadapter_PropertyChanged;
             if (_waterfall != null)
                 _waterfall.DataReady += Waterfall_DataReady;
+
+            _allowNewSlices = radio.SlicesRemaining > 0;
+            _radio.PropertyChanged += Radio_PropertyChanged;
 
             PanSpotManager = new PanSpotManager(this, radio, spotsGlobalSettingsViewModel);
         }
@@ -114,6 +118,12 @@ namespace SmartSDR.ViewModels
             }
         }
 
+        private void Radio_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "SlicesRemaining")
+                AllowNewSlices = _radio.SlicesRemaining > 0;
+        }
+
         private void Waterfall_DataReady(Waterfall fall, WaterfallTile tile)
         {
             if (tile.Timecode > _newestFallTimecode)
@@ -148,6 +158,7 @@ namespace SmartSDR.ViewModels
         public void Close(bool closePanadapter)
         {
             _panadapter.PropertyChanged -= Panadapter_PropertyChanged;
+            _radio.PropertyChanged -= Radio_PropertyChanged;
             if (_waterfall != null)
                 _waterfall.DataReady -= Waterfall_DataReady;
             PanSpotManager.Dispose();
@@ -359,9 +370,18 @@ namespace SmartSDR.ViewModels
         }
 
         /// <summary>
-        /// Cleared while a new slice is being requested on this panadapter
+        /// Cleared while a new slice is being requested on this panadapter; follows whether the radio has a slice left
         /// </summary>
-        public bool AllowNewSlices { get; set; } = true;
+        public bool AllowNewSlices
+        {
+            get => _allowNewSlices;
+            set
+            {
+                if (_allowNewSlices == value) return;
+                _allowNewSlices = value;
+                RaisePropertyChanged("AllowNewSlices");
+            }
+        }
 
         public Visibility PopoutButtonVisibility
         {

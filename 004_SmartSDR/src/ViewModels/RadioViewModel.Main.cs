@@ -817,6 +817,7 @@ namespace SmartSDR.ViewModels
             {
                 if (!SetField(ref _frontSpeakerMute, value, nameof(FrontSpeakerMute), r => r.FrontSpeakerMute = value)) return;
                 Settings.Default.FrontSpeakerMute = value;
+                Settings.Default.Save();
             }
         }
 
@@ -902,6 +903,7 @@ namespace SmartSDR.ViewModels
             {
                 if (Settings.Default.SnapTune == value) return;
                 Settings.Default.SnapTune = value;
+                Settings.Default.Save();
                 RaisePropertyChanged(nameof(SnapTune));
             }
         }

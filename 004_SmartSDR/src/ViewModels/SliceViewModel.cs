@@ -222,6 +222,12 @@ namespace SmartSDR.ViewModels
             set => _slice.AGCLevel = value;
         }
 
+        public string AGCMode
+        {
+            get => _slice.AGCMode;
+            set => _slice.AGCMode = value;
+        }
+
         public bool APFOn
         {
             get => _slice.APFOn;
@@ -244,6 +250,24 @@ namespace SmartSDR.ViewModels
         {
             get => _slice.SquelchLevel;
             set => _slice.SquelchLevel = value;
+        }
+
+        public bool NROn
+        {
+            get => _slice.NROn;
+            set => _slice.NROn = value;
+        }
+
+        public bool NBOn
+        {
+            get => _slice.NBOn;
+            set => _slice.NBOn = value;
+        }
+
+        public bool ANFOn
+        {
+            get => _slice.ANFOn;
+            set => _slice.ANFOn = value;
         }
 
         public bool Lock
@@ -288,6 +312,24 @@ namespace SmartSDR.ViewModels
         {
             get => _slice.IsTransmitSlice;
             set => _slice.IsTransmitSlice = value;
+        }
+
+        public string RXAnt
+        {
+            get => _slice.RXAnt;
+            set => _slice.RXAnt = value;
+        }
+
+        public string TXAnt
+        {
+            get => _slice.TXAnt;
+            set => _slice.TXAnt = value;
+        }
+
+        public int DAXChannel
+        {
+            get => _slice.DAXChannel;
+            set => _slice.DAXChannel = value;
         }
 
         public bool DiversityOn
