@@ -222,8 +222,8 @@ namespace Flex.Smoothlake.FlexLib
         }
         public uint TXClientHandle { get => Get<uint>(); private set => Set(value); }
 
-        // A new slice for the panadapter's client under the first letter it does not use; "" and 0 leave the mode USB and
-        // the frequency at the panadapter's centre
+        // A new slice for the panadapter's client under the first letter it does not use, while the radio has slices
+        // left; "" and 0 leave the mode USB and the frequency at the panadapter's centre
         public Slice RequestSlice(Panadapter pan, string demodMode, double freqMHz)
         {
             Slice slc;
@@ -231,7 +231,7 @@ namespace Flex.Smoothlake.FlexLib
             {
                 string letter = ModelInfo.GetModelInfoForModel(Model).SliceList
                     .FirstOrDefault(l => !SliceList.Any(s => s.ClientHandle == pan.ClientHandle && s.Letter == l));
-                if (letter == null) return null;
+                if (letter == null || SlicesRemaining <= 0) return null;
                 slc = new Slice(this) { ClientHandle = pan.ClientHandle, Letter = letter, Panadapter = pan, TuneStep = 100,
                     DemodMode = string.IsNullOrEmpty(demodMode) ? "USB" : demodMode, Freq = freqMHz == 0 ? pan.CenterFreq : freqMHz };
                 SliceList.Add(slc);

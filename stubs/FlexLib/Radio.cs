@@ -387,7 +387,8 @@ namespace Flex.Smoothlake.FlexLib
             lock (SliceList) return SliceList.ToArray();
         }
 
-        // A copy of the slice for the same client, under the first letter that client does not use yet (null when all are used)
+        // A copy of the slice for the same client, under the first letter that client does not use yet (null when all are
+        // used, or the radio has no slice left)
         public Slice RequestCloneSliceBlocking(Slice slc)
         {
             Slice clone;
@@ -395,7 +396,7 @@ namespace Flex.Smoothlake.FlexLib
             {
                 string letter = ModelInfo.GetModelInfoForModel(Model).SliceList
                     .FirstOrDefault(l => !SliceList.Any(s => s.ClientHandle == slc.ClientHandle && s.Letter == l));
-                if (letter == null) return null;
+                if (letter == null || SlicesRemaining <= 0) return null;
                 clone = new Slice(this) { ClientHandle = slc.ClientHandle, Letter = letter, Mute = slc.Mute, AudioPan = slc.AudioPan, SampleRate = slc.SampleRate,
                     Freq = slc.Freq, DemodMode = slc.DemodMode, Panadapter = slc.Panadapter, FilterLow = slc.FilterLow, FilterHigh = slc.FilterHigh };
                 SliceList.Add(clone);
