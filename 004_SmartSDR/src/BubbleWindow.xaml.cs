@@ -12,6 +12,12 @@ namespace SmartSDR
             InitializeComponent();
         }
 
+        public void AddBubble(ExceptionBubble bubble)
+        {
+            stackBubbles.Children.Add(bubble);
+            Show();
+        }
+
         public void RemoveBubble(ExceptionBubble bubble)
         {
             bubble.Close();

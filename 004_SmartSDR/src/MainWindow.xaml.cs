@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -47,6 +48,9 @@ namespace SmartSDR
         private MemoryChannelPanel _memoryChannelPanel;
         private WaveformManager _waveformManager;
         private FlexControlWindow _flexControlWindow;
+        private RadioSetupWindow _radioSetupWindow;
+        private PushNotificationMainWindow _pushNotificationWindow;
+        private BubbleWindow _bubbleWindow;
 
         public MainWindow()
         {
@@ -56,6 +60,7 @@ namespace SmartSDR
             _mainViewModel.PropertyChanged += MainViewModel_PropertyChanged;
             _mainViewModel.PanafallManager.PanafallViewModelAdded += PanafallManager_PanafallViewModelAdded;
             _mainViewModel.PanafallManager.PanafallViewModelRemoved += PanafallManager_PanafallViewModelRemoved;
+            _mainViewModel.PushNotificationViewModel.Messages.CollectionChanged += PushNotificationMessages_CollectionChanged;
             DataContext = _mainViewModel;
 
             _mainViewModel.CWXViewModel = cwxView.CWXViewModel;
@@ -188,6 +193,19 @@ namespace SmartSDR
         }
 
         private void mnuSelectRadio_Click(object sender, RoutedEventArgs e) => ShowRadioChooser();
+
+        private void mnuRadioSetup_Click(object sender, RoutedEventArgs e) => ShowWindow(ref _radioSetupWindow, m => new RadioSetupWindow(m));
+
+        // Each message the radio puts up pops up in a bubble that closes by itself
+        private void PushNotificationMessages_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            foreach (PushNotificationMessageViewModel message in e.NewItems ?? new List<PushNotificationMessageViewModel>())
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    _bubbleWindow ??= new BubbleWindow { Owner = this };
+                    _bubbleWindow.AddBubble(new ExceptionBubble(message.Severity, message.Message));
+                }));
+        }
         #endregion
 
         #region Panadapters
@@ -395,6 +413,17 @@ namespace SmartSDR
         private void mnuMemory_Click(object sender, RoutedEventArgs e) => ShowWindow(ref _memoryChannelPanel, m => new MemoryChannelPanel(m));
         private void mnuWaveforms_Click(object sender, RoutedEventArgs e) => ShowWindow(ref _waveformManager, m => new WaveformManager(m));
         private void mnuFlexControl_Click(object sender, RoutedEventArgs e) => ShowWindow(ref _flexControlWindow, m => new FlexControlWindow(m));
+
+        private void mnuNotifications_Click(object sender, RoutedEventArgs e)
+        {
+            if (_pushNotificationWindow == null)
+            {
+                _pushNotificationWindow = new PushNotificationMainWindow(_mainViewModel.PushNotificationViewModel);
+                _pushNotificationWindow.Closed += (s, a) => _pushNotificationWindow = null;
+            }
+            _pushNotificationWindow.Show();
+            _pushNotificationWindow.Activate();
+        }
         #endregion
     }
 }

@@ -70,10 +70,8 @@ namespace Flex.Smoothlake.FlexLib
 
         public DVKStatus Status { get => Get<DVKStatus>(); private set => Set(value); }
 
-        // The last message the DVK put up for the user
-        public (MessageSeverity Severity, string Text) Warning { get => Get<(MessageSeverity, string)>(); private set => Set(value); }
-
-        public void ShowWarning(MessageSeverity severity, string text) => Warning = (severity, text);
+        // A message the DVK puts up for the user: it comes as one of the radio's messages
+        public void ShowWarning(MessageSeverity severity, string text) => _radio.ReportMessage(severity, text);
 
         public void SendCommand(DVKCommand command) => SendCommandAsync(command).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
 

@@ -70,13 +70,16 @@ namespace Flex.Smoothlake.FlexLib
         public int Index { get; }
         public int Order { get => Get<int>(); set => Set(value); }
         public string Name { get => Get<string>(); set => Set(value); }
-        public double RFFreq { get => Get<double>(); set => Set(value); }
-        public double IFFreq { get => Get<double>(); set => Set(value); }
+        public double RFFreq { get => Get<double>(); set { Set(value); UpdateValid(); } }
+        public double IFFreq { get => Get<double>(); set { Set(value); UpdateValid(); } }
         public double LOError { get => Get<double>(); set => Set(value); }
         public double RXGain { get => Get<double>(); set => Set(value); }
         public bool RXOnly { get => Get<bool>(); set => Set(value); }
         public double MaxPower { get => Get<double>(); set => Set(value); }
         public bool Valid { get => Get<bool>(); set => Set(value); }
+
+        // The radio takes a band whose RF and IF are set and whose LO (RF - IF) is not below zero
+        private void UpdateValid() => Valid = RFFreq > 0 && IFFreq > 0 && RFFreq >= IFFreq;
 
         public void Remove() => _radio.RemoveXvtr(this);
     }

@@ -296,6 +296,18 @@ namespace Flex.Smoothlake.FlexLib
         public List<Xvtr> XvtrList { get; } = new List<Xvtr>();
         public event Action<Xvtr> XvtrAdded, XvtrRemoved;
 
+        // A new transverter, placed after the others
+        public void RequestXvtr()
+        {
+            Xvtr xvtr;
+            lock (XvtrList)
+            {
+                xvtr = new Xvtr(this, XvtrList.Select(x => x.Index).DefaultIfEmpty(-1).Max() + 1) { Order = XvtrList.Select(x => x.Order).DefaultIfEmpty(-1).Max() + 1 };
+                XvtrList.Add(xvtr);
+            }
+            XvtrAdded?.Invoke(xvtr);
+        }
+
         internal void RemoveXvtr(Xvtr xvtr)
         {
             lock (XvtrList) if (!XvtrList.Remove(xvtr)) return;
@@ -404,6 +416,16 @@ namespace Flex.Smoothlake.FlexLib
     {
         private readonly List<NtpSource> _ntpSources = new List<NtpSource>();
 
+        // The messages the radio puts up for the user
+        public event Action<MessageSeverity, string> MessageReceived;
+
+        internal void ReportMessage(MessageSeverity severity, string msg) => MessageReceived?.Invoke(severity, msg);
+
+        public List<NtpSource> NtpSourceList
+        {
+            get { lock (_ntpSources) return _ntpSources.ToList(); }
+        }
+
         public NtpSource FindNtpSourceById(string id)
         {
             lock (_ntpSources) return _ntpSources.FirstOrDefault(s => s.ID == id);
@@ -419,6 +441,7 @@ namespace Flex.Smoothlake.FlexLib
                     _ntpSources.Add(new NtpSource(id) { Address = address, Directive = directive, Description = description, Prefer = prefer });
                     resp = 0;
                 }
+            if (resp == 0) Raise(nameof(NtpSourceList));
             reply?.Invoke(Interlocked.Increment(ref _lastCommandSeq), resp, "");
         }
 

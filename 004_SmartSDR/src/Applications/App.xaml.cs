@@ -77,8 +77,17 @@ namespace SmartSDR.Applications
                 return;
             }
 
-            MessageBox.Show(GenerateMessageFromException(ex), "Unhandled Error (Non-UI Thread)", MessageBoxButton.OK, MessageBoxImage.Error);
+            ShowFatalError("Unhandled Error (Non-UI Thread)", GenerateMessageFromException(ex));
         }
+
+        // The program ends after this error: it is shown, on the UI thread, before it does
+        private void ShowFatalError(string header, string description) => Dispatcher.Invoke(() =>
+        {
+            var popup = new FatalErrorPopup { Title = header };
+            popup.lblHeader.Text = header;
+            popup.lblDesc.Text = description;
+            popup.ShowDialog();
+        });
 
         // Detects the race in SerialStream's background event loop, where DangerousAddRef
         // hits an already-disposed serial port handle after the port has been closed.

@@ -254,6 +254,9 @@ namespace SmartSDR.UserControls
 
                 //display the tx meter to display
                 _txVisibilitySetting[value.Name] = Visibility.Visible;
+
+                foreach (BaseMeter meter in new BaseMeter[] { AnalogRFPowerMeterDualBottom, AnalogCompressionMeterDualBottom, AnalogSWRMeterDualBottom, AnalogMicLevelMeterDualBottom })
+                    meter.Visibility = _txVisibilitySetting[meter.GetType().Name];
             }
         }
         #endregion

@@ -67,6 +67,9 @@ namespace SmartSDR.ViewModels
         /// </summary>
         public CWXViewModel CWXViewModel { get; set; }
 
+        /// <summary>The messages the radio has put up for the user</summary>
+        public PushNotificationViewModel PushNotificationViewModel { get; } = new PushNotificationViewModel();
+
         /// <summary>The slices of the bound station</summary>
         public SafeObservableCollection<SliceViewModel> AvailableSlices => SliceManager.SliceViewModels;
 
@@ -156,6 +159,7 @@ namespace SmartSDR.ViewModels
                     radio.XvtrRemoved += Radio_XvtrChanged;
                 }
                 UpdateXvtrNames();
+                PushNotificationViewModel.Radio = radio;
 
                 if (_radioViewModel != null && CWXViewModel != null)
                     CWXViewModel.RadioViewModel = _radioViewModel;

@@ -1,22 +1,25 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Windows.Documents;
+using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 
 namespace SmartSDR.ViewModels
 {
     /// <summary>
-    /// One push notification: its text, shown as a document whose web addresses are links
+    /// One push notification: its severity and text, shown as a document whose web addresses are links
     /// </summary>
     public class PushNotificationMessageViewModel : ObservableObject
     {
         private static readonly Regex UrlRegex = new Regex(@"https?://\S+");
 
-        public PushNotificationMessageViewModel(string message)
+        public PushNotificationMessageViewModel(MessageSeverity severity, string message)
         {
+            Severity = severity;
             Message = message;
         }
 
+        public MessageSeverity Severity { get; }
         public string Message { get; }
 
         private FlowDocument _richContent;

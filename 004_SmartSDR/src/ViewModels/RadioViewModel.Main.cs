@@ -179,6 +179,9 @@ namespace SmartSDR.ViewModels
                     _radio.CompPeakDataReady -= CompPeak_DataReady;
                     _radio.UsbCableAdded -= Radio_UsbCableAdded;
                     _radio.UsbCableRemoved -= Radio_UsbCableRemoved;
+                    _radio.XvtrAdded -= Radio_XvtrAdded;
+                    _radio.XvtrRemoved -= Radio_XvtrRemoved;
+                    _radio.MicDataReady -= Mic_DataReady;
                 }
 
                 _radio = value;
@@ -195,11 +198,16 @@ namespace SmartSDR.ViewModels
                 _radio.CompPeakDataReady += CompPeak_DataReady;
                 _radio.UsbCableAdded += Radio_UsbCableAdded;
                 _radio.UsbCableRemoved += Radio_UsbCableRemoved;
+                _radio.XvtrAdded += Radio_XvtrAdded;
+                _radio.XvtrRemoved += Radio_XvtrRemoved;
+                _radio.MicDataReady += Mic_DataReady;
 
                 lock (_radio.GuiClientsLockObj)
                     foreach (GUIClient client in _radio.GuiClients) GuiClients.Add(client);
                 lock (_radio.MemoryList)
                     foreach (Memory memory in _radio.MemoryList) MemoryList.Add(memory);
+                lock (_radio.XvtrList)
+                    foreach (Xvtr xvtr in _radio.XvtrList) XvtrList.Add(new XvtrViewModel(xvtr));
 
                 foreach (string name in DISCOVERY_PROPERTIES)
                     Radio_PropertyChanged(_radio, new PropertyChangedEventArgs(name));
@@ -477,16 +485,18 @@ namespace SmartSDR.ViewModels
         #endregion
 
         #region Transmit meters
-        private float _forwardPower, _swr, _micPeak, _compPeak;
+        private float _forwardPower, _swr, _mic, _micPeak, _compPeak;
 
         // Forward power in watts (the radio reports dBm)
         public float ForwardPower { get => _forwardPower; private set => SetField(ref _forwardPower, (float)Math.Round(Math.Pow(10, (value - 30.0) / 10.0), 1), nameof(ForwardPower)); }
         public float SWR { get => _swr; private set => SetField(ref _swr, value, nameof(SWR)); }
+        public float Mic { get => _mic; private set => SetField(ref _mic, value, nameof(Mic)); }
         public float MicPeak { get => _micPeak; private set => SetField(ref _micPeak, value, nameof(MicPeak)); }
         public float CompPeak { get => _compPeak; private set => SetField(ref _compPeak, value, nameof(CompPeak)); }
 
         private void ForwardPower_DataReady(float data) { if (!float.IsNaN(data)) ForwardPower = data; }
         private void SWR_DataReady(float data) { if (!float.IsNaN(data)) SWR = data; }
+        private void Mic_DataReady(float data) { if (!float.IsNaN(data)) Mic = data; }
         private void MicPeak_DataReady(float data) { if (!float.IsNaN(data)) MicPeak = data; }
         private void CompPeak_DataReady(float data) { if (!float.IsNaN(data)) CompPeak = data; }
         #endregion
@@ -1108,6 +1118,22 @@ namespace SmartSDR.ViewModels
             UsbCableViewModel vm = UsbCables.SafeGetList().FirstOrDefault(c => c.Serial == cable.SerialNumber);
             if (vm != null) UsbCables.Remove(vm);
         }
+        #endregion
+
+        #region Transverters
+        public SafeObservableCollection<XvtrViewModel> XvtrList { get; } = new SafeObservableCollection<XvtrViewModel>();
+
+        public void AddXvtr() => _radio?.RequestXvtr();
+
+        private void Radio_XvtrAdded(Xvtr xvtr) =>
+            Application.Current?.Dispatcher.BeginInvoke(new Action(() => XvtrList.Add(new XvtrViewModel(xvtr))));
+
+        private void Radio_XvtrRemoved(Xvtr xvtr) =>
+            Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                XvtrViewModel vm = XvtrList.SafeGetList().FirstOrDefault(x => x.Index == xvtr.Index);
+                if (vm != null) XvtrList.Remove(vm);
+            }));
         #endregion
 
         #region Memories

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using SmartSDR.ViewModels;
 
 namespace SmartSDR.Views
@@ -13,6 +14,8 @@ namespace SmartSDR.Views
         {
             InitializeComponent();
 
+            // the messages come in on the radio's thread
+            BindingOperations.EnableCollectionSynchronization(viewModel.Messages, viewModel.Messages);
             DataContext = viewModel;
         }
     }
