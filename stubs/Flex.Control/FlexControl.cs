@@ -18,17 +18,10 @@ namespace Flex.Control
         public event KnobRotatedEventHandler KnobRotated;
         public event DisconnectHandler Disconnected;
 
-        // The three LEDs over the Left, Middle and Right buttons
-        private readonly bool[] _leds = new bool[3];
-
+        // The three LEDs over the Left, Middle and Right buttons (on a knob, which none is)
         public void SetLEDStatus(bool left, bool middle, bool right)
         {
-            _leds[0] = left;
-            _leds[1] = middle;
-            _leds[2] = right;
         }
-
-        public void Disconnect() => Disconnected?.Invoke(this);
     }
 
     public static class FlexControlManager
@@ -52,16 +45,10 @@ namespace Flex.Control
             lock (_found) return _found[index];
         }
 
-        // Lets go of every knob found: each raises Disconnected
+        // Lets go of every knob found
         public static void Close()
         {
-            FlexControl[] found;
-            lock (_found)
-            {
-                found = _found.ToArray();
-                _found.Clear();
-            }
-            foreach (FlexControl fc in found) fc.Disconnect();
+            lock (_found) _found.Clear();
         }
     }
 }

@@ -118,8 +118,8 @@ namespace FlexCW
 
     public static class CWSynth
     {
-        public const int SampleRate = 24000;    // the sidetone stream: 24 kHz, stereo, interleaved floats
-        public const int Channels = 2;
+        private const int SampleRate = 24000;    // the sidetone stream: 24 kHz, stereo, interleaved floats
+        private const int Channels = 2;
         private const double RampMs = 5;
 
         private static double _phase;

@@ -67,7 +67,6 @@ namespace Flex.Smoothlake.FlexLib
     public class DAXTXAudioStream : ObservableModel, IDaxTxStream
     {
         private readonly Radio _radio;
-        private long _samplesSent;
 
         internal DAXTXAudioStream(Radio radio)
         {
@@ -78,10 +77,9 @@ namespace Flex.Smoothlake.FlexLib
         public uint ClientHandle { get => Get<uint>(); private set => Set(value); }
         public bool Transmit { get => Get<bool>(); set => Set(value); }
 
-        // The radio takes the samples
+        // The radio takes the samples and transmits them (a device, not rebuilt)
         public void AddTXData(float[] data, bool sendReducedBW)
         {
-            Interlocked.Add(ref _samplesSent, data.Length);
         }
 
         public void Close() => _radio.CloseStream(this);

@@ -109,7 +109,6 @@ namespace Flex.Smoothlake.FlexLib
             ClientID = clientID;
             Program = program;
             Station = station;
-            IsLocalPtt = isLocalPtt;
             IsAvailable = isAvailable;
         }
 
@@ -117,7 +116,6 @@ namespace Flex.Smoothlake.FlexLib
         public string ClientID { get; internal set; }
         public string Program { get; internal set; }
         public string Station { get; internal set; }
-        public bool IsLocalPtt { get; }
         public bool IsAvailable { get; internal set; }
     }
 

@@ -111,8 +111,6 @@ namespace Flex.Smoothlake.FlexLib
 
     public class UsbPassthroughCable : UsbCable
     {
-        private readonly List<string> _written = new List<string>();
-
         public UsbPassthroughCable() => Speed = SerialSpeed.Baud9600;   // the programs' own default serial speed
 
         public SerialSpeed Speed { get => Get<SerialSpeed>(); set => Set(value); }
@@ -122,10 +120,9 @@ namespace Flex.Smoothlake.FlexLib
 
         public int SerialSpeedToInt(SerialSpeed speed) => (int)speed;
 
-        // Data for the cable goes to the radio Base64-encoded
+        // Data for the cable goes to the radio Base64-encoded, and out of the cable (a device, not rebuilt)
         public void WriteBase64(byte[] data)
         {
-            lock (_written) _written.Add(Convert.ToBase64String(data));
         }
     }
 }

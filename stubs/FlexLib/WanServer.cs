@@ -6,19 +6,12 @@ namespace Flex.Smoothlake.FlexLib
 {
     public class WanServer : ObservableModel
     {
-        private readonly List<string> _sent = new List<string>();
-
         public WanServer() => UserSettings = new WanUserSettings();
 
-        // The SmartLink server to connect to
+        // The SmartLink server to connect to: none is reachable from here
         public WanServer(string host, int port) : this()
         {
-            Host = host;
-            Port = port;
         }
-
-        public string Host { get; }
-        public int Port { get; }
 
         public bool IsConnected { get => Get<bool>(); private set => Set(value); }
         public string SslClientPublicIp { get => Get<string>(); private set => Set(value); }
@@ -31,37 +24,23 @@ namespace Flex.Smoothlake.FlexLib
         public void Connect() => IsConnected = true;
         public void Disconnect() => IsConnected = false;
 
-        // Keeps each message the programs send to the server
-        private void Send(params object[] message)
-        {
-            lock (_sent) _sent.Add(string.Join(" ", message));
-        }
+        // Messages for the server: none reaches one from here, so only what the server would answer locally happens
+        public void SendRegisterApplicationMessageToServer(string program, string platform, string idToken) { }
 
-        public void SendRegisterApplicationMessageToServer(string program, string platform, string idToken) =>
-            Send(nameof(SendRegisterApplicationMessageToServer), program, platform);
-
-        public void SendSetUserInfoToServer(string idToken, WanUserSettings settings)
-        {
-            Send(nameof(SendSetUserInfoToServer));
-            UserSettings = (WanUserSettings)settings.Clone();
-        }
+        public void SendSetUserInfoToServer(string idToken, WanUserSettings settings) => UserSettings = (WanUserSettings)settings.Clone();
 
         public void SendConnectMessageToRadio(string serial, int holePunchPort)
         {
-            Send(nameof(SendConnectMessageToRadio), serial, holePunchPort);
             if (IsConnected) WanRadioConnectReady?.Invoke(Guid.NewGuid().ToString("N"), serial);
         }
 
         // Nothing remote is reachable, so no test passes
-        public void SendTestConnection(string serial)
-        {
-            Send(nameof(SendTestConnection), serial);
+        public void SendTestConnection(string serial) =>
             TestConnectionResultsReceived?.Invoke(new WanTestConnectionResults { radio_serial = serial });
-        }
 
-        public void SendDisconnectUsersMessageToServer(string serial) => Send(nameof(SendDisconnectUsersMessageToServer), serial);
-        public void SendDisconnectSingleUserMessageToServer(string serial, string handle) => Send(nameof(SendDisconnectSingleUserMessageToServer), serial, handle);
-        public void SendRefreshLicenseMessageToServer(string serial) => Send(nameof(SendRefreshLicenseMessageToServer), serial);
+        public void SendDisconnectUsersMessageToServer(string serial) { }
+        public void SendDisconnectSingleUserMessageToServer(string serial, string handle) { }
+        public void SendRefreshLicenseMessageToServer(string serial) { }
     }
 
     public class WanUserSettings : ICloneable

@@ -7,7 +7,6 @@ namespace AsyncAwaitBestPractices.MVVM
 {
     public interface IAsyncCommand<T> : ICommand
     {
-        Task ExecuteAsync(T parameter);
     }
 
     public class AsyncCommand<T> : IAsyncCommand<T>
@@ -30,9 +29,7 @@ namespace AsyncAwaitBestPractices.MVVM
 
         public bool CanExecute(object parameter) => _canExecute?.Invoke(parameter) ?? true;
 
-        public Task ExecuteAsync(T parameter) => _execute(parameter);
-
         // An exception reaches the dispatcher as from any event handler.
-        async void ICommand.Execute(object parameter) => await ExecuteAsync(parameter is T p ? p : default);
+        async void ICommand.Execute(object parameter) => await _execute(parameter is T p ? p : default);
     }
 }
