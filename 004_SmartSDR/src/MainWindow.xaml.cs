@@ -376,6 +376,51 @@ namespace SmartSDR
         }
         #endregion
 
+        #region Profiles
+        // The Profiles menu: its save and manager entries open the profile manager; a global profile's entry loads it
+        private void mnuProfiles_Click(object sender, RoutedEventArgs e)
+        {
+            if (_radioViewModel == null || !((e.OriginalSource as MenuItem)?.Header is string entry)) return;
+
+            switch (entry)
+            {
+                case "Save Global Profile":
+                    lstGlobalProfiles.SelectedItem = _radioViewModel.ProfileGlobalSelection;
+                    ShowProfileManager(tabGlobalProfiles);
+                    break;
+                case "Save Transmit Profile":
+                    lstTXProfiles.SelectedItem = _radioViewModel.ProfileTXSelection;
+                    ShowProfileManager(tabTXProfiles);
+                    break;
+                case "Profile Manager...":
+                    ShowProfileManager(tabGlobalProfiles);
+                    break;
+                default:
+                    string profile = entry.Replace("__", "_");
+                    if (_radioViewModel.ProfileGlobalList.SafeContains(profile))
+                        _radioViewModel.ProfileGlobalSelection = profile;
+                    break;
+            }
+        }
+
+        private void ShowProfileManager(TabItem tab)
+        {
+            tabProfiles.SelectedItem = tab;
+            panelProfiles.Visibility = Visibility.Visible;
+        }
+
+        private void btnCloseProfiles_Click(object sender, RoutedEventArgs e) => panelProfiles.Visibility = Visibility.Collapsed;
+
+        private void btnSaveGlobalProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.SaveGlobalProfile(txtGlobalProfile.Text);
+        private void btnDeleteGlobalProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.DeleteGlobalProfile(lstGlobalProfiles.SelectedItem as string);
+        private void btnSaveTXProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.SaveTXProfile(txtTXProfile.Text);
+        private void btnDeleteTXProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.DeleteTXProfile(lstTXProfiles.SelectedItem as string);
+        private void btnSaveMICProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.SaveMICProfile(txtMICProfile.Text);
+        private void btnDeleteMICProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.DeleteMICProfile(lstMICProfiles.SelectedItem as string);
+        private void btnSaveCWProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.SaveCWProfile(txtCWProfile.Text);
+        private void btnDeleteCWProfile_Click(object sender, RoutedEventArgs e) => _radioViewModel?.DeleteCWProfile(lstCWProfiles.SelectedItem as string);
+        #endregion
+
         #region Windows menu
         private void ShowWindow<T>(ref T window, Func<MainViewModel, T> create) where T : Window
         {

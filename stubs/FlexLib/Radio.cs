@@ -221,6 +221,36 @@ namespace Flex.Smoothlake.FlexLib
             ProfileTXList = ProfileTXList.Where(p => p != name).ToList();
             if (ProfileTXSelection == name) ProfileTXSelection = null;
         }
+
+        public void SaveTXProfile(string name)
+        {
+            if (!ProfileTXList.Contains(name)) ProfileTXList = ProfileTXList.Append(name).ToList();
+            ProfileTXSelection = name;
+        }
+
+        public void SaveMICProfile(string name)
+        {
+            if (!ProfileMICList.Contains(name)) ProfileMICList = ProfileMICList.Append(name).ToList();
+            ProfileMICSelection = name;
+        }
+
+        public void DeleteMICProfile(string name)
+        {
+            ProfileMICList = ProfileMICList.Where(p => p != name).ToList();
+            if (ProfileMICSelection == name) ProfileMICSelection = null;
+        }
+
+        public void SaveCWProfile(string name)
+        {
+            if (!ProfileCWList.Contains(name)) ProfileCWList = ProfileCWList.Append(name).ToList();
+            ProfileCWSelection = name;
+        }
+
+        public void DeleteCWProfile(string name)
+        {
+            ProfileCWList = ProfileCWList.Where(p => p != name).ToList();
+            if (ProfileCWSelection == name) ProfileCWSelection = null;
+        }
         #endregion
 
         #region Meters (reported by the device only)

@@ -36,5 +36,19 @@ namespace SmartSDR.UserControls
 
             viewModel.ALECompositeViewModel.ALECalleeChangeCommand.Execute(callee);
         }
+
+        private void CalleesInGroup_GotFocus(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is not RadioViewModel viewModel) return;
+
+            viewModel.ALECompositeViewModel.CalleesInGroupGotFocusCommand.Execute(null);
+        }
+
+        private void CalleesInGroup_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is not RadioViewModel viewModel) return;
+
+            viewModel.ALECompositeViewModel.CalleesInGroupLostFocusCommand.Execute(null);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using SmartSDR.ViewModels;
 
@@ -27,5 +28,9 @@ namespace SmartSDR.UserControls
                 DataContext = _mainViewModel;
             }
         }
+
+        private void btnATUTune_Click(object sender, RoutedEventArgs e) => _mainViewModel?.RadioViewModel?.ATUTuneStart();
+
+        private void btnATUBypass_Click(object sender, RoutedEventArgs e) => _mainViewModel?.RadioViewModel?.ATUTuneBypass();
     }
 }

@@ -101,6 +101,12 @@ namespace SmartSDR.ViewModels
                     _config = ale2g.Config;
                     RaisePropertyChanged("Config");
                     break;
+                case "LinkedStation":
+                    _linkedStation = ale2g.LinkedStation;
+                    _displayedLinkedStation = _linkedStation ?? "Unlinked";
+                    RaisePropertyChanged("LinkedStation");
+                    RaisePropertyChanged("DisplayedLinkedStation");
+                    break;
             }
         }
 

@@ -72,7 +72,7 @@ namespace SmartSDR.ViewModels
         private HWAlcState hw_alc_state = HWAlcState.IDLE;
         private TXViewVisualStateMeter _txViewVisualStateMeter;
 
-        private bool _atu, _atuBypass, _atuPresent, _atuEnabled, _atuUsingMemory, _atuMemoriesEnabled, _atuResultSuccess, _atuResultFail, _atuResultAbort;
+        private bool _atuBypass, _atuPresent, _atuEnabled, _atuUsingMemory, _atuMemoriesEnabled;
         private ATUTuneStatus _atuTuneStatus = ATUTuneStatus.ATR_STATE_STANDBY;
 
         private int _cwPitch, _cwSpeed, _cwDelay, _rttyMarkDefault;
@@ -156,6 +156,7 @@ namespace SmartSDR.ViewModels
             BandPlanViewModel.SetBandPlanFromClientPersistence();
             TracerViewModel = new TracerViewModel(r);
             TracerViewModel.Init();
+            updateMainProfilesMenuList();
         }
         #endregion
 
@@ -711,11 +712,6 @@ namespace SmartSDR.ViewModels
             get => _atuMemoriesEnabled;
             set => SetField(ref _atuMemoriesEnabled, value, nameof(ATUMemoriesEnabled), r => r.ATUMemoriesEnabled = value);
         }
-        public bool ATU { get => _atu; private set => SetField(ref _atu, value, nameof(ATU)); }
-        public bool ATUBypass { get => _atuBypass; private set => SetField(ref _atuBypass, value, nameof(ATUBypass)); }
-        public bool ATUResultSuccess { get => _atuResultSuccess; private set => SetField(ref _atuResultSuccess, value, nameof(ATUResultSuccess)); }
-        public bool ATUResultFail { get => _atuResultFail; private set => SetField(ref _atuResultFail, value, nameof(ATUResultFail)); }
-        public bool ATUResultAbort { get => _atuResultAbort; private set => SetField(ref _atuResultAbort, value, nameof(ATUResultAbort)); }
 
         public ATUTuneStatus ATUTuneStatus
         {
@@ -723,12 +719,8 @@ namespace SmartSDR.ViewModels
             private set
             {
                 if (!SetField(ref _atuTuneStatus, value, nameof(ATUTuneStatus))) return;
-                ATU = value is ATUTuneStatus.ATU_TUNE_DEFER_TO_MEM or ATUTuneStatus.ATU_TUNE_SUCCESSFUL or ATUTuneStatus.ATU_TUNE_IN_PROGRESS or ATUTuneStatus.ATU_FAULT;
-                ATUBypass = value is ATUTuneStatus.ATR_STATE_BYPASS or ATUTuneStatus.ATR_TUNE_BYPASS_SUCCESSFUL or ATUTuneStatus.ATU_TUNE_FAILED
+                _atuBypass = value is ATUTuneStatus.ATR_STATE_BYPASS or ATUTuneStatus.ATR_TUNE_BYPASS_SUCCESSFUL or ATUTuneStatus.ATU_TUNE_FAILED
                     or ATUTuneStatus.ATU_TUNE_ABORTED or ATUTuneStatus.INVALID;
-                ATUResultSuccess = value is ATUTuneStatus.ATR_TUNE_BYPASS_SUCCESSFUL or ATUTuneStatus.ATU_TUNE_SUCCESSFUL;
-                ATUResultFail = value is ATUTuneStatus.ATU_TUNE_IN_PROGRESS or ATUTuneStatus.ATU_TUNE_FAILED or ATUTuneStatus.ATU_FAULT;
-                ATUResultAbort = value == ATUTuneStatus.ATU_TUNE_ABORTED;
                 UpdateTXTooltips();
             }
         }
@@ -1075,6 +1067,36 @@ namespace SmartSDR.ViewModels
         {
             if (string.IsNullOrEmpty(profile_name)) return;
             _radio?.DeleteTXProfile(profile_name);
+        }
+
+        public void SaveTXProfile(string profile_name)
+        {
+            if (string.IsNullOrEmpty(profile_name)) return;
+            _radio?.SaveTXProfile(profile_name);
+        }
+
+        public void SaveMICProfile(string profile_name)
+        {
+            if (string.IsNullOrEmpty(profile_name)) return;
+            _radio?.SaveMICProfile(profile_name);
+        }
+
+        public void DeleteMICProfile(string profile_name)
+        {
+            if (string.IsNullOrEmpty(profile_name)) return;
+            _radio?.DeleteMICProfile(profile_name);
+        }
+
+        public void SaveCWProfile(string profile_name)
+        {
+            if (string.IsNullOrEmpty(profile_name)) return;
+            _radio?.SaveCWProfile(profile_name);
+        }
+
+        public void DeleteCWProfile(string profile_name)
+        {
+            if (string.IsNullOrEmpty(profile_name)) return;
+            _radio?.DeleteCWProfile(profile_name);
         }
 
         public string DatabaseExportException => _databaseExportException;
