@@ -1,7 +1,6 @@
 // Stand-in for FlexLib's DAX audio/IQ streams: the radio keeps them in memory; no audio flows without a device.
 using System;
 using System.ComponentModel;
-using System.Threading;
 using Flex.Smoothlake.FlexLib.Interface;
 
 namespace Flex.Smoothlake.FlexLib.Interface

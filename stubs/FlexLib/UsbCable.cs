@@ -1,7 +1,6 @@
 // Stand-in for FlexLib's USB cables: cables are plugged into the device, so the stand-in radio reports none of its own.
 // The IUsb*Cable interfaces are the shape the programs' cable views work with.
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 
 namespace Flex.Smoothlake.FlexLib
