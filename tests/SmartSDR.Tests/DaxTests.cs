@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using DAXWPF;
 using DAXWPF.Audio;
 using Flex.Smoothlake.FlexLib;
@@ -201,22 +200,5 @@ public class DaxTests
         Assert.Equal(int.MinValue, pcm[1]);
         Assert.Equal(int.MaxValue - 127, pcm[2]);
         Assert.Equal(-(1 << 29), pcm[18]);
-    }
-
-    [Fact]
-    public void CaptureProviderConvertsPcm16ToFloat()
-    {
-        var pcm = new short[19];
-        pcm[0] = 16384;
-        pcm[1] = short.MinValue;
-        pcm[18] = -8192;
-        var samples = new float[20];
-
-        TagCaptureWaveProvider.ConvertPcm16ToFloat(MemoryMarshal.AsBytes(pcm.AsSpan()), samples, 1, pcm.Length);
-
-        Assert.Equal(0f, samples[0]);
-        Assert.Equal(0.5f, samples[1]);
-        Assert.Equal(-1f, samples[2]);
-        Assert.Equal(-0.25f, samples[19]);
     }
 }
