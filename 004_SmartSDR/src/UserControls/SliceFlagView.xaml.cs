@@ -260,6 +260,7 @@ namespace SmartSDR.UserControls
                 case "Active":
                 case "VisualState":
                 case "DemodMode":
+                case "IsTransmitSlice":
                 case "ModeList":
                 case "FMTX1750":
                 case "PresetFilterIndex":
@@ -317,6 +318,7 @@ namespace SmartSDR.UserControls
                     break;
 
                 case "DemodMode":
+                case "IsTransmitSlice":
                     UpdateDemodModeVisualState();
                     break;
 
