@@ -17,6 +17,14 @@ namespace SmartSDR.Views
             InitializeComponent();
 
             DataContext = mainViewModel;
+
+            Closing += UnlockedFeaturesWindow_Closing;
+        }
+
+        private void UnlockedFeaturesWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            Visibility = Visibility.Hidden;
+            e.Cancel = true;
         }
     }
 }
