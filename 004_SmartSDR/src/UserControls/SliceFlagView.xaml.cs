@@ -1315,6 +1315,13 @@ namespace SmartSDR.UserControls
         {
             ESCAddOffset.IsChecked = false;
         }
+
+        // the phase slider shows degrees or radians: ticking one unticks the other
+        private void ESCSelect_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox other = sender == ESCSelectDegrees ? ESCSelectRadians : ESCSelectDegrees;
+            other.IsChecked = ((CheckBox)sender).IsChecked != true;
+        }
         #endregion
 
         private void btnDSPAdvanced_Click(object sender, RoutedEventArgs e)

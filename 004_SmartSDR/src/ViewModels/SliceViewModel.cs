@@ -90,6 +90,10 @@ namespace SmartSDR.ViewModels
                 case "TuneStep":
                     RaisePropertyChanged("TuneStepStr");
                     break;
+                case "FilterLow":
+                case "FilterHigh":
+                    RaisePropertyChanged("FilterWidth");
+                    break;
             }
         }
 
@@ -134,6 +138,8 @@ namespace SmartSDR.ViewModels
             get => _slice.FilterHigh;
             set => _slice.FilterHigh = value;
         }
+
+        public int FilterWidth => FilterHigh - FilterLow;
 
         public bool RITOn
         {
