@@ -260,6 +260,7 @@ namespace SmartSDR.UserControls
                 case "Active":
                 case "VisualState":
                 case "DemodMode":
+                case "IsTransmitSlice":
                 case "ModeList":
                 case "FMTX1750":
                 case "PresetFilterIndex":
@@ -317,6 +318,7 @@ namespace SmartSDR.UserControls
                     break;
 
                 case "DemodMode":
+                case "IsTransmitSlice":
                     UpdateDemodModeVisualState();
                     break;
 
@@ -1312,6 +1314,13 @@ namespace SmartSDR.UserControls
         private void ESCAddOffset_Checked(object sender, RoutedEventArgs e)
         {
             ESCAddOffset.IsChecked = false;
+        }
+
+        // the phase slider shows degrees or radians: ticking one unticks the other
+        private void ESCSelect_Click(object sender, RoutedEventArgs e)
+        {
+            CheckBox other = sender == ESCSelectDegrees ? ESCSelectRadians : ESCSelectDegrees;
+            other.IsChecked = ((CheckBox)sender).IsChecked != true;
         }
         #endregion
 
