@@ -106,30 +106,6 @@ public class SdrCommandTests
     }
 
     [Fact]
-    public void AleConfiguratorListsCalleesForTheLinkTypeAndSounds()
-    {
-        var radio = new Radio();
-        var config = new ALEConfiguration { Name = "NET", Has2GConfig = true, Valid2GConfig = true, Has3GConfig = true, Valid3GConfig = true };
-        config.Stations2G.Add(new ALE2GStation { Name = "AA" });
-        config.Stations3G.Add(new ALE3GStation { Name = "BB" });
-        var vm = new ALECompositeViewModel { ALEComposite = radio.ALEComposite };
-        radio.ALEComposite.SelectedALEConfig = config;   // the configuration the radio reports active
-
-        vm.ALELinkTypeChangeCommand.Execute("GroupCall");
-        Assert.Equal(("Select station(s):", "AA"), (vm.CalleeSelectLabel, string.Join(",", vm.FilteredCallees.Select(c => c.Name))));
-        vm.ALELinkTypeChangeCommand.Execute("Address");
-        Assert.Equal(("Select station:", "AA,BB"), (vm.CalleeSelectLabel, string.Join(",", vm.FilteredCallees.Select(c => c.Name))));
-
-        vm.CalleesInGroupLostFocusCommand.Execute(null);
-        Assert.Equal(ALECompositeViewModel.CalleesInGroupCallDefaultText, vm.CalleesInGroupCall);
-        vm.CalleesInGroupGotFocusCommand.Execute(null);
-        Assert.Equal("", vm.CalleesInGroupCall);
-
-        vm.ALESoundCommand.Execute(null);
-        Assert.Equal(new[] { "ale sound=t" }, Commands(radio));
-    }
-
-    [Fact]
     public void Ale2GLinkPartnerShowsTheLinkedStation()
     {
         var radio = new Radio();

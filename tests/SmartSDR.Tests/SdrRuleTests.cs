@@ -105,6 +105,10 @@ public class SdrRuleTests
         Assert.Equal("K1,K2 Select station:", Callees("Address"));
         ale.ALECalleeChangeCommand.Execute(k1);
         Assert.Equal(("", "K1"), (ale.CalleesInGroupCall, ale.CalleeName));
+        ale.CalleesInGroupLostFocusCommand.Execute(null);   // the empty group field shows its hint until it has focus
+        Assert.Equal(ALECompositeViewModel.CalleesInGroupCallDefaultText, ale.CalleesInGroupCall);
+        ale.CalleesInGroupGotFocusCommand.Execute(null);
+        Assert.Equal("", ale.CalleesInGroupCall);
         ale.ALESoundCommand.Execute(null);
         Assert.Equal("ale sound=t", SdrJobTests.Commands(radio).Single());
     }

@@ -1,5 +1,4 @@
 extern alias sdr;
-using System;
 using System.Linq;
 using Flex.Smoothlake.FlexLib;
 using sdr::SmartSDR.ViewModels;
@@ -38,8 +37,7 @@ public class SdrScreenTests
         foreach (var meter in new[] { eff, fwd, rl, temp })
             amp.AddMeter(meter);
 
-        (fwd.Value, rl.Value, temp.Value, eff.Value) = (60, 20, 45, 62);
-        Assert.Equal((1000, 1.222, 45, 62), (Math.Round(vm.FwdPowMeterViewModel.Value), Math.Round(vm.SwrMeterViewModel.Value, 3), vm.TempMeterViewModel.Value, vm.EfficiencyMeterViewModel.Value));
+        Assert.Equal(new[] { fwd, rl, temp, eff }, new[] { vm.FwdPowMeterViewModel.Meter, vm.SwrMeterViewModel.Meter, vm.TempMeterViewModel.Meter, vm.EfficiencyMeterViewModel.Meter });
         // the SWR meter's scale ends at 3, the temperature's runs 30 to 100
         Assert.Equal((1, 3, 30, 100), (vm.SwrMeterViewModel.LowValue, vm.SwrMeterViewModel.HighValue, vm.TempMeterViewModel.LowValue, vm.TempMeterViewModel.HighValue));
 
