@@ -150,19 +150,20 @@ namespace Flex.Smoothlake.FlexLib
             }
         }
 
-        // Writes the recording as "<name>.wav" in the folder: 16-bit mono PCM at 24 kHz, silent for its duration
+        // Writes the recording as "<name>.wav" in the folder, in the format an upload takes: 16-bit stereo PCM at 24 kHz,
+        // silent for its duration
         public async Task<string> DownloadWAVFile(string path, uint id, string name)
         {
             DVKRecording rec;
             lock (_recordings) rec = _recordings.FirstOrDefault(r => r.Id == id);
             if (rec == null) throw new SmartSdrCommandErrorException(SmartSdrCommandErrorException.Refused, $"DVK recording {id} does not exist");
             const int rate = 24000;
-            int dataBytes = (int)(rec.DurationMilliseconds * rate / 1000) * 2;
+            int dataBytes = (int)(rec.DurationMilliseconds * rate / 1000) * 4;
             using MemoryStream ms = new MemoryStream();
             using (BinaryWriter w = new BinaryWriter(ms, Encoding.ASCII, true))
             {
                 w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + dataBytes); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(rate); w.Write(rate * 4); w.Write((short)4); w.Write((short)16);
                 w.Write(Encoding.ASCII.GetBytes("data")); w.Write(dataBytes); w.Write(new byte[dataBytes]);
             }
             string file = Path.Combine(path, (string.IsNullOrEmpty(name) ? "DVK" + id : name) + ".wav");

@@ -9,6 +9,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Flex.Smoothlake.FlexLib;
 using sdr::SmartSDR.ViewModels;
 using Xunit;
@@ -368,6 +369,27 @@ public class SdrJobTests
         Assert.True((bool)upload.Invoke(null, new object[] { radio, wav, "dvk_recording", null }));
         Assert.Equal(500, rec.DurationMilliseconds);
         File.Delete(wav);
+    }
+
+    [Fact]
+    public async Task DvkRecordingDownloadedFromTheRadioUploadsBack()
+    {
+        var radio = new Radio { IP = IPAddress.Loopback };
+        radio.DVK.SendCommand(new DVKCommand(DVKCommandType.Create));
+        radio.DVK.SendCommand(new DVKCommand(DVKCommandType.Create));
+        var (recorded, target) = (radio.DVK.Recordings.First(), radio.DVK.Recordings.Last());
+        recorded.DurationMilliseconds = 500;   // as the radio reports a recording
+
+        // what the Download button does once a folder is chosen, then the Upload button with that file
+        string dir = Directory.CreateTempSubdirectory("dvk").FullName;
+        string wav = await radio.DVK.DownloadWAVFile(dir, recorded.Id, "CQ");
+        var args = new object[] { wav, "" };
+        Assert.True((bool)Call(typeof(DVKViewModel), "isWavFileFormatCorrect", args), (string)args[1]);
+        radio.DVK.SendCommand(new DVKCommand(DVKCommandType.Upload, target.Id));
+        var upload = typeof(DVKViewModel).Assembly.GetType("SmartSDR.Utils.Wpf.FileOperations").GetMethod("UploadFile");
+        Assert.True((bool)upload.Invoke(null, new object[] { radio, wav, "dvk_recording", null }));
+        Assert.Equal(500, target.DurationMilliseconds);
+        Directory.Delete(dir, true);
     }
 
     [Fact]
