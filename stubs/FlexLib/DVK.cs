@@ -1,6 +1,6 @@
 // Stand-in for FlexLib's DVK (digital voice keyer): recordings kept in memory and changed by the commands the
 // programs send. No audio reaches the stand-in radio: a recording lasts as long as it was recorded (silence), or as
-// long as the WAV file uploaded into it.
+// long as the WAV file uploaded into it, and a preview or playback ends (Idle) once the recording's length has played.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -100,7 +100,7 @@ namespace Flex.Smoothlake.FlexLib
                 }
             }
             _radio.SendCommandAsync($"dvk {command.Type.ToString().ToLowerInvariant()} id={command.Id}");
-            switch (command.Type)
+            lock (_recordings) switch (command.Type)
             {
                 case DVKCommandType.Create:
                 case DVKCommandType.Remove:
@@ -113,8 +113,11 @@ namespace Flex.Smoothlake.FlexLib
                     _recordingStarted = DateTime.UtcNow;
                     Status = new DVKStatus(DVKStatusType.Recording, rec.Id);
                     break;
-                case DVKCommandType.StartPreview: Status = new DVKStatus(DVKStatusType.Previewing, rec.Id); break;
-                case DVKCommandType.StartPlay: Status = new DVKStatus(DVKStatusType.PlayingBack, rec.Id); break;
+                case DVKCommandType.StartPreview:
+                case DVKCommandType.StartPlay:
+                    DVKStatus playing = Status = new DVKStatus(command.Type == DVKCommandType.StartPlay ? DVKStatusType.PlayingBack : DVKStatusType.Previewing, rec.Id);
+                    Task.Delay((int)rec.DurationMilliseconds).ContinueWith(_ => EndPlaying(playing));
+                    break;
                 case DVKCommandType.Stop:
                     if (Status.Type == DVKStatusType.Recording && Status.Id == rec.Id)
                         rec.DurationMilliseconds = (long)(DateTime.UtcNow - _recordingStarted).TotalMilliseconds;
@@ -126,6 +129,12 @@ namespace Flex.Smoothlake.FlexLib
                     break;
             }
             return Task.CompletedTask;
+        }
+
+        // The preview or playback has played the recording's length: Idle, unless a stop or another start came first
+        private void EndPlaying(DVKStatus playing)
+        {
+            lock (_recordings) if (Status == playing) Status = new DVKStatus(DVKStatusType.Idle, playing.Id);
         }
 
         // A WAV file uploaded for the recording last named by an Upload command: it lasts as long as the file's data
