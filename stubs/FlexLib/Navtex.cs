@@ -11,22 +11,10 @@ namespace Flex.Smoothlake.FlexLib
     {
         public NAVTEXMsg(uint? index, DateTime? time, uint? serial, char txIdent, char subjInd, string msgStr, NAVTEXMsgStatus status)
         {
-            Index = index;
-            Time = time;
-            Serial = serial;
-            TxIdent = txIdent;
-            SubjInd = subjInd;
             MsgStr = msgStr;
-            Status = status;
         }
 
-        public uint? Index { get; }
-        public DateTime? Time { get; }
-        public uint? Serial { get; }
-        public char TxIdent { get; }
-        public char SubjInd { get; }
         public string MsgStr { get; }
-        public NAVTEXMsgStatus Status { get; }
     }
 
     public class NAVTEX : ObservableModel

@@ -30,8 +30,6 @@ namespace Flex.Smoothlake.FlexLib
     public partial class Radio
     {
         private readonly List<string> _commands = new List<string>();
-        private readonly List<string> _telnetTopics = new List<string>();
-        private readonly Dictionary<string, string> _waveformEnv = new Dictionary<string, string>();
         private readonly Dictionary<(FilterPresetModeGroup, uint), Filter> _filterPresets = new Dictionary<(FilterPresetModeGroup, uint), Filter>();
         private readonly Dictionary<EqualizerSelect, Equalizer> _equalizers = new Dictionary<EqualizerSelect, Equalizer>();
         private int _lastCommandSeq;
@@ -90,14 +88,13 @@ namespace Flex.Smoothlake.FlexLib
             }
         }
 
+        // Settings the radio starts the next container waveform uploaded with (a device, not rebuilt)
         public void StageWaveformEnv(string key, string value)
         {
-            lock (_waveformEnv) _waveformEnv[key] = value;
         }
 
         public void ClearWaveformEnv()
         {
-            lock (_waveformEnv) _waveformEnv.Clear();
         }
         #endregion
 
@@ -448,12 +445,10 @@ namespace Flex.Smoothlake.FlexLib
 
         public void AddTelnetTraceTopic(string topic)
         {
-            lock (_telnetTopics) if (!_telnetTopics.Contains(topic)) _telnetTopics.Add(topic);
         }
 
         public void RemoveTelnetTraceTopic(string topic)
         {
-            lock (_telnetTopics) _telnetTopics.Remove(topic);
         }
 
         public void ClearTelnetTraceOutput() => TelnetTraceOutput = new List<string>();

@@ -188,7 +188,6 @@ namespace Flex.Smoothlake.FlexLib
     {
         public delegate void DataReadyEventHandler(Waterfall fall, WaterfallTile tile);
 
-        public uint StreamID { get; internal set; }
         public uint ParentPanadapterStreamID { get; internal set; }
         public int ColorGain { get => Get<int>(); set => Set(value); }
         public int BlackLevel { get => Get<int>(); set => Set(value); }

@@ -1,4 +1,5 @@
-// Stand-in for FlexLib's SmartLink (WAN) server client: connects to nothing remote; it reports what it is told.
+// Stand-in for FlexLib's SmartLink (WAN) server client: no SmartLink server is reachable from here, so it never connects;
+// it reports what it is told.
 using System;
 using System.Collections.Generic;
 
@@ -21,7 +22,8 @@ namespace Flex.Smoothlake.FlexLib
         public event Action<WanTestConnectionResults> TestConnectionResultsReceived;
         public event Action WanApplicationRegistrationInvalid;
 
-        public void Connect() => IsConnected = true;
+        // The server is out of reach: no connection is made, and the caller tries again later
+        public void Connect() { }
         public void Disconnect() => IsConnected = false;
 
         // Messages for the server: none reaches one from here, so only what the server would answer locally happens
