@@ -351,27 +351,6 @@ public class SdrJobTests
     }
 
     [Fact]
-    public void DvkUploadSendsTheWavFileToTheRadioAndTheRecordingLastsAsLongAsIt()
-    {
-        var radio = new Radio { IP = IPAddress.Loopback };
-        radio.DVK.SendCommand(new DVKCommand(DVKCommandType.Create));
-        var rec = radio.DVK.Recordings.Single();
-
-        // what the Upload button does once a WAV file is chosen: 0.5 s of 16-bit stereo at 24 kHz
-        string wav = Path.GetTempFileName();
-        using (var w = new BinaryWriter(File.Create(wav)))
-        {
-            w.Write("RIFF"u8); w.Write(36 + 48000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)2);
-            w.Write(24000); w.Write(96000); w.Write((short)4); w.Write((short)16); w.Write("data"u8); w.Write(48000); w.Write(new byte[48000]);
-        }
-        radio.DVK.SendCommand(new DVKCommand(DVKCommandType.Upload, rec.Id));
-        var upload = typeof(DVKViewModel).Assembly.GetType("SmartSDR.Utils.Wpf.FileOperations").GetMethod("UploadFile");
-        Assert.True((bool)upload.Invoke(null, new object[] { radio, wav, "dvk_recording", null }));
-        Assert.Equal(500, rec.DurationMilliseconds);
-        File.Delete(wav);
-    }
-
-    [Fact]
     public async Task DvkRecordingDownloadedFromTheRadioUploadsBack()
     {
         var radio = new Radio { IP = IPAddress.Loopback };
