@@ -1,5 +1,6 @@
-// Stand-in for FlexLib's amplifier, tuner, HAAPI amplifier and APD models: in-memory state, no device attached.
-// Their readings (meters, temperatures, faults) come only from what programs set.
+// Stand-in for FlexLib's amplifier, tuner, HAAPI amplifier and APD models: in-memory state. The radio reports an amplifier
+// and a tuner of the models its device setting names (see Radio.AttachDevices); their readings (meters, temperatures,
+// faults) come only from what programs set.
 using System.Collections.Generic;
 using System.Net;
 

@@ -24,6 +24,7 @@ namespace Flex.Smoothlake.FlexLib
         private static int _lastClientHandle;
         private readonly List<object> _streams = new List<object>();
         private readonly List<Spot> _spots = new List<Spot>();
+        private readonly List<UsbCable> _usbCables = new List<UsbCable>();
         private GUIClient _ownClient;
         private CWX _cwx;
         private int _lastSpotIndex;
@@ -282,6 +283,7 @@ namespace Flex.Smoothlake.FlexLib
                 ConnectedState = "Connected";
             }
             AddOtherStation();
+            AttachDevices(ClientHandle);
             if (API.IsGUI)
             {
                 _ownClient = new GUIClient(ClientHandle, Guid.NewGuid().ToString(), API.ProgramName, Environment.MachineName, false, true);
@@ -319,6 +321,29 @@ namespace Flex.Smoothlake.FlexLib
             }
         }
 
+        // The devices attached to the radio, described by the setting STANDIN_RADIO_DEVICES:
+        // "Amplifier <model>;Tuner <model>;USB <cable type> <serial number> [<name>];...". The radio reports them a little
+        // after the connect, as its status comes in, unless that connection has ended by then.
+        private void AttachDevices(uint clientHandle)
+        {
+            string[][] devices = Environment.GetEnvironmentVariable("STANDIN_RADIO_DEVICES")?
+                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(d => d.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries)).ToArray();
+            if (devices == null) return;
+            Task.Delay(StatusAnswerMs).ContinueWith(_ =>
+            {
+                lock (this) if (!Connected || ClientHandle != clientHandle) return;
+                foreach (string[] f in devices)
+                {
+                    if (f[0] == "Amplifier") ActiveAmplifier = new Amplifier { Model = f[1] };
+                    else if (f[0] == "Tuner") ActiveTuner = new Tuner { Model = f[1] };
+                    else if (f[0] == "USB") AddUsbCable(Enum.Parse<UsbCableType>(f[1], true), f[2], f.ElementAtOrDefault(3));
+                }
+            });
+        }
+
+        private const int StatusAnswerMs = 200;
+
         public void Disconnect()
         {
             lock (this)
@@ -332,6 +357,11 @@ namespace Flex.Smoothlake.FlexLib
             // A disconnected client knows no station of the radio any more, its own or another
             DisconnectAllGuiClients();
             _ownClient = null;
+            ActiveAmplifier = null;
+            ActiveTuner = null;
+            UsbCable[] cables;
+            lock (_usbCables) cables = _usbCables.ToArray();
+            foreach (UsbCable cable in cables) RemoveUsbCable(cable);
             ConnectedState = "Available";
         }
 
@@ -495,6 +525,33 @@ namespace Flex.Smoothlake.FlexLib
         {
             lock (_spots) if (!_spots.Remove(spot)) return;
             SpotRemoved?.Invoke(spot);
+        }
+
+        private void AddUsbCable(UsbCableType type, string serialNumber, string name)
+        {
+            UsbCable cable = type switch
+            {
+                UsbCableType.CAT => new UsbCatCable(this, serialNumber, name),
+                UsbCableType.Bit => new UsbBitCable(this, serialNumber, name),
+                UsbCableType.BCD => new UsbBcdCable(this, serialNumber, name),
+                UsbCableType.LDPA => new UsbLdpaCable(this, serialNumber, name),
+                UsbCableType.Passthrough => new UsbPassthroughCable(this, serialNumber, name),
+                _ => new UsbCable(this, type, serialNumber, name)
+            };
+            lock (_usbCables) _usbCables.Add(cable);
+            UsbCableAdded?.Invoke(cable);
+        }
+
+        internal bool RemoveUsbCable(UsbCable cable)
+        {
+            lock (_usbCables) if (!_usbCables.Remove(cable)) return false;
+            UsbCableRemoved?.Invoke(cable);
+            return true;
+        }
+
+        internal void ChangeUsbCableType(UsbCable cable, UsbCableType type)
+        {
+            if (RemoveUsbCable(cable)) AddUsbCable(type, cable.SerialNumber, cable.Name);
         }
 
         public void RemoveSpot(string callsign, double freqMHz)

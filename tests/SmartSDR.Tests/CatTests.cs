@@ -35,6 +35,7 @@ class CatMainViewModel : IMainViewModel
         Vsp.Init();
         Radio.SliceAdded += s => { lock (_svms) _svms.Add(new SliceViewModel(s)); SliceViewModelListChanged?.Invoke(); };
         Radio.SliceRemoved += s => { lock (_svms) _svms.RemoveAll(v => v.Slice == s); SliceViewModelListChanged?.Invoke(); };
+        Radio.UsbCableAdded += c => { if (c is UsbPassthroughCable pt) Cables[pt.SerialNumber] = pt; CablesChanged(); };
     }
 
     public SliceViewModel NewSlice(double mhz, string mode) => GetSliceViewModelBySlice(Radio.RequestSlice(new Panadapter(), mode, mhz));
@@ -266,19 +267,28 @@ public class CatTests
     }
 
     [Fact]
-    public void PassthroughPortFollowsItsCableOnceTheRadioHasIt()
+    public void PassthroughPortRunsAtItsCablesSpeedAndStopBitsAndShowsItsState()
     {
+        int master = posix_openpt(0x102);   // O_RDWR | O_NOCTTY
+        grantpt(master);
+        unlockpt(master);
         var vm = new CatMainViewModel();
-        var port = new PassthroughPort("1234", null, vm, null);
+        var cable = (UsbPassthroughCable)SdrJobTests.AttachedCables(vm.Radio, "USB Passthrough 1234 Keyer").Single();
+        (cable.Speed, cable.StopBits) = (SerialSpeed.Baud19200, SerialStopBits.Two);
+        var comm = vm.CreateSerialPortComm(SerialPortType.Existing, Marshal.PtrToStringAnsi(ptsname(master)));
+        vm.AddPassthroughPort(comm, "1234");
         var changes = new List<string>();
-        port.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
-        var cable = new UsbPassthroughCable { SerialNumber = "1234" };
+        vm.Ports[0].PropertyChanged += (s, e) => changes.Add(e.PropertyName);
+        var termios = new byte[64];
+        uint Line() { tcgetattr(master, termios); return BitConverter.ToUInt32(termios, 8) & 0x104F; }   // CBAUD and CSTOPB
+        Assert.Equal(0x4Eu, Line());   // B19200, 2 stop bits
 
-        cable.Enabled = true;
-        vm.Cables["1234"] = cable;
-        vm.CablesChanged();
+        cable.Speed = SerialSpeed.Baud57600;
+        Assert.Equal(0x1041u, Line());   // B57600, the port still open
         cable.Enabled = false;   // the port raises Disabled so that its view shows the cable's state
         Assert.Equal(new[] { "Disabled" }, changes);
+        comm.Close();
+        close(master);
     }
 
     [Fact]

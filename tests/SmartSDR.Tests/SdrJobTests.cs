@@ -16,78 +16,6 @@ using Xunit;
 
 namespace SmartSDR.Tests;
 
-// A USB cable as the radio reports one; Sent lists what the program asked of it
-abstract class SdrCable : ObservableModel, IUsbCable
-{
-    public readonly List<string> Sent = new();
-    public string Name { get => Get<string>(); set => Set(value); }
-    public string SerialNumber => "C1";
-    public bool Enabled { get => Get<bool>(); set => Set(value); }
-    public bool Present => true;
-    public UsbCableType CableType { get => Get<UsbCableType>(); set => Set(value); }
-    public bool LoggingEnabled { get => Get<bool>(); set => Set(value); }
-    public event EventHandler<LogMessageEventArgs> LogTextReceived;
-    public void Log(string line) => LogTextReceived?.Invoke(this, new LogMessageEventArgs(line));
-    public void Report(string name) => Raise(name);
-    public void Remove() { }
-}
-
-class SdrCatCable : SdrCable, IUsbCatCable
-{
-    public SerialSpeed Speed { get => Get<SerialSpeed>(); set => Set(value); }
-    public SerialDataBits DataBits { get => Get<SerialDataBits>(); set => Set(value); }
-    public SerialParity Parity { get => Get<SerialParity>(); set => Set(value); }
-    public SerialStopBits StopBits { get => Get<SerialStopBits>(); set => Set(value); }
-    public SerialFlowControl FlowControl { get => Get<SerialFlowControl>(); set => Set(value); }
-    public bool AutoReport { get => Get<bool>(); set => Set(value); }
-    public UsbCableFreqSource Source { get => Get<UsbCableFreqSource>(); set => Set(value); }
-    public string SelectedRxAnt { get => Get<string>(); set => Set(value); }
-    public string SelectedTxAnt { get => Get<string>(); set => Set(value); }
-    public string SelectedSlice { get => Get<string>(); set => Set(value); }
-}
-
-// Eight bits; a change the program asks for is kept, raised under the array's name and listed in Sent
-class SdrBitCable : SdrCable, IUsbBitCable
-{
-    public bool[] BitEnable { get; } = new bool[8];
-    public bool[] BitActiveHigh { get; } = new bool[8];
-    public UsbCableFreqSource[] BitSource { get; } = new UsbCableFreqSource[8];
-    public UsbBitCableOutputType[] BitOutput { get; } = new UsbBitCableOutputType[8];
-    public string[] BitOrdinalRxAnt { get; } = new string[8];
-    public string[] BitOrdinalTxAnt { get; } = new string[8];
-    public string[] BitOrdinalSlice { get; } = new string[8];
-    public string[] BitBand { get; } = new string[8];
-    public double[] BitLowFreq { get; } = new double[8];
-    public double[] BitHighFreq { get; } = new double[8];
-    public bool[] BitPtt { get; } = new bool[8];
-    public int[] BitPttDelayMs { get; } = new int[8];
-    public int[] BitTxDelayMs { get; } = new int[8];
-
-    private void Put<T>(T[] bits, int bit, T value, [CallerArgumentExpression(nameof(bits))] string name = null)
-    {
-        bits[bit] = value;
-        Sent.Add($"{name}[{bit}]={value}");
-        Raise(name);
-    }
-
-    public void SetBitEnable(int bit, bool enabled) => Put(BitEnable, bit, enabled);
-    public void SetBitActiveHigh(int bit, bool polarity) => Put(BitActiveHigh, bit, polarity);
-    public void SetBitSource(int bit, UsbCableFreqSource source) => Put(BitSource, bit, source);
-    public void SetBitOutput(int bit, UsbBitCableOutputType output) => Put(BitOutput, bit, output);
-    public void SetBitSourceRxAnt(int bit, string ant) => Put(BitOrdinalRxAnt, bit, ant);
-    public void SetBitSourceTxAnt(int bit, string ant) => Put(BitOrdinalTxAnt, bit, ant);
-    public void SetBitSourceSlice(int bit, string slice) => Put(BitOrdinalSlice, bit, slice);
-    public void SetBitBand(int bit, string band) => Put(BitBand, bit, band);
-    public void SetBitPtt(int bit, bool enabled) => Put(BitPtt, bit, enabled);
-    public void SetBitPttDelayMs(int bit, int delay) => Put(BitPttDelayMs, bit, delay);
-    public void SetBitTxDelayMs(int bit, int delay) => Put(BitTxDelayMs, bit, delay);
-    public void SetBitFreqRange(int bit, double freqLow, double freqHigh)
-    {
-        Put(BitLowFreq, bit, freqLow);
-        Put(BitHighFreq, bit, freqHigh);
-    }
-}
-
 // One test a job of SmartSDR, on the stand-in radio, through paths that touch no WPF type
 public class SdrJobTests
 {
@@ -98,6 +26,18 @@ public class SdrJobTests
 
     internal static object Call(object target, string method, params object[] args) =>
         (target as Type ?? target.GetType()).GetMethod(method, Private).Invoke(target is Type ? null : target, args);
+
+    // The cables the radio reports, a little after the connect, for the devices of the setting STANDIN_RADIO_DEVICES
+    internal static List<UsbCable> AttachedCables(Radio radio, string devices)
+    {
+        var cables = new List<UsbCable>();
+        radio.UsbCableAdded += c => { lock (cables) cables.Add(c); };
+        Environment.SetEnvironmentVariable("STANDIN_RADIO_DEVICES", devices);
+        radio.Connect();
+        Environment.SetEnvironmentVariable("STANDIN_RADIO_DEVICES", null);
+        Assert.True(SpinWait.SpinUntil(() => { lock (cables) return cables.Count == devices.Split(';').Length; }, 5000));
+        return cables;
+    }
 
     [Fact]
     public void FilterPresetsLoadForTheSlicesModeAndGoBackToTheRadio()
@@ -163,46 +103,63 @@ public class SdrJobTests
     [Fact]
     public void UsbBitCablePinsShowTheCableAndSendItOnlyChanges()
     {
-        var cable = new SdrBitCable { Name = "Amp", CableType = UsbCableType.Bit };
-        (cable.BitEnable[2], cable.BitSource[2], cable.BitOutput[2], cable.BitBand[2], cable.BitLowFreq[2], cable.BitHighFreq[2]) =
-            (true, UsbCableFreqSource.TxAntenna, UsbBitCableOutputType.Band, "20", 14, 14.35);
+        var cable = (UsbBitCable)AttachedCables(new Radio(), "USB Bit 2345 Amp").Single();
+        cable.SetBitEnable(2, true);
+        cable.SetBitSource(2, UsbCableFreqSource.TxAntenna);
+        cable.SetBitOutput(2, UsbBitCableOutputType.Band);
+        cable.SetBitBand(2, "20");
+        cable.SetBitFreqRange(2, 14, 14.35);
         var vm = new UsbBitCableViewModel(cable, new() { "ANT1", "ANT2" }, new() { "ANT1" }, new() { "20", "40" }, ImmutableList.Create("A", "B"));
+        var sent = new List<string>();
+        cable.PropertyChanged += (s, e) => sent.Add(e.PropertyName);
         var pin = vm.PinList[2];
         Assert.Equal((8, true, "TX Antenna", true, "Band", "20", "14.35"),
             (vm.PinList.Count, pin.IsEnabled, pin.SelectedSource.Name, pin.SelectedSource.HasTxAntList, pin.SelectedOutputType.Name, pin.SelectedBand, pin.FreqHigh));
-        Assert.Empty(cable.Sent);
 
         pin.SelectedSource = UsbCableViewModel.UsbCableSourceList.Single(s => s.UnderlyingEnumValue == UsbCableFreqSource.SpecifiedSlice);
         (pin.SelectedSlice, pin.FreqLow, pin.IsPttEnabled, pin.PttDelayMs, pin.SelectedBand) = ("B", "7", true, 20, "20");
-        Assert.Equal(new[] { "BitSource[2]=SpecifiedSlice", "BitOrdinalSlice[2]=B", "BitLowFreq[2]=7", "BitHighFreq[2]=14.35", "BitPtt[2]=True", "BitPttDelayMs[2]=20" }, cable.Sent);
+        Assert.Equal(new[] { "BitSource", "BitOrdinalSlice", "BitLowFreq", "BitHighFreq", "BitPtt", "BitPttDelayMs" }, sent);
+        Assert.Equal((UsbCableFreqSource.SpecifiedSlice, "B", 7.0, 14.35, true, 20),
+            (cable.BitSource[2], cable.BitOrdinalSlice[2], cable.BitLowFreq[2], cable.BitHighFreq[2], cable.BitPtt[2], cable.BitPttDelayMs[2]));
 
-        // what the radio changes shows on the pins
-        (cable.BitEnable[2], cable.BitLowFreq[5], cable.BitOrdinalTxAnt[5]) = (false, 50.125, "ANT1");
-        foreach (var name in new[] { "BitEnable", "BitLowFreq", "BitOrdinalTxAnt" })
-            cable.Report(name);
+        // what another client changes shows on the pins, and is not sent back
+        sent.Clear();
+        cable.SetBitEnable(2, false);
+        cable.SetBitFreqRange(5, 50.125, 54);
+        cable.SetBitSourceTxAnt(5, "ANT1");
         Assert.Equal((false, "50.125", "ANT1"), (pin.IsEnabled, vm.PinList[5].FreqLow, vm.PinList[5].SelectedTxAnt));
-        Assert.Equal(6, cable.Sent.Count);
+        Assert.Equal(new[] { "BitEnable", "BitLowFreq", "BitHighFreq", "BitOrdinalTxAnt" }, sent);
     }
 
     [Fact]
-    public void UsbCatCableFollowsAndSetsTheCableAndKeepsTheLastLogLines()
+    public void UsbCatCableFollowsAndSetsTheCableKeepsTheLastLogLinesAndChangesKind()
     {
-        var cable = new SdrCatCable { Name = "Rig", CableType = UsbCableType.CAT, Source = UsbCableFreqSource.TxSlice };
+        var radio = new Radio();
+        var cables = AttachedCables(radio, "USB CAT 1234 Rig");
+        var removed = new List<UsbCable>();
+        radio.UsbCableRemoved += removed.Add;
+        var cable = (UsbCatCable)cables.Single();
+        cable.Source = UsbCableFreqSource.TxSlice;
         var vm = new UsbCatCableViewModel(cable, new() { "ANT1" }, new() { "ANT2" }, ImmutableList.Create("A", "B"));
-        Assert.Equal(("TX Slice", "CAT", "USB CAT Cable Rig (C1)"), (vm.SelectedSource.Name, vm.SelectedType, vm.CableDescription));
+        Assert.Equal(("TX Slice", "CAT", "USB CAT Cable Rig (1234)"), (vm.SelectedSource.Name, vm.SelectedType, vm.CableDescription));
 
         vm.SelectedSource = vm.SourceList.Single(s => s.HasSliceList);
-        (vm.SelectedSlice, vm.AutoReport, vm.IsEnabled, vm.SelectedType) = ("B", true, true, "Passthrough");
-        Assert.Equal((UsbCableFreqSource.SpecifiedSlice, "B", true, true, UsbCableType.Passthrough),
-            (cable.Source, cable.SelectedSlice, cable.AutoReport, cable.Enabled, cable.CableType));
+        (vm.SelectedSlice, vm.AutoReport, vm.IsEnabled) = ("B", true, false);
+        Assert.Equal((UsbCableFreqSource.SpecifiedSlice, "B", true, false), (cable.Source, cable.SelectedSlice, cable.AutoReport, cable.Enabled));
 
         (cable.StopBits, cable.Name, cable.SelectedRxAnt) = (SerialStopBits.Two, "Logger", "ANT1");
-        Assert.Equal((SerialStopBits.Two, "USB CAT Cable Logger (C1)", "ANT1"), (vm.StopBits, vm.CableDescription, vm.SelectedRxAnt));
+        Assert.Equal((SerialStopBits.Two, "USB CAT Cable Logger (1234)", "ANT1"), (vm.StopBits, vm.CableDescription, vm.SelectedRxAnt));
 
         vm.LogMaxNumberOfLines = 2;
+        var log = (EventHandler<LogMessageEventArgs>)typeof(UsbCable).GetField(nameof(UsbCable.LogTextReceived), Private).GetValue(cable);
         foreach (var line in new[] { "FA;", "IF;", "MD;" })
-            cable.Log(line);
+            log(cable, new LogMessageEventArgs(line));
         Assert.Equal("IF;\nMD;\n", vm.AllLoggingText);
+
+        // the radio reports the cable anew as one of the kind chosen
+        vm.SelectedType = "Passthrough";
+        var passthrough = Assert.IsType<UsbPassthroughCable>(cables.Last());
+        Assert.Equal((cable, "1234", "Logger"), (removed.Single(), passthrough.SerialNumber, passthrough.Name));
     }
 
     [Fact]

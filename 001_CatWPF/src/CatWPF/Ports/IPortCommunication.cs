@@ -42,6 +42,7 @@ namespace CatWPF.Ports
         bool Disabled { get; set; }
         bool Retry();
         void SetupWinkeyer();
+        void SetupPassthrough(Flex.Smoothlake.FlexLib.UsbPassthroughCable cable);
         event PortCommunication.PortDataReceivedEventHandler PortDataReceived;
         event PortCommunication.PortDataBufferReceivedEventHandler PortDataBufferReceived;
         event PropertyChangedEventHandler? PropertyChanged;

@@ -104,6 +104,7 @@ namespace CatWPF.Ports
                 {
                    _ptCable.PropertyChanged += _ptCable_PropertyChanged;
                    _ptCable.DataReceived += _ptCable_DataReceived;
+                   _portComm?.SetupPassthrough(_ptCable);
                 }
             }
         }
@@ -121,6 +122,10 @@ namespace CatWPF.Ports
                     {
                         Disabled = Disabled;
                     }
+                    break;
+                case "Speed":
+                case "StopBits":
+                    _portComm?.SetupPassthrough(_ptCable);
                     break;
                 default:
                     break;

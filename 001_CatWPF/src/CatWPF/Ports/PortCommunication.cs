@@ -37,6 +37,7 @@ namespace CatWPF.Ports
         private bool _serialPinActiveLow = true;	// true - active when CTS and DSR are low and so on.
         private bool _serialUsePins = false;		// Enables/Disables RTS and DTR valid only for COM ports	
         private bool _serialWinkeyer = false;	// true - the port runs at the Winkeyer's 1200 baud, 2 stop bits
+        private Flex.Smoothlake.FlexLib.UsbPassthroughCable _serialPassthroughCable;	// the cable whose speed and stop bits the port runs at
 
         //-------------------------- 
         // TCP Port Members
@@ -241,6 +242,15 @@ namespace CatWPF.Ports
             }
         }
 
+        public void SetupPassthrough(Flex.Smoothlake.FlexLib.UsbPassthroughCable cable)
+        {
+            if (this._portCommType == PortCommunicationType.Serial)
+            {
+                this._serialPassthroughCable = cable;
+                this.SetupPassthroughSerial(cable);
+            }
+        }
+
         #endregion
 
         #region Serial Communication Members
@@ -347,6 +357,8 @@ namespace CatWPF.Ports
                     this.SerialSetupPins(true);
                 if (this._serialWinkeyer)
                     this.SetupWinkeyerSerial();
+                if (this._serialPassthroughCable != null)
+                    this.SetupPassthroughSerial(this._serialPassthroughCable);
 
                 try
                 {
@@ -388,11 +400,15 @@ namespace CatWPF.Ports
             SerialPort port = _serverSerialPort;
             if (port is null) return;
 
-            if (port.IsOpen)
+            var open = port.IsOpen;
+            if (open)
                 port.Close();
 
             port.BaudRate = cable.SerialSpeedToInt(cable.Speed);
             port.StopBits = cable.StopBits == Flex.Smoothlake.FlexLib.SerialStopBits.One ? StopBits.One : StopBits.Two;
+
+            if (open)
+                port.Open();
         }
 
         private void SerialClose()
