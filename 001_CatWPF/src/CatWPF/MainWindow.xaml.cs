@@ -195,7 +195,7 @@ namespace CatWPF
                 case "ShouldConnect":
                     if (_radioViewModel != null && _radioViewModel.ShouldConnect && !_radioViewModel.Connected)
                     {
-                        if (!_mainViewModel.RadioViewModel.Radio.Connect())
+                        if (!_radioViewModel.Radio.Connect())
                         {
                             MessageBox.Show(
                                 "Unable to connect to the radio.  Please try again.",
@@ -257,7 +257,7 @@ namespace CatWPF
             if (this.Visibility == Visibility.Hidden)
             {
                 if (_mainViewModel == null || _mainViewModel.RadioViewModel == null ||
-                    (!_radioViewModel.ShouldConnect && !_radioViewModel.Connected))
+                    (!_mainViewModel.RadioViewModel.ShouldConnect && !_mainViewModel.RadioViewModel.Connected))
                 {
                     CleanClose();
                 }
