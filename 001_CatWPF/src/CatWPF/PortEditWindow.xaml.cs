@@ -727,6 +727,11 @@ namespace CatWPF
                     MessageBox.Show("The TCP port open failed.  Double check the TCP Port number setting.\nIs the port in use in another program?",
                         "TCP Port Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     break;
+
+                case PortCommunicationType.UDP:
+                    MessageBox.Show("The UDP port open failed.  Double check the UDP Port number setting.\nIs the port in use in another program?",
+                        "UDP Port Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    break;
             }
         }
 
