@@ -159,7 +159,7 @@ namespace CatWPF.Ports
 
             XElement frequency_element = spot_element.Elements("frequency").FirstOrDefault();
 
-            if(!double.TryParse(frequency_element?.Value, out double freq_khz))
+            if(!double.TryParse(frequency_element?.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double freq_khz))
             {
                 return;
             }
