@@ -705,7 +705,8 @@ namespace CatWPF.Ports
             {
                 // assume 50% speed pot setting so don't depend on winkeyer pins
                 byte halfbwpm = (byte)(_minwpm + _wpmrange / 2);
-                return ByteToBuffer(halfbwpm);
+                // the pot value is sent above the minimum speed, tagged 10 in bits 7-6
+                return ByteToBuffer((byte)(0x80 | (halfbwpm - _minwpm)));
             }
 
             return new byte[0];
@@ -849,11 +850,12 @@ namespace CatWPF.Ports
                                 {
                                     //cursor points to where the next character to be deleted is to be placed,
                                     //so we are actually overwriting the character at (winkeyer buffer cursor - 1)
-                                    int overWriteIndex = _winkeyerBufferCursor - 1;
+                                    int overWriteIndex = Math.Max(_winkeyerBufferCursor - 1, 0);
 
                                     //get the number of valid characters that are about to be overwritten
-                                    int numberCharatersInOverwrite = number_spaces;
-                                    for (int i = 0; i < number_spaces; i++)
+                                    int overwriteSpan = Math.Min((int)number_spaces, _winkeyerBufferStr.Length - overWriteIndex);
+                                    int numberCharatersInOverwrite = overwriteSpan;
+                                    for (int i = 0; i < overwriteSpan; i++)
                                     {
                                         if (_winkeyerBufferStr[overWriteIndex + i] == 0)
                                         {
@@ -869,7 +871,7 @@ namespace CatWPF.Ports
                                             _cwx.Erase(numberCharatersInOverwrite, radioIndex);
                                         }
                                     }
-                                    _winkeyerBufferStr = _winkeyerBufferStr.Remove(overWriteIndex, number_spaces);
+                                    _winkeyerBufferStr = _winkeyerBufferStr.Remove(overWriteIndex, overwriteSpan);
                                     _winkeyerBufferStr = _winkeyerBufferStr.Insert(overWriteIndex, spaces.PadLeft(number_spaces, '\0'));
                                     _winkeyerBufferCursor += number_spaces;
                                 }
@@ -1304,11 +1306,13 @@ namespace CatWPF.Ports
 
                 if (_winkeyerBufferOverwrite && special_message == false) // Overwrite mode (insert = false)
                 {
-                    int startIndex = _winkeyerBufferCursor - 1;
-                    int numberOfCharactersToOverWrite = msg.Length;
+                    int startIndex = Math.Max(_winkeyerBufferCursor - 1, 0);
+                    int overwriteSpan = Math.Min(msg.Length, _winkeyerBufferStr.Length - startIndex);
+                    int numberOfCharactersToOverWrite = overwriteSpan;
+                    radio_buffer_index = GetRadioIndex(startIndex);
 
                     //Subtract number replaced spaces - do not want to delete valid (non-space) characters
-                    for (int i = 0; i < msg.Length; i++)
+                    for (int i = 0; i < overwriteSpan; i++)
                     {
                         //Skip null characters
                         if (_winkeyerBufferStr[startIndex + i] == 0)
