@@ -38,12 +38,17 @@ namespace CatWPF.ViewModels
 
                 lock (_portLockObj)
                 {
-                    if (value == null && _port != null)
+                    if (_port != null)
                     {
                         _port.PropertyChanged -= _port_PropertyChanged;
                     }
 
                     _port = value;
+
+                    if (_port != null)
+                    {
+                        _port.PropertyChanged += _port_PropertyChanged;
+                    }
                 }
 
                 UpdateFillColor();
@@ -287,6 +292,8 @@ namespace CatWPF.ViewModels
 
         public void Dispose()
         {
+            StopRecoveryThread();
+
             if (_mainViewModel != null)
             {
                 _mainViewModel.PropertyChanged -= _mainViewModel_PropertyChanged;
