@@ -66,6 +66,7 @@ public class PortableSettingsProviderCAT : SettingsProvider
 		try
 		{
 			//do the save - a different method is used to retrieve
+			Directory.CreateDirectory(GetAppSettingsPath());
 			SettingsXML.Save(Path.Combine(GetAppSettingsPath(), GetAppSettingsFilename()));
 		}
 		catch (Exception)
