@@ -84,11 +84,18 @@ namespace SmartSDR.Applications
             {
                 for (int i = 0; (!is_running) && (i++ < 60); )
                 {
-                    sc.Refresh();
-                    if (sc.Status == ServiceControllerStatus.Running)
-                        is_running = true;
-                    else
-                        System.Threading.Thread.Sleep(1000);
+                    try
+                    {
+                        sc.Refresh();
+                        if (sc.Status == ServiceControllerStatus.Running)
+                            is_running = true;
+                        else
+                            System.Threading.Thread.Sleep(1000);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        return false;
+                    }
                 }
                 return is_running;
             }
