@@ -128,7 +128,11 @@ namespace SmartSDR.ViewModels
 
                 // If the cable Type was physically changed, inform the UI
                 case "CableType":
-                    _selectedType = CableTypeToString(_tmp.CableType);
+                    _type = _tmp.CableType;
+                    _selectedType = CableTypeToString(_type);
+                    UpdateCableDescription();
+                    UpdateIsCableChangingAllowed();
+                    RaisePropertyChanged("Type");
                     RaisePropertyChanged("SelectedType");
                     break;
 
