@@ -67,7 +67,7 @@ namespace SmartSDR.ViewModels
                     RaisePropertyChanged("Parity");
                     break;
 
-                case "Stopbits":
+                case "StopBits":
                     _stopBits = _tmp.StopBits;
                     RaisePropertyChanged("StopBits");
                     break;
