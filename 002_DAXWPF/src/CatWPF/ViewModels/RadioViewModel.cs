@@ -3437,7 +3437,7 @@ namespace CatWPF.ViewModels
             double min_db = -25;
             double max_db = 0;
 
-            double width = (_compPeak / (max_db - min_db)) * 243;
+            double width = (_compPeak / (min_db - max_db)) * 243;
 
             if (width > 243)
                 width = 243;
