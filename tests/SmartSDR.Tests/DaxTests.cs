@@ -73,6 +73,10 @@ public class DaxTests
         Assert.Equal(7.030, rx.Slice.Freq);
         Assert.Equal(StreamStateEnum.Ready, rx.StreamState);
         Assert.Equal(StreamStateEnum.Ready, iq.StreamState);
+
+        // the station leaves the radio: its slice no longer feeds the channel
+        radio.BoundClientID = "";
+        Assert.Equal((null, StreamStateEnum.NoSlice), (rx.Slice, rx.StreamState));
     }
 
     [Fact]

@@ -222,6 +222,9 @@ namespace DAXWPF
             {
                 var client = _radio?.GuiClients.FirstOrDefault(c => c.ClientID == _radio.BoundClientID);
 
+                if (Slice != null && Slice.ClientHandle != client?.ClientHandle)
+                    Slice = null;
+
                 // take care of any slices we know about...
                 foreach (var slice in radio.SliceList)
                 {
