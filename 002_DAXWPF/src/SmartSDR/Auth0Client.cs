@@ -67,7 +67,7 @@ namespace SmartSDR
                 }
                 catch (OperationCanceledException)
                 {
-                    return;
+                    throw;
                 }
             }
         }
