@@ -1,6 +1,7 @@
 // Stands in for AsyncAwaitBestPractices.MVVM's async command: an ICommand whose action returns a Task.
 using System;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Input;
 
 namespace AsyncAwaitBestPractices.MVVM
@@ -28,6 +29,9 @@ namespace AsyncAwaitBestPractices.MVVM
         }
 
         public bool CanExecute(object parameter) => _canExecute?.Invoke(parameter) ?? true;
+
+        // Asks WPF on its UI thread to query every command again, as a caller may raise this from any thread.
+        public void RaiseCanExecuteChanged() => Application.Current?.Dispatcher.BeginInvoke(new Action(CommandManager.InvalidateRequerySuggested));
 
         // An exception reaches the dispatcher as from any event handler.
         async void ICommand.Execute(object parameter) => await _execute(parameter is T p ? p : default);

@@ -261,6 +261,9 @@ namespace SmartSDR.ViewModels
             {
                 _enableLoginButton = _smartSdrNetwork.IsInternetAvailable;
                 OnPropertyChanged("EnableLoginButton");
+                _loginCommand?.RaiseCanExecuteChanged();
+                _forgotPasswordCommand?.RaiseCanExecuteChanged();
+                _signupCommand?.RaiseCanExecuteChanged();
             }
         }
         #endregion
