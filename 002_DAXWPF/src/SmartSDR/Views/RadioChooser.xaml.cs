@@ -127,7 +127,7 @@ namespace SmartSDR.Views
                         radioViewModel = vm;
                     }
                 }
-                int index = this.ListBox.Items.IndexOf(radioViewModel);
+                int index = Dispatcher.Invoke(() => this.ListBox.Items.IndexOf(radioViewModel));
                 if (index >= 0)
                 {
                     Dispatcher.BeginInvoke(new Action(() =>
