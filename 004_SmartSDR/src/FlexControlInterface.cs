@@ -259,6 +259,7 @@ namespace SmartSDR
                     UpdateLEDs();
                     break;
                 case FlexControl.ClickType.LongPress:
+                    if (_mainViewModel.ActiveSlice == null) break;
                     switch (button)
                     {
                         case FlexControl.Button.Knob:
