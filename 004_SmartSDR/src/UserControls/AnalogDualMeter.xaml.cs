@@ -249,7 +249,7 @@ namespace SmartSDR.UserControls
                 _txMeterTypeVisible = value;
 
                 //hide tx meters
-                foreach (var meter in _txVisibilitySetting.Keys)
+                foreach (var meter in new List<string>(_txVisibilitySetting.Keys))
                     _txVisibilitySetting[meter] = Visibility.Collapsed;
 
                 //display the tx meter to display
