@@ -233,7 +233,7 @@ namespace SmartSDR.UserControls
                     //
                     var meterDelta = (meterValue - DecayToPeak) / DECAY_NUM_SAMPLES;
                     double val;
-                    if (meterValue - meterDelta > DecayToPeak)
+                    if (meterDelta > 0 ? meterValue - meterDelta < DecayToPeak : meterValue - meterDelta > DecayToPeak)
                     {
                         val = DecayToPeak;
                     }
