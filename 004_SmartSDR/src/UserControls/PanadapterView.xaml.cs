@@ -1788,6 +1788,7 @@ namespace SmartSDR.UserControls
             double high = _panViewModel.HighDbm;
             double range = high - low;
             double height = _panViewModel.PanHeight;
+            if (height <= 0) return;
 
 
             double step = CalculateDbmStepSize(range, height);
