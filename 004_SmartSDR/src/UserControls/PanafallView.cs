@@ -517,19 +517,20 @@ namespace SmartSDR.UserControls
 
 		private void FadeOutClickGuideControls(object obj)
 		{
-			if (_panViewModel == null) return;
+			var pvm = _panViewModel;
+			if (pvm == null) return;
 
 			_cancelInProgressFadeOut = false;
 
-			for (int i = 0; i < steps && _panViewModel.ClickGuideOpacity > 0; i++)
+			for (int i = 0; i < steps && pvm.ClickGuideOpacity > 0; i++)
 			{
 				if (_cancelInProgressFadeOut)
 				{
-					_panViewModel.ClickGuideOpacity = 1;
+					pvm.ClickGuideOpacity = 1;
 					return;
 				}
 
-				_panViewModel.ClickGuideOpacity -= 1d / steps;
+				pvm.ClickGuideOpacity -= 1d / steps;
 				Thread.Sleep(CLICK_GUIDE_FADE_STEP_MS);
 			}
 
@@ -935,6 +936,7 @@ namespace SmartSDR.UserControls
         private bool ShouldScrollFall(double Y)
         {
             var topEdge = 0d;
+            _fallVTextHeight = gridFallVText.ActualHeight;
             var bottomEdge = gridFallVText.ActualHeight - 20;
 
             if (Y < topEdge)
@@ -952,6 +954,7 @@ namespace SmartSDR.UserControls
         }
 
         private double _accum = 0;
+        private double _fallVTextHeight = 0;
 
         private void FallScroll()
         {
@@ -979,7 +982,7 @@ namespace SmartSDR.UserControls
                         }
                         else
                         {
-                            X = (mouseY - gridFallVText.ActualHeight) / step;
+                            X = (mouseY - _fallVTextHeight) / step;
                         }
 
                         if (X > 1) X = 1;
