@@ -211,6 +211,8 @@ namespace SmartSDR.UserControls
                         break;
                 }
             }
+            if (this._dragMode == SliceFilterWidgetView.DragMode.None)
+                return;
             double num1 = position.X - this._mouseX;
             double num2 = position.Y - this._mouseY;
             if (num1 == 0.0 && num2 == 0.0)
