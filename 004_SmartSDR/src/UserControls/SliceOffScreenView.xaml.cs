@@ -166,18 +166,15 @@ public partial class SliceOffScreenView : UserControl {
 
     if (_mainViewModel.RadioViewModel == null) return;
 
-    var slice = _mainViewModel.ActiveSlice;
-    if (slice == null) return;
-
     sliceViewModel.Active = true;
 
     var targetfreq = panViewModel.CenterFreq + (panViewModel.Bandwidth / 3.0);
 
-    var tmpstep = slice.TuneStep;
+    var tmpstep = sliceViewModel.TuneStep;
     var iQsd = (long)(targetfreq * 1000000);
     iQsd = (iQsd / tmpstep) * tmpstep;
 
-    slice.Freq = Math.Round(iQsd * 0.000001, 6);
+    sliceViewModel.Freq = Math.Round(iQsd * 0.000001, 6);
   }
 
   public void Offscreen_TuneLeft(object sender, RoutedEventArgs e) {
@@ -189,18 +186,15 @@ public partial class SliceOffScreenView : UserControl {
 
     if (_mainViewModel.RadioViewModel == null) return;
 
-    var slice = _mainViewModel.ActiveSlice;
-    if (slice == null) return;
-
     sliceViewModel.Active = true;
 
     var targetfreq = panViewModel.CenterFreq - (panViewModel.Bandwidth / 3.0);
 
-    var tmpstep = slice.TuneStep;
+    var tmpstep = sliceViewModel.TuneStep;
     var iQsd = (long)(targetfreq * 1000000);
     iQsd = (iQsd / tmpstep) * tmpstep;
 
-    slice.Freq = Math.Round(iQsd * 0.000001, 6);
+    sliceViewModel.Freq = Math.Round(iQsd * 0.000001, 6);
   }
 
   #region Event Handlers
