@@ -42,6 +42,9 @@ namespace SmartSDR.ViewModels
                         _enable = _ale2G.Enable;
                         RaisePropertyChanged("Enable");
 
+                        _sound = _ale2G.Sound;
+                        RaisePropertyChanged("Sound");
+
                         _link = _ale2G.Link;
                         RaisePropertyChanged("Link");
 
@@ -58,6 +61,11 @@ namespace SmartSDR.ViewModels
 
                         _config = _ale2G.Config;
                         RaisePropertyChanged("Config");
+
+                        _linkedStation = _ale2G.LinkedStation;
+                        _displayedLinkedStation = _linkedStation ?? "Unlinked";
+                        RaisePropertyChanged("LinkedStation");
+                        RaisePropertyChanged("DisplayedLinkedStation");
 
                         _status = _ale2G.Status;
                         UpdateStatusProperties();
