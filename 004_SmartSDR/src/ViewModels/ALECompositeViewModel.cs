@@ -86,7 +86,11 @@ namespace SmartSDR.ViewModels
           {
             _aleComposite.PropertyChanged += _aleComposite_PropertyChanged;
             if (_aleComposite.ConfigurationList != null)
+            {
+              foreach (var config in _aleComposite.ConfigurationList)
+                _configurationList.Add(config);
               RaisePropertyChanged("ConfigurationList");
+            }
           }
         }
       }
