@@ -82,6 +82,13 @@ namespace SmartSDR.ViewModels
                     SelectedSamplerPortXVTA = apd.SelectedSamplerPortXVTA;
                     SelectedSamplerPortXVTB = apd.SelectedSamplerPortXVTB;
 
+                    _enabled = apd.Enabled;
+                    RaisePropertyChanged("Enabled");
+                    Configurable = apd.Configurable;
+                    EqualizerActive = apd.EqualizerActive;
+                    Available = apd.Available;
+                    ControlsVisible = Configurable || Enabled;
+
                     apd.PropertyChanged += APD_PropertyChanged;
                     apd.EqualizerCalibratingHeartbeat += APD_EqualizerCalibratingHeartbeat;
                 }
