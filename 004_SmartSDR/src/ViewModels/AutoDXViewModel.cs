@@ -809,6 +809,7 @@ namespace SmartSDR.ViewModels
                     break;
                 case "Detect":
                 case "Exchange":
+                case "DxCall":
                     RaisePropertyChanged(e.PropertyName);
                     break;
                 case "TxDelayMs":
