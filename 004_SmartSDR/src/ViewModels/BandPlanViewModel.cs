@@ -241,7 +241,9 @@ namespace SmartSDR.ViewModels
 
             if (string.IsNullOrEmpty(region))
             {
-                region = DetectRadioRegion();
+                region = Properties.Settings.Default.BandPlanRegion;
+                if (string.IsNullOrEmpty(region))
+                    region = DetectRadioRegion();
                 BandPlanRegion = region;
             }
             else
