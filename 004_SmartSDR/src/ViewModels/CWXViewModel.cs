@@ -24,7 +24,7 @@ namespace SmartSDR.ViewModels
                 if (_radioViewModel != value)
                 {
                     _radioViewModel = value;
-                    Radio radio = _radioViewModel.Radio;
+                    Radio radio = _radioViewModel?.Radio;
 
                     if (radio != null)
                     {
@@ -119,7 +119,7 @@ namespace SmartSDR.ViewModels
         #region Private Properties
 
         private RadioViewModel _radioViewModel;
-        private List<AMUViewModel> _amuList;
+        private List<AMUViewModel> _amuList = new List<AMUViewModel>();
         private int _delay;
         private int _speed;
         private bool _qskEnabled;
