@@ -141,6 +141,11 @@ public class SdrRuleTests
         Assert.StartsWith("This WAV file (f) has a sample rate of 48ksps.", Check(2, 48000, 16));
         Assert.StartsWith("This WAV file (f) has 8 bits per sample.", Check(2, 24000, 8));
         Assert.StartsWith("This WAV file (f) does not contain a valid RIFF header.", Check(2, 24000, 16, "RIFX"));
+        string cut = Path.Combine(dir, "cut.wav");   // a copy that stopped before the format
+        File.WriteAllBytes(cut, Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
+        var args = new object[] { cut, "" };
+        Assert.False((bool)SdrJobTests.Call(typeof(DVKViewModel), "isWavFileFormatCorrect", args));
+        Assert.Equal("This WAV file (" + cut + ") ended unexpectedly. It may be corrupted.", args[1]);
         Directory.Delete(dir, true);
     }
 }

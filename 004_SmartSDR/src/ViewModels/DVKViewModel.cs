@@ -380,6 +380,8 @@ namespace SmartSDR.ViewModels
             if(String.IsNullOrEmpty(path))
                 return false;
 
+            try
+            {
             using (BinaryReader reader = new BinaryReader(File.OpenRead(path)))
             {
                 //Start reading the WAV file
@@ -403,6 +405,11 @@ namespace SmartSDR.ViewModels
                 while (chunk != "fmt ")
                 {
                     var skipSize = reader.ReadInt32();
+                    if (skipSize < 0)
+                    {
+                        error = "This WAV file (" + path + ") contains an invalid chunk size. It may be corrupted.";
+                        return false;
+                    }
                     reader.BaseStream.Seek(skipSize, SeekOrigin.Current);
                     chunk = new string(reader.ReadChars(4));
                 }
@@ -427,6 +434,11 @@ namespace SmartSDR.ViewModels
                 {
                     //Skip the size and the chunk
                     var skipSize = reader.ReadInt32();
+                    if (skipSize < 0)
+                    {
+                        error = "This WAV file (" + path + ") contains an invalid chunk size. It may be corrupted.";
+                        return false;
+                    }
                     reader.BaseStream.Seek(skipSize, SeekOrigin.Current);
                     dataChunk = new string(reader.ReadChars(4));
                 }
@@ -451,6 +463,12 @@ namespace SmartSDR.ViewModels
                     error = $"This WAV file ({path}) has {bitsPerSample} bits per sample. Valid WAV format is 2-channel 16-bit samples, with a sample rate of 24ksps.";
                     return false;
                 }             
+            }
+            }
+            catch (EndOfStreamException)
+            {
+                error = "This WAV file (" + path + ") ended unexpectedly. It may be corrupted.";
+                return false;
             }
 
             return true;
