@@ -85,8 +85,8 @@ public class SdrJobTests
         Assert.Equal((1.222, 11.11), (Math.Round(swr.Value, 3), Math.Round(swr.FillPercentage, 2)));
         Assert.Equal(new[] { "Value", "FillPercentage" }, shown);
 
-        // full reflection reads 0; the fill stops at the scale's ends
-        foreach (var (db, value, fill) in new[] { (0f, 0.0, 0.0), (1f, 17.391, 100.0), (40f, 1.02, 1.0) })
+        // full reflection reads infinite; the fill stops at the scale's ends
+        foreach (var (db, value, fill) in new[] { (0f, double.PositiveInfinity, 100.0), (1f, 17.391, 100.0), (40f, 1.02, 1.0) })
         {
             rl.Value = db;
             Assert.Equal((value, fill), (Math.Round(swr.Value, 3), Math.Round(swr.FillPercentage)));

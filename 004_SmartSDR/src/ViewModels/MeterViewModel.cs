@@ -25,7 +25,7 @@ namespace SmartSDR.ViewModels
 
                 Name = meter.Name;
 
-                if (meter.Units == MeterUnits.Dbm)
+                if (meter.Name == "FWD" && meter.Units == MeterUnits.Dbm)
                 {
                     LowValue = Math.Pow(10, (meter.Low - 30.0) / 10.0);
                     HighValue = Math.Pow(10, (meter.High - 30.0) / 10.0);
@@ -153,7 +153,7 @@ namespace SmartSDR.ViewModels
         private double ConvertReturnLossToSWR(double return_loss)
         {
             double gamma = Math.Pow(10, -return_loss / 20.0);  // Reflection coefficient
-            return gamma == 1.0 ? 0 : (1 + gamma) / (1 - gamma);
+            return gamma == 1.0 ? double.PositiveInfinity : (1 + gamma) / (1 - gamma);
         }
 
         private void CalculateFillPercentage()
