@@ -103,6 +103,11 @@ public class SdrCommandTests
         vm.SendMessageMessengerCommand.Execute(null);
         vm.SendMessageMessengerCommand.Execute(null);
         Assert.Equal(("", "rapidm messenger send via=psk msg=\"QSL\""), (vm.MessengerMessage, string.Join("|", Commands(radio))));
+
+        // quotes in the message stay inside its field
+        vm.MessengerMessage = "5NN \"73\"";
+        vm.SendMessageMessengerCommand.Execute(null);
+        Assert.Equal("rapidm messenger send via=psk msg=\"5NN '73'\"", Commands(radio).Last());
     }
 
     [Fact]

@@ -98,7 +98,8 @@ namespace SmartSDR.ViewModels
         private void SendMessengerMessage()
         {
             if (string.IsNullOrEmpty(_messengerMessage) || _messengerSelection == MessengerSelection.None) return;
-            Send($"rapidm messenger send via={_messengerSelection.ToString().ToLower()} msg=\"{_messengerMessage}\"");
+            string msg = _messengerMessage.Replace('"', '\'').Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
+            Send($"rapidm messenger send via={_messengerSelection.ToString().ToLower()} msg=\"{msg}\"");
             MessengerMessage = string.Empty;
         }
 
