@@ -109,12 +109,13 @@ public class SdrJobTests
         cable.SetBitOutput(2, UsbBitCableOutputType.Band);
         cable.SetBitBand(2, "20");
         cable.SetBitFreqRange(2, 14, 14.35);
+        cable.SetBitTxDelayMs(2, 30);
         var vm = new UsbBitCableViewModel(cable, new() { "ANT1", "ANT2" }, new() { "ANT1" }, new() { "20", "40" }, ImmutableList.Create("A", "B"));
         var sent = new List<string>();
         cable.PropertyChanged += (s, e) => sent.Add(e.PropertyName);
         var pin = vm.PinList[2];
-        Assert.Equal((8, true, "TX Antenna", true, "Band", "20", "14.35"),
-            (vm.PinList.Count, pin.IsEnabled, pin.SelectedSource.Name, pin.SelectedSource.HasTxAntList, pin.SelectedOutputType.Name, pin.SelectedBand, pin.FreqHigh));
+        Assert.Equal((8, true, "TX Antenna", true, "Band", "20", "14.35", 30),
+            (vm.PinList.Count, pin.IsEnabled, pin.SelectedSource.Name, pin.SelectedSource.HasTxAntList, pin.SelectedOutputType.Name, pin.SelectedBand, pin.FreqHigh, pin.TxDelayMs));
 
         pin.SelectedSource = UsbCableViewModel.UsbCableSourceList.Single(s => s.UnderlyingEnumValue == UsbCableFreqSource.SpecifiedSlice);
         (pin.SelectedSlice, pin.FreqLow, pin.IsPttEnabled, pin.PttDelayMs, pin.SelectedBand) = ("B", "7", true, 20, "20");

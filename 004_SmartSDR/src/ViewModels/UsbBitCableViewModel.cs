@@ -98,6 +98,7 @@ namespace SmartSDR.ViewModels
 
                     IsPttEnabled = _usbBitCable.BitPtt[i],
                     PttDelayMs = _usbBitCable.BitPttDelayMs[i],
+                    TxDelayMs = _usbBitCable.BitTxDelayMs[i],
                 };
 
                 PinList.Add(pin);
