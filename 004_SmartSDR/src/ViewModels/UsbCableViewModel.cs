@@ -147,7 +147,11 @@ namespace SmartSDR.ViewModels
                     break;
 
                 case "CableType":
-                    _selectedType = CableTypeToString(usbCable.CableType);
+                    _type = usbCable.CableType;
+                    _selectedType = CableTypeToString(_type);
+                    UpdateCableDescription();
+                    UpdateIsCableChangingAllowed();
+                    RaisePropertyChanged("Type");
                     RaisePropertyChanged("SelectedType");
                     break;
             }
@@ -221,7 +225,11 @@ namespace SmartSDR.ViewModels
                 if (_selectedType != value)
                 {
                     _selectedType = value;
-                    _usbCable.CableType = StringToCableType(_selectedType);
+                    _type = StringToCableType(_selectedType);
+                    _usbCable.CableType = _type;
+                    UpdateCableDescription();
+                    UpdateIsCableChangingAllowed();
+                    RaisePropertyChanged("Type");
                     RaisePropertyChanged("SelectedType");
                 }
             }
