@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using FlexLib = Flex.Zenrolin.FlexLib;
+using FlexLib = Flex.Smoothlake.FlexLib;
 using Util = Flex.Util;
 
 using DAXWPF.Audio;

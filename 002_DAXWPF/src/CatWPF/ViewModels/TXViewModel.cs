@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 using Flex.UiWpfFramework.Mvvm;
 using SmartSDR.ViewModels;
 using System.Windows.Ink;

@@ -4,13 +4,13 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.ComponentModel;
 using System.Collections.Generic;
-using FlexLib = Flex.Zenrolin.FlexLib;
+using FlexLib = Flex.Smoothlake.FlexLib;
 using Util = Flex.Util;
 using Flex.UiWpfFramework.Controls.Radio;
 using Flex.UiWpfFramework.Converters;
 using Flex.UiWpfFramework.Mvc;
 using Flex.UiWpfFramework.Mvvm;
-using Flex.Zenrolin.FlexLib;
+using Flex.Smoothlake.FlexLib;
 
 using CatWPF.ViewModels;
 using ThinAudioGatewayForm;
@@ -19,7 +19,7 @@ namespace SmartSDR.ViewModels
 { 
 	public interface IRadioListViewModel
 	{ 
-		Boolean ZenrolinDevFileExists  { get; set; }
+		Boolean SmoothlakeDevFileExists  { get; set; }
 		List<IRadioViewModelMinimum> DiscoveredLanRadios  { get; }
 		SafeObservableCollection<IRadioViewModelMinimum> DiscoveredRadios  { get; }
 		List<IRadioViewModelMinimum> DiscoveredWanRadios  { get; }

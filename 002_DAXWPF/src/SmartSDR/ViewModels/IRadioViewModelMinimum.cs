@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.ComponentModel;
-using FlexLib = Flex.Zenrolin.FlexLib;
+using FlexLib = Flex.Smoothlake.FlexLib;
 using Util = Flex.Util;
 
 using DAXWPF.Audio;
@@ -17,7 +17,7 @@ namespace SmartSDR.ViewModels
 		String MaxLicensedVersion  { get; set; }
 		Boolean IsPortForwardOn  { get; set; }
 		int PublicTlsPort  { get; set; }
-		Flex.Zenrolin.FlexLib.Radio Radio  { get; set; }
+		Flex.Smoothlake.FlexLib.Radio Radio  { get; set; }
 		String Serial  { get; }
 		Boolean Connected  { get; }
 		Boolean ShouldConnect  { get; set; }

@@ -15,7 +15,7 @@ namespace SmartSDR.ViewModels
         private string _desiredSerial;
         private bool _lowBwConnect;
         private string _expectedFrontPanelMacAddress;
-        private bool _zenrolinDevFileExists;
+        private bool _smoothlakeDevFileExists;
         private readonly bool _isFrontPanel;
 
         public RadioListViewModel(bool isMaestroStartup = false, bool isMaestro = false, string desiredRadioSerialForMaestro = "", bool lowBwConnect = false, bool isFrontPanel = false, string expectedFrontPanelMacAddress = null)
@@ -409,10 +409,10 @@ namespace SmartSDR.ViewModels
 
         public bool SmoothlakeDevFileExists
         {
-            get { return _zenrolinDevFileExists; }
+            get { return _smoothlakeDevFileExists; }
             set
             {
-                _zenrolinDevFileExists = value;
+                _smoothlakeDevFileExists = value;
             }
         }
 
