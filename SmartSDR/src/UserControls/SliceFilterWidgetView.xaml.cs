@@ -112,7 +112,7 @@ namespace SmartSDR.UserControls
             string propertyName = e.PropertyName;
             if (!(propertyName == "Bandwidth") && !(propertyName == "CenterFreq") && !(propertyName == "PanWidth"))
                 return;
-            this.Dispatcher.BeginInvoke((Delegate)(() => this.PanViewModelPropertyChanged(e.PropertyName)));
+            this.Dispatcher.BeginInvoke(() => this.PanViewModelPropertyChanged(e.PropertyName));
         }
 
         private void PanViewModelPropertyChanged(string propertyName)
@@ -127,7 +127,7 @@ namespace SmartSDR.UserControls
         {
             string propertyName = e.PropertyName;
             if (propertyName == "Freq" || propertyName == "VisualState" || propertyName == "RITOn" || propertyName == "RITFreq" || (propertyName == "RTTYMark" || propertyName == "RTTYShift") || propertyName == "DIGOffset")
-                this.Dispatcher.BeginInvoke((Delegate)(() => this.SliceViewModelPropertyChanged(e.PropertyName)));
+                this.Dispatcher.BeginInvoke(() => this.SliceViewModelPropertyChanged(e.PropertyName));
         }
 
         private void SliceViewModelPropertyChanged(string propertyName)
@@ -164,15 +164,15 @@ namespace SmartSDR.UserControls
             {
                 case < 35.0:
                     this._dragMode = SliceFilterWidgetView.DragMode.AdjustFilterLowCut;
-                    this._filtCutBasis = (double)this._sliceViewModel.FilterLow;
+                    this._filtCutBasis = this._sliceViewModel.FilterLow;
                     break;
                 case < 86.0:
                     this._dragMode = SliceFilterWidgetView.DragMode.AdjustFilterMid;
-                    this._filtCutBasis = (double)this._sliceViewModel.FilterHigh - (double)this._sliceViewModel.FilterLow;
+                    this._filtCutBasis = this._sliceViewModel.FilterHigh - this._sliceViewModel.FilterLow;
                     break;
                 default:
                     this._dragMode = SliceFilterWidgetView.DragMode.AdjustFilterHighCut;
-                    this._filtCutBasis = (double)this._sliceViewModel.FilterHigh;
+                    this._filtCutBasis = this._sliceViewModel.FilterHigh;
                     break;
             }
 
@@ -213,65 +213,65 @@ namespace SmartSDR.UserControls
             }
             if (this._dragMode == SliceFilterWidgetView.DragMode.None)
                 return;
-            double num1 = position.X - this._mouseX;
-            double num2 = position.Y - this._mouseY;
-            if (num1 == 0.0 && num2 == 0.0)
+            double dx = position.X - this._mouseX;
+            double dy = position.Y - this._mouseY;
+            if (dx == 0.0 && dy == 0.0)
             {
                 e.Handled = true;
             }
             else
             {
-                int num3 = this._sliceViewModel.FilterLow;
-                int num4 = this._sliceViewModel.FilterHigh;
-                int num5 = 10;
-                int num6 = num4 - num3;
-                if (num6 > 5000)
+                int low = this._sliceViewModel.FilterLow;
+                int high = this._sliceViewModel.FilterHigh;
+                int hzPerPixel = 10;
+                int width = high - low;
+                if (width > 5000)
                 {
-                    num5 = 100;
+                    hzPerPixel = 100;
                 }
                 switch (this._dragMode)
                 {
                     case SliceFilterWidgetView.DragMode.AdjustFilterLowCut:
                         if (this._sliceViewModel.DemodMode == "FM" || this._sliceViewModel.DemodMode == "NFM")
                             return;
-                        num3 += (int)((double)num1 * (double)num5);
+                        low += (int)(dx * hzPerPixel);
                         switch (this._sliceViewModel.DemodMode)
                         {
                             case "USB":
                             case "DIGU":
                             case "FDVU":
-                                if (num3 < 0)
+                                if (low < 0)
                                 {
-                                    num3 = 0;
+                                    low = 0;
                                     break;
                                 }
                                 break;
                         }
                         break;
                     case SliceFilterWidgetView.DragMode.AdjustFilterMid:
-                        num3 += (int)((double)num2 * (double)num5);
-                        num4 -= (int)((double)num2 * (double)num5);
-                        num3 += (int)((double)num1 * (double)num5);
-                        num4 += (int)((double)num1 * (double)num5);
+                        low += (int)(dy * hzPerPixel);
+                        high -= (int)(dy * hzPerPixel);
+                        low += (int)(dx * hzPerPixel);
+                        high += (int)(dx * hzPerPixel);
                         switch (this._sliceViewModel.DemodMode)
                         {
                             case "USB":
                             case "DIGU":
                             case "FDVU":
-                                if (num3 < 0)
+                                if (low < 0)
                                 {
-                                    num4 += -num3;
-                                    num3 = 0;
+                                    high += -low;
+                                    low = 0;
                                     break;
                                 }
                                 break;
                             case "LSB":
                             case "DIGL":
                             case "FDVL":
-                                if (num4 > 0)
+                                if (high > 0)
                                 {
-                                    num3 -= num4;
-                                    num4 = 0;
+                                    low -= high;
+                                    high = 0;
                                     break;
                                 }
                                 break;
@@ -280,14 +280,14 @@ namespace SmartSDR.UserControls
                     case SliceFilterWidgetView.DragMode.AdjustFilterHighCut:
                         if (this._sliceViewModel.DemodMode == "FM" || this._sliceViewModel.DemodMode == "NFM")
                             return;
-                        num4 += (int)((double)num1 * (double)num5);
+                        high += (int)(dx * hzPerPixel);
                         switch (this._sliceViewModel.DemodMode)
                         {
                             case "LSB":
                             case "DIGL":
                             case "FDVL":
-                                if (num4 > 0)
-                                    num4 = 0;
+                                if (high > 0)
+                                    high = 0;
                                 break;
                         }
                         break;
@@ -297,15 +297,15 @@ namespace SmartSDR.UserControls
                     case "LSB":
                     case "DIGL":
                     case "FDVL":
-                        if (num4 > 0)
+                        if (high > 0)
                         {
-                            num3 = Math.Max(-12000, num3 + -num4);
-                            num4 = 0;
+                            low = Math.Max(-12000, low + -high);
+                            high = 0;
                         }
-                        if (num3 < -12000)
+                        if (low < -12000)
                         {
-                            num4 = Math.Min(0, num4 - (num3 - -12000));
-                            num3 = -12000;
+                            high = Math.Min(0, high - (low - -12000));
+                            low = -12000;
                             break;
                         }
                         break;
@@ -315,76 +315,76 @@ namespace SmartSDR.UserControls
                     case "AME":
                     case "DSTR":
                     case "AM":
-                        if (num3 < -12000)
+                        if (low < -12000)
                         {
-                            num4 = Math.Min(12000, num4 - (num3 - -12000));
-                            num3 = -12000;
+                            high = Math.Min(12000, high - (low - -12000));
+                            low = -12000;
                         }
-                        if (num3 > -50)
+                        if (low > -50)
                         {
-                            num4 = Math.Min(12000, num4 - (num3 - -50));
-                            num3 = -50;
+                            high = Math.Min(12000, high - (low - -50));
+                            low = -50;
                         }
-                        if (num4 > 12000)
+                        if (high > 12000)
                         {
-                            num3 = Math.Max(-12000, num3 - (num4 - 12000));
-                            num4 = 12000;
+                            low = Math.Max(-12000, low - (high - 12000));
+                            high = 12000;
                         }
-                        if (num4 < 50)
+                        if (high < 50)
                         {
-                            num3 = Math.Max(-12000, num3 - (num4 - 50));
-                            num4 = 50;
+                            low = Math.Max(-12000, low - (high - 50));
+                            high = 50;
                             break;
                         }
                         break;
                     case "RTTY":
                         int rttyMark = this._sliceViewModel.RTTYMark;
-                        int num7 = -12000 + this._sliceViewModel.RTTYMark;
-                        if (num3 < num7)
-                            num3 = num7;
-                        if (num4 > rttyMark)
-                            num4 = rttyMark;
-                        int num8 = 50;
-                        int num9 = -(50 + this._sliceViewModel.RTTYShift);
-                        if (num3 > num9)
-                            num3 = num9;
-                        if (num4 < num8)
-                            num4 = num8;
+                        int minLow = -12000 + this._sliceViewModel.RTTYMark;
+                        if (low < minLow)
+                            low = minLow;
+                        if (high > rttyMark)
+                            high = rttyMark;
+                        int minHigh = 50;
+                        int maxLow = -(50 + this._sliceViewModel.RTTYShift);
+                        if (low > maxLow)
+                            low = maxLow;
+                        if (high < minHigh)
+                            high = minHigh;
                         break;
                     case "CW":
-                        if (num3 < -12000)
+                        if (low < -12000)
                         {
-                            num4 = Math.Min(12000, num4 - (num3 - -12000));
-                            num3 = -12000;
+                            high = Math.Min(12000, high - (low - -12000));
+                            low = -12000;
                         }
-                        if (num4 <= 12000)
+                        if (high <= 12000)
                             break;
 
-                        num3 = Math.Max(-12000, num3 - (num4 - 12000));
-                        num4 = 12000;
+                        low = Math.Max(-12000, low - (high - 12000));
+                        high = 12000;
                         break;
                     case "NFM":
                     case "FM":
                         return;
                     default:
-                        if (num3 < 0)
+                        if (low < 0)
                         {
-                            num4 = Math.Min(12000, num4 + -num3);
-                            num3 = 0;
+                            high = Math.Min(12000, high + -low);
+                            low = 0;
                         }
-                        if (num4 > 12000)
+                        if (high > 12000)
                         {
-                            num3 = Math.Max(0, num3 - (num4 - 12000));
-                            num4 = 12000;
+                            low = Math.Max(0, low - (high - 12000));
+                            high = 12000;
                             break;
                         }
                         break;
                 }
-                if (num4 < num3 + 50)
-                    num4 = num3 + 50;
-                if (num3 > num4 - 50)
-                    num3 = num4 - 50;
-                this._sliceViewModel.UpdateFilter(num3, num4);
+                if (high < low + 50)
+                    high = low + 50;
+                if (low > high - 50)
+                    low = high - 50;
+                this._sliceViewModel.UpdateFilter(low, high);
                 this._mouseX = position.X;
                 this._mouseY = position.Y;
                 e.Handled = true;
@@ -397,14 +397,14 @@ namespace SmartSDR.UserControls
                 return;
             double freq = this._sliceViewModel.Freq;
             if (this._sliceViewModel.RITOn)
-                freq += (double)this._sliceViewModel.RITFreq * 1E-06;
+                freq += this._sliceViewModel.RITFreq * 1E-06;
 
-            int val1 = (int)((freq - this._panViewModel.LowFreq) / this._panViewModel.Bandwidth * this._panViewModel.PanWidth);
-            int num = (int)((double)val1 - this.ActualWidth / 2.0);
-            if (this.Margin.Left == (double)num)
+            int sliceX = (int)((freq - this._panViewModel.LowFreq) / this._panViewModel.Bandwidth * this._panViewModel.PanWidth);
+            int left = (int)(sliceX - this.ActualWidth / 2.0);
+            if (this.Margin.Left == left)
                 return;
 
-            this.Margin = new Thickness((double)num, 0.0, 0.0, 0.0);
+            this.Margin = new Thickness(left, 0.0, 0.0, 0.0);
         }
 
         private PanafallView? PanView
@@ -418,7 +418,7 @@ namespace SmartSDR.UserControls
                         return panafallView;
                     parent = (FrameworkElement?)parent.Parent;
                 }
-                return (PanafallView)null;
+                return null;
             }
         }
 
@@ -427,12 +427,12 @@ namespace SmartSDR.UserControls
             PanafallViewModel? panViewModel = this._panViewModel;
             if (panViewModel == null)
                 return;
-            double num1 = 0.0;
+            double leftEdge = 0.0;
             double panWidth = panViewModel.PanWidth;
             switch (this._visualState)
             {
                 case SliceVisualState.OnScreenInfoLeft:
-                    if (offset < num1)
+                    if (offset < leftEdge)
                     {
                         this.VisualState = SliceVisualState.OffScreenLeft;
                         break;
@@ -447,12 +447,12 @@ namespace SmartSDR.UserControls
                         this.VisualState = SliceVisualState.OffScreenRight;
                         break;
                     }
-                    if (!(offset >= num1))
+                    if (!(offset >= leftEdge))
                         break;
                     this.VisualState = SliceVisualState.OnScreenInfoLeft;
                     break;
                 case SliceVisualState.OffScreenRight:
-                    if (offset < num1)
+                    if (offset < leftEdge)
                     {
                         this.VisualState = SliceVisualState.OffScreenLeft;
                         break;
@@ -470,13 +470,13 @@ namespace SmartSDR.UserControls
                 return;
             this._closing = true;
 
-            this.Dispatcher.BeginInvoke((Delegate)(() =>
+            this.Dispatcher.BeginInvoke(() =>
             {
                 Grid grid = this.FindParent<Grid>();
                 if (grid == null)
                     return;
                 grid.Children.Remove(this);
-            }));
+            });
 
             if (this._sliceViewModel != null)
             {
@@ -502,12 +502,12 @@ namespace SmartSDR.UserControls
             PanafallViewModel? pvm = this._panViewModel;
             if (svm == null || pvm == null)
                 return;
-            this.Dispatcher.BeginInvoke((Delegate)(() =>
+            this.Dispatcher.BeginInvoke(() =>
             {
                 if (auto_pan)
                     pvm.CenterFreq += freq - svm.Freq;
                 svm.Freq = freq;
-            }));
+            });
         }
 
         private void TriggerFilterWidget_MouseEnter(object sender, MouseEventArgs e)
