@@ -117,8 +117,7 @@ namespace SmartSDR.UserControls
 
         private void PanViewModelPropertyChanged(string propertyName)
         {
-            string str = propertyName;
-            if (!(str == "Bandwidth") && !(str == "CenterFreq") && !(str == "PanWidth") || this._sliceViewModel == null || this._sliceViewModel.IgnorePanCenterFreqChanges)
+            if (!(propertyName == "Bandwidth") && !(propertyName == "CenterFreq") && !(propertyName == "PanWidth") || this._sliceViewModel == null || this._sliceViewModel.IgnorePanCenterFreqChanges)
                 return;
             this.UpdatePosition();
         }
@@ -134,12 +133,11 @@ namespace SmartSDR.UserControls
         {
             if (this._sliceViewModel == null)
                 return;
-            string str = propertyName;
-            if (!(str == "Freq"))
+            if (!(propertyName == "Freq"))
             {
-                if (!(str == "VisualState"))
+                if (!(propertyName == "VisualState"))
                 {
-                    if (!(str == "RITOn") && !(str == "RITFreq") && !(str == "RTTYMark") && !(str == "RTTYShift") && !(str == "DIGOffset"))
+                    if (!(propertyName == "RITOn") && !(propertyName == "RITFreq") && !(propertyName == "RTTYMark") && !(propertyName == "RTTYShift") && !(propertyName == "DIGOffset"))
                         return;
                     this.UpdatePosition();
                     return;

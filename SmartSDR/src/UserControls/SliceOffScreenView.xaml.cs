@@ -171,10 +171,10 @@ public partial class SliceOffScreenView : UserControl {
     var targetfreq = panViewModel.CenterFreq + (panViewModel.Bandwidth / 3.0);
 
     var tmpstep = sliceViewModel.TuneStep;
-    var iQsd = (long)(targetfreq * 1000000);
-    iQsd = (iQsd / tmpstep) * tmpstep;
+    var freqHz = (long)(targetfreq * 1000000);
+    freqHz = (freqHz / tmpstep) * tmpstep;
 
-    sliceViewModel.Freq = Math.Round(iQsd * 0.000001, 6);
+    sliceViewModel.Freq = Math.Round(freqHz * 0.000001, 6);
   }
 
   public void Offscreen_TuneLeft(object sender, RoutedEventArgs e) {
@@ -191,10 +191,10 @@ public partial class SliceOffScreenView : UserControl {
     var targetfreq = panViewModel.CenterFreq - (panViewModel.Bandwidth / 3.0);
 
     var tmpstep = sliceViewModel.TuneStep;
-    var iQsd = (long)(targetfreq * 1000000);
-    iQsd = (iQsd / tmpstep) * tmpstep;
+    var freqHz = (long)(targetfreq * 1000000);
+    freqHz = (freqHz / tmpstep) * tmpstep;
 
-    sliceViewModel.Freq = Math.Round(iQsd * 0.000001, 6);
+    sliceViewModel.Freq = Math.Round(freqHz * 0.000001, 6);
   }
 
   #region Event Handlers
