@@ -259,8 +259,8 @@ namespace SmartSDR.ViewModels
         /// <returns>This function returns the ESCGain value.</returns>
         private double gainFromCoordinates(double x, double y)
         {
-            double numX = (x - 50) / RADIUS;
-            double numY = (y - 50) / RADIUS;
+            double numX = (x - ORIGIN_X) / RADIUS;
+            double numY = (y - ORIGIN_Y) / RADIUS;
             return 2 * Math.Sqrt(Math.Pow(numX, 2) + Math.Pow(numY, 2));
         }
 
@@ -285,7 +285,7 @@ namespace SmartSDR.ViewModels
                 {
                     calc_phase = 0.0;
                 }
-                else if (y < 50)
+                else if (y < ORIGIN_Y)
                 {
                     calc_phase = Math.PI / 2;
                 }

@@ -55,7 +55,7 @@ namespace CatWPF.Ports
         private SortedDictionary<int, string> _hostEchoDict = new SortedDictionary<int, string>();
 
         private int _winkeyerBufferBlock = 0;   //Block of messages associated with the winkeyer buffer's contents
-        private int _winkeyerBufferRadioIndex = -99;    //radio index of the first character in the Winkeyer buffer
+        private int _winkeyerBufferRadioIndex = INVALID_BUFFER_RADIO_INDEX;    //radio index of the first character in the Winkeyer buffer
         private int _winkeyerBufferCursor = 0;  //index of the cursor pointer into the Winkeyer buffer
         private bool _winkeyerBufferOverwrite = false;  //flag to overwrite Winkeyer buffer at index (cursor - 1)
         private string _winkeyerBufferStr = ""; //the contents of the Winkeyer buffer;
