@@ -4,10 +4,10 @@ using System.Windows.Controls;
 
 namespace SmartSDR
 {
-    public partial class UserControl1 : UserControl
+    public partial class MixerView : UserControl
     {
 
-        public UserControl1()
+        public MixerView()
         {
 
             InitializeComponent();
