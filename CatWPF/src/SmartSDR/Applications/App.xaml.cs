@@ -7,6 +7,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows;
@@ -57,6 +58,7 @@ namespace SmartSDR.Applications
             // hook handlers
             DispatcherUnhandledException += App_DispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            ExceptionHandling.SetUnhandledExceptionHandler(SuppressBenignSerialPortRace);
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
             Exit += App_Exit;
@@ -116,15 +118,17 @@ namespace SmartSDR.Applications
             if (ex == null)
                 return;
 
-            // An ObjectDisposedException raised from the serial port's event loop is treated as
-            // benign and only traced.
-            if (IsBenignSerialPortRace(ex))
-            {
-                Trace.WriteLine("Suppressed SerialPort EventLoopRunner race: " + ex);
-                return;
-            }
-
             MessageBox.Show(GenerateMessageFromException(ex), "Unhandled Error (Non-UI Thread)", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+
+        // An ObjectDisposedException raised from the serial port's event loop is treated as
+        // benign and only traced. Returning true keeps the process running, which returning
+        // from the AppDomain handler cannot do.
+        private static bool SuppressBenignSerialPortRace(Exception ex)
+        {
+            if (!IsBenignSerialPortRace(ex)) return false;
+            Trace.WriteLine("Suppressed SerialPort EventLoopRunner race: " + ex);
+            return true;
         }
 
         private static bool IsBenignSerialPortRace(Exception ex)
