@@ -69,9 +69,10 @@ public class PortableSettingsProviderCAT : SettingsProvider
 			Directory.CreateDirectory(GetAppSettingsPath());
 			SettingsXML.Save(Path.Combine(GetAppSettingsPath(), GetAppSettingsFilename()));
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
-			
+			MessageBox.Show("The settings could not be saved to " + GetAppSettingsPath() + ": " + ex.Message,
+				"SmartSDR CAT Settings Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 		}
 
     }
